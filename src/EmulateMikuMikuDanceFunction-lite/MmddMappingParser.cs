@@ -295,7 +295,7 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Vmd.Internal
             }
             else if (morphType == "eye" || morphType == "mouth" || morphType == "eyebrow")
             {
-                var legacyChannel = morphType == "eye" ? LegacyMorphChannel.Eyes
+                var legacyChannel = morphType == "eye" ? LegacyMorphChannel.Eye
                     : morphType == "mouth" ? LegacyMorphChannel.Mouth
                     : LegacyMorphChannel.Eyebrow;
                 legacyById[mmddId] = new LegacyMorphMapEntry { MmddId = mmddId, VmdName = vmdName, Channel = legacyChannel };

@@ -4,13 +4,12 @@ using System.Reflection;
 using KKMCP.Mcp.Tools.Studio.Extensions.Timeline.Internal;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using KKMCP.Mcp.Tools.Studio.Extensions.Common;
 using Studio;
 using UnityEngine;
 
 namespace KKMCP.Mcp.Tools.Studio.Extensions.KKPE
 {
-    internal class StudioKkpeGetDynamicBonesTool : global::KKMCP.Mcp.Tools.ITool
+    internal class StudioKkpeGetDynamicBonesTool : ITool
     {
         public StudioKkpeGetDynamicBonesTool()
         {

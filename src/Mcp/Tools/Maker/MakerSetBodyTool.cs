@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using KKMCP.Core;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 

@@ -1,5 +1,4 @@
 using System;
-using KKMCP.Core;
 using Newtonsoft.Json.Linq;
 
 namespace KKMCP.Mcp.Tools.Maker

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using KKMCP.Components;
-using KKMCP.Mcp.Protocol;
 using UnityEngine;
 using Studio;
 

@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Linq;
-using KKMCP.Mcp.Protocol;
 using UnityEngine;
 using Studio;
 

@@ -7,7 +7,6 @@ using Newtonsoft.Json.Linq;
 using UnityEngine;
 using KKMCP;
 using KKMCP.Components;
-using KKMCP.Core;
 
 namespace KKMCP.Mcp.Tools.Studio
 {

@@ -3,7 +3,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using KKMCP;
 using KKMCP.Components;
-using KKMCP.Core;
 
 namespace KKMCP.Mcp.Tools.Studio
 {

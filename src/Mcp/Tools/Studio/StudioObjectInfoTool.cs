@@ -229,7 +229,7 @@ namespace KKMCP.Mcp.Tools.Studio
             return detail;
         }
 
-        private static string GetObjectName(ObjectCtrlInfo oci)
+        internal static string GetObjectName(ObjectCtrlInfo oci)
         {
             try
             {
@@ -268,7 +268,7 @@ namespace KKMCP.Mcp.Tools.Studio
             return "Unknown";
         }
 
-        private static string GetObjectType(ObjectCtrlInfo oci)
+        internal static string GetObjectType(ObjectCtrlInfo oci)
         {
             if (oci is OCIChar) return "Character";
             if (oci is OCIItem) return "Item";
@@ -308,7 +308,7 @@ namespace KKMCP.Mcp.Tools.Studio
             }
         }
 
-        private static bool IsVisible(ObjectCtrlInfo oci)
+        internal static bool IsVisible(ObjectCtrlInfo oci)
         {
             try
             {
@@ -325,7 +325,7 @@ namespace KKMCP.Mcp.Tools.Studio
         /// Walk up (at most 30 levels) until we find a node whose dicInfo entry
         /// has an objectInfo, and return its dicKey.
         /// </summary>
-        private static int? GetParentId(global::Studio.Studio studio, ObjectCtrlInfo oci)
+        internal static int? GetParentId(global::Studio.Studio studio, ObjectCtrlInfo oci)
         {
             try
             {

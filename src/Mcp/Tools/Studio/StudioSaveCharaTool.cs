@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using UnityEngine;
-using KKMCP.Core;
 using KKMCP.Mcp;
 using Newtonsoft.Json.Linq;
 

@@ -1,6 +1,4 @@
 using System;
-using KKMCP.Registry;
-using KKMCP.Serialization;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine;

@@ -1,6 +1,5 @@
 using System;
 using System.Reflection;
-using KKMCP.Registry;
 using Newtonsoft.Json.Linq;
 using Studio;
 using UnityEngine;

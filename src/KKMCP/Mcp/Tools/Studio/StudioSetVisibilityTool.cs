@@ -1,5 +1,4 @@
 using System;
-using KKMCP.Registry;
 using Newtonsoft.Json.Linq;
 using Studio;
 using UnityEngine;

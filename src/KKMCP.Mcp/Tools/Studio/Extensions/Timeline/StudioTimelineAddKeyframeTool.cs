@@ -120,7 +120,7 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Timeline
             string result = KKMCPPlugin.RunOnMainThreadSync(() => Apply(
                 args.InterpolableIndex, args.Name, args.OwnerObjectId,
                 args.BoneName, args.RendererName, args.BlendShapeIndex, args.Time), 10000);
-            return Mcp.Tools.Studio.Helpers.MakerContextLike.SuccessResult(result);
+            return MakerContextLike.SuccessResult(result);
         }
 
         private static string Apply(int? byIndex, string byName, int? ownerId,

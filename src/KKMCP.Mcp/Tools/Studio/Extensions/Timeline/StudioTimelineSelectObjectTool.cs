@@ -64,7 +64,7 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Timeline
             int id = arguments["objectId"].Value<int>();
 
             string result = KKMCPPlugin.RunOnMainThreadSync(() => Apply(id), 5000);
-            return Helpers.MakerContextLike.SuccessResult(result);
+            return MakerContextLike.SuccessResult(result);
         }
 
         private static string Apply(int objectId)

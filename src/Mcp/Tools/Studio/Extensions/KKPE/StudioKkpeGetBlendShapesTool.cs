@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using KKMCP.Mcp.Tools.Studio.Extensions.Timeline.Internal;
-using KKMCP.Mcp.Tools.Studio.Helpers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine;

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using KKMCP.Mcp.Tools.Studio.Extensions.Timeline.Internal;
-using KKMCP.Mcp.Tools.Studio.Helpers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine;

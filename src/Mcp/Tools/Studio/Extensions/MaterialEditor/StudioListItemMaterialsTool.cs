@@ -169,7 +169,7 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.MaterialEditor
         {
             JArray arr = new JArray();
 
-            ItemMaterialEditorBridge.PropertyInfoLite[] props = ItemMaterialEditorBridge.RegisteredProperties(shaderName);
+            ItemMaterialEditorBridge.PropertyInfoLite[] props = ItemMaterialEditorBridge.RegisteredProperties(shaderName).ToArray();
 
             for (int i = 0; i < props.Length; i++)
             {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using Newtonsoft.Json.Linq;
 using Studio;
 using UnityEngine;
 
@@ -222,6 +223,63 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Timeline.Internal
             }
 
             return value.ToString();
+        }
+
+        /// <summary>
+        /// Inverse of <see cref="SerialiseValue"/>: turns a JSON value into an instance of
+        /// <paramref name="type"/> (the interpolable's value type). Scalars and enums (name or
+        /// number) from JSON scalars; Vector2/3/4 and Quaternion [x,y,z,w] from number arrays of
+        /// that length; Color from [r,g,b] or [r,g,b,a]. Throws ArgumentException on a mismatch.
+        /// </summary>
+        public static object DeserialiseValue(JToken token, Type type)
+        {
+            if (token == null || token.Type == JTokenType.Null)
+                throw new ArgumentException("value is required.");
+            if (type == null)
+                throw new ArgumentException("the interpolable's value type is unknown.");
+
+            if (type.IsEnum && token.Type == JTokenType.String)
+            {
+                try { return Enum.Parse(type, token.Value<string>(), true); }
+                catch (ArgumentException) { throw new ArgumentException("'" + token + "' is not a " + type.Name + " (" + string.Join(", ", Enum.GetNames(type)) + ")."); }
+            }
+            if (type.IsEnum || type.IsPrimitive || type == typeof(string))
+            {
+                if (token.Type == JTokenType.Array || token.Type == JTokenType.Object)
+                    throw new ArgumentException("expected a " + type.Name + " scalar, got a JSON " + token.Type.ToString().ToLowerInvariant() + ".");
+                try
+                {
+                    if (type.IsEnum) return Enum.ToObject(type, token.Value<long>());
+                    return token.ToObject(type);
+                }
+                catch (Exception e)
+                {
+                    throw new ArgumentException("cannot read '" + token + "' as " + type.Name + " (" + e.Message + ").");
+                }
+            }
+
+            if (type == typeof(Vector2))    { float[] v = Floats(token, type, 2, 2); return new Vector2(v[0], v[1]); }
+            if (type == typeof(Vector3))    { float[] v = Floats(token, type, 3, 3); return new Vector3(v[0], v[1], v[2]); }
+            if (type == typeof(Vector4))    { float[] v = Floats(token, type, 4, 4); return new Vector4(v[0], v[1], v[2], v[3]); }
+            if (type == typeof(Quaternion)) { float[] v = Floats(token, type, 4, 4); return new Quaternion(v[0], v[1], v[2], v[3]); }
+            if (type == typeof(Color))      { float[] v = Floats(token, type, 3, 4); return new Color(v[0], v[1], v[2], v.Length == 4 ? v[3] : 1f); }
+
+            throw new ArgumentException("values of type " + type.FullName + " cannot be set from JSON.");
+        }
+
+        private static float[] Floats(JToken token, Type type, int min, int max)
+        {
+            JArray arr = token as JArray;
+            if (arr == null || arr.Count < min || arr.Count > max)
+                throw new ArgumentException(type.Name + " expects an array of " + (min == max ? min.ToString() : min + " or " + max) + " numbers.");
+            float[] v = new float[arr.Count];
+            for (int i = 0; i < v.Length; i++)
+            {
+                if (arr[i].Type != JTokenType.Integer && arr[i].Type != JTokenType.Float)
+                    throw new ArgumentException(type.Name + " element " + i + " must be a number.");
+                v[i] = arr[i].Value<float>();
+            }
+            return v;
         }
     }
 }

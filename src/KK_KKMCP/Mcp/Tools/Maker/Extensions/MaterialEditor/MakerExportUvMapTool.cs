@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
-using KKMCP.Core;
 using KKMCP.Mcp.Tools;
 using KKMCP.Mcp.Tools.Maker;
 using KKMCP.Mcp.Tools.Maker.Extensions.MaterialEditor.Internal;

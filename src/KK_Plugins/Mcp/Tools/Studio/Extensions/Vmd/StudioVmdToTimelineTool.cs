@@ -271,12 +271,12 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Vmd
             if (gameRoot == null)
                 return null;
 
-            string libDir = Path.Combine(gameRoot, "BepInEx", "plugins", "Console", "Lib");
+            string libDir = Path.Combine(Path.Combine(Path.Combine(Path.Combine(gameRoot, "BepInEx"), "plugins"), "Console"), "Lib");
             string[] candidates = new[]
             {
-                Path.Combine(libDir, "mmdd", "chara_default_2.0.ini"),
+                Path.Combine(Path.Combine(libDir, "mmdd"), "chara_default_2.0.ini"),
                 Path.Combine(libDir, "vmdlib_charastudio.ini"),
-                Path.Combine(libDir, "mmdd", "chara_default_1.3.ini"),
+                Path.Combine(Path.Combine(libDir, "mmdd"), "chara_default_1.3.ini"),
             };
             foreach (var c in candidates)
                 if (File.Exists(c)) return c;

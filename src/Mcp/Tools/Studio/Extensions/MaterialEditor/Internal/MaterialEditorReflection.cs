@@ -15,6 +15,8 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.MaterialEditor.Internal
     {
         private static bool _probed;
         private static Type _materialApi;
+        private static MethodInfo _setColor;
+        private static MethodInfo _setFloat;
         private static MethodInfo _setTexture;
         private static MethodInfo _setTextureOffset;
         private static MethodInfo _setTextureScale;
@@ -37,6 +39,10 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.MaterialEditor.Internal
             }
 
             BindingFlags flags = BindingFlags.Public | BindingFlags.Static;
+            _setColor = _materialApi.GetMethod("SetColor", flags, null,
+                new Type[] { typeof(GameObject), typeof(string), typeof(string), typeof(Color) }, null);
+            _setFloat = _materialApi.GetMethod("SetFloat", flags, null,
+                new Type[] { typeof(GameObject), typeof(string), typeof(string), typeof(float) }, null);
             _setTexture = _materialApi.GetMethod("SetTexture", flags, null,
                 new Type[] { typeof(GameObject), typeof(string), typeof(string), typeof(Texture) }, null);
             _setTextureOffset = _materialApi.GetMethod("SetTextureOffset", flags, null,
@@ -69,6 +75,32 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.MaterialEditor.Internal
             {
                 throw new Exception(toolName + ": MaterialEditor (KK_Plugins / KK_MaterialEditor.dll) not loaded.");
             }
+        }
+
+        public static bool SetColor(GameObject root, string materialName, string propertyName, Color value)
+        {
+            EnsureProbed();
+            if (_setColor == null)
+            {
+                throw new Exception("MaterialAPI.SetColor(GameObject,string,string,Color) not found.");
+            }
+            return FanOut(root, materialName, delegate (GameObject host)
+            {
+                return (bool)_setColor.Invoke(null, new object[] { host, materialName, propertyName, value });
+            });
+        }
+
+        public static bool SetFloat(GameObject root, string materialName, string propertyName, float value)
+        {
+            EnsureProbed();
+            if (_setFloat == null)
+            {
+                throw new Exception("MaterialAPI.SetFloat(GameObject,string,string,float) not found.");
+            }
+            return FanOut(root, materialName, delegate (GameObject host)
+            {
+                return (bool)_setFloat.Invoke(null, new object[] { host, materialName, propertyName, value });
+            });
         }
 
         public static bool SetTexture(GameObject root, string materialName, string propertyName, Texture value)
@@ -244,7 +276,7 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.MaterialEditor.Internal
         }
 
         /// <summary>ME's formatKey: renderer.name with Unity's instance markers removed.</summary>
-        private static string FormatName(string name)
+        internal static string FormatName(string name)
         {
             if (string.IsNullOrEmpty(name))
             {

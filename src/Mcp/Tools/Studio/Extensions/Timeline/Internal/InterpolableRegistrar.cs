@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
-using KKMCP.Mcp.Tools.Studio.Extensions.Kkpe.Internal;
 using KKMCP.Mcp.Tools.Studio.Extensions.MaterialEditor.Internal;
 using Studio;
 using UnityEngine;
@@ -103,7 +102,7 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Timeline.Internal
                 return null;
             }
 
-            Studio.Studio studio = Singleton<Studio.Studio>.Instance;
+            global::Studio.Studio studio = Singleton<global::Studio.Studio>.Instance;
             if (studio == null || studio.dicObjectCtrl == null)
             {
                 errorDetail = "Studio is not active.";
@@ -807,7 +806,7 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Timeline.Internal
         /// </summary>
         public static void SetGuideObjectManagerSelection(object guideObject)
         {
-            Type goManagerType = typeof(Studio.Studio).Assembly.GetType("Studio.GuideObjectManager");
+            Type goManagerType = typeof(global::Studio.Studio).Assembly.GetType("Studio.GuideObjectManager");
             if (goManagerType == null) return;
 
             object goManager = null;

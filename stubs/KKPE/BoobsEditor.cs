@@ -1,0 +1,75 @@
+// Stand-in for KKPE's HSPE.AMModules.BoobsEditor: left/right breast physics settings, kept on their DynamicBones.
+using System;
+using UnityEngine;
+
+namespace HSPE.AMModules
+{
+    public partial class BoobsEditor
+    {
+        /// <summary>One side's physics; written through to the side's DynamicBone when the character has one.</summary>
+        public partial class BoobInfo
+        {
+            public DynamicBone dynamicBone;
+            public bool enabled = true;
+            public Vector3 gravity;
+            public Vector3 force;
+        }
+
+        internal readonly PoseController _parent;
+        internal readonly BoobInfo _leftBoob = new BoobInfo();
+        internal readonly BoobInfo _rightBoob = new BoobInfo();
+
+        public BoobsEditor(PoseController parent)
+        {
+            _parent = parent;
+            Refresh(true);
+        }
+
+        public void SetEnabled(BoobInfo info, bool enabled)
+        {
+            info.enabled = enabled;
+            if (info.dynamicBone != null) info.dynamicBone.enabled = enabled;
+        }
+
+        public void SetGravity(BoobInfo info, Vector3 gravity)
+        {
+            info.gravity = gravity;
+            if (info.dynamicBone != null) info.dynamicBone.m_Gravity = gravity;
+        }
+
+        public void SetForce(BoobInfo info, Vector3 force)
+        {
+            info.force = force;
+            if (info.dynamicBone != null) info.dynamicBone.m_Force = force;
+        }
+
+        /// <summary>Finds each side's breast DynamicBone (root bone named "*bust*" ending "_L" / "_R").</summary>
+        internal void Refresh(bool force)
+        {
+            if (!force && !Destroyed(_leftBoob.dynamicBone) && !Destroyed(_rightBoob.dynamicBone)) return;
+            _leftBoob.dynamicBone = Find("_L");
+            _rightBoob.dynamicBone = Find("_R");
+            foreach (var info in new[] { _leftBoob, _rightBoob })
+            {
+                if (info.dynamicBone == null) continue;
+                info.enabled = info.dynamicBone.enabled;
+                info.gravity = info.dynamicBone.m_Gravity;
+                info.force = info.dynamicBone.m_Force;
+            }
+        }
+
+        private static bool Destroyed(DynamicBone db) { return (object)db != null && db == null; }
+
+        private DynamicBone Find(string suffix)
+        {
+            foreach (var db in _parent.GetComponentsInChildren<DynamicBone>(true))
+            {
+                var root = db != null ? db.m_Root : null;
+                if (root == null) continue;
+                string n = root.name;
+                if (n.IndexOf("bust", StringComparison.OrdinalIgnoreCase) >= 0 && n.EndsWith(suffix, StringComparison.Ordinal)) return db;
+            }
+            return null;
+        }
+    }
+}

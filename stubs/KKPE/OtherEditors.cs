@@ -1,0 +1,15 @@
+// Stand-in for KKPE's HSPE.AMModules.CollidersEditor and IKEditor: modules src only checks for presence.
+namespace HSPE.AMModules
+{
+    public partial class CollidersEditor
+    {
+        internal readonly PoseController _parent;
+        public CollidersEditor(PoseController parent) { _parent = parent; }
+    }
+
+    public partial class IKEditor
+    {
+        internal readonly PoseController _parent;
+        public IKEditor(PoseController parent) { _parent = parent; }
+    }
+}
