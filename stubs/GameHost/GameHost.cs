@@ -79,6 +79,8 @@ namespace GameHost
 
         private void Boot(string mode)
         {
+            // The game's Mono runtime carries every code page (VMD files are Shift-JIS); .NET needs the provider registered.
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
             Directory.CreateDirectory(GameRoot);
             Directory.SetCurrentDirectory(GameRoot);
             LayOutInstall();

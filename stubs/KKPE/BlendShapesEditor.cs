@@ -10,7 +10,7 @@ namespace HSPE.AMModules
         /// <summary>One skinned mesh with blend shapes; weights are written to the character's renderer.</summary>
         public partial class SkinnedMeshRendererWrapper
         {
-            internal readonly BlendShapesEditor _editor;
+            public readonly BlendShapesEditor _editor;
             public SkinnedMeshRenderer _renderer;
             public string path;
 
@@ -42,11 +42,11 @@ namespace HSPE.AMModules
             public override string ToString() { return path; }
         }
 
-        internal readonly PoseController _parent;
+        public readonly PoseController _parent;
         /// <summary>Keyed by the renderer's path under the character root.</summary>
-        internal readonly Dictionary<string, SkinnedMeshRendererWrapper> _blendRenderers = new Dictionary<string, SkinnedMeshRendererWrapper>();
-        internal SkinnedMeshRendererWrapper _skinnedMeshTarget;
-        internal int _lastEditedBlendShape = -1;
+        public readonly Dictionary<string, SkinnedMeshRendererWrapper> _blendRenderers = new Dictionary<string, SkinnedMeshRendererWrapper>();
+        public SkinnedMeshRendererWrapper _skinnedMeshTarget;
+        public int _lastEditedBlendShape = -1;
 
         public BlendShapesEditor(PoseController parent)
         {

@@ -35,9 +35,9 @@ namespace HSPE.AMModules
             }
         }
 
-        internal readonly PoseController _parent;
+        public readonly PoseController _parent;
         public Transform _boneTarget;
-        internal readonly Dictionary<GameObject, TransformData> _dirtyBones = new Dictionary<GameObject, TransformData>();
+        public readonly Dictionary<GameObject, TransformData> _dirtyBones = new Dictionary<GameObject, TransformData>();
 
         public BonesEditor(PoseController parent) { _parent = parent; }
 

@@ -15,9 +15,9 @@ namespace HSPE.AMModules
             public Vector3 force;
         }
 
-        internal readonly PoseController _parent;
-        internal readonly BoobInfo _leftBoob = new BoobInfo();
-        internal readonly BoobInfo _rightBoob = new BoobInfo();
+        public readonly PoseController _parent;
+        public readonly BoobInfo _leftBoob = new BoobInfo();
+        public readonly BoobInfo _rightBoob = new BoobInfo();
 
         public BoobsEditor(PoseController parent)
         {

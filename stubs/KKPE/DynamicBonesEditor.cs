@@ -7,8 +7,8 @@ namespace HSPE.AMModules
 {
     public partial class DynamicBonesEditor
     {
-        internal readonly PoseController _parent;
-        internal readonly List<DynamicBone> _dynamicBones = new List<DynamicBone>();
+        public readonly PoseController _parent;
+        public readonly List<DynamicBone> _dynamicBones = new List<DynamicBone>();
 
         public DynamicBonesEditor(PoseController parent)
         {

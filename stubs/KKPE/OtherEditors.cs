@@ -3,13 +3,13 @@ namespace HSPE.AMModules
 {
     public partial class CollidersEditor
     {
-        internal readonly PoseController _parent;
+        public readonly PoseController _parent;
         public CollidersEditor(PoseController parent) { _parent = parent; }
     }
 
     public partial class IKEditor
     {
-        internal readonly PoseController _parent;
+        public readonly PoseController _parent;
         public IKEditor(PoseController parent) { _parent = parent; }
     }
 }

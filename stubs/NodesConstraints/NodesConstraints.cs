@@ -70,6 +70,9 @@ namespace NodesConstraints
         /// <summary>The Studio guide object that moves this transform (an object's own, or one of a character's bones).</summary>
         private static GuideObject FindGuideObject(Transform t)
         {
+            GuideObject guide;
+            GuideObjectManager manager = GuideObjectManager.Instance;
+            if (manager != null && manager.dicGuideObject.TryGetValue(t, out guide) && guide != null) return guide;
             Studio.Studio studio = Singleton<Studio.Studio>.Instance;
             if (studio == null || studio.dicObjectCtrl == null) return null;
             foreach (ObjectCtrlInfo oci in studio.dicObjectCtrl.Values)

@@ -92,7 +92,7 @@ namespace Timeline
 
         private void OnDestroy()
         {
-            if (_self == this) _self = null;
+            if (ReferenceEquals(_self, this)) _self = null;
         }
 
         private void Update()
@@ -101,6 +101,7 @@ namespace Timeline
             if (_studio == null) return;
             SyncSelection();
             RefreshGuideObjects();
+            DropDeletedTargets();
             if (!_isPlaying) return;
             _playbackTime += Time.deltaTime;
             if (_duration <= 0f) _playbackTime = 0f;
@@ -249,6 +250,26 @@ namespace Timeline
             _studio = s;
             _lastTreeSelection = null;
             _lastGuideSelection = null;
+        }
+
+        /// <summary>Objects deleted from the scene (or swapped out) take their interpolables with them.</summary>
+        private void DropDeletedTargets()
+        {
+            if (_studio.dicObjectCtrl == null) return;
+            List<int> gone = null;
+            foreach (KeyValuePair<int, Interpolable> kv in _interpolables)
+            {
+                ObjectCtrlInfo oci = kv.Value.oci, live;
+                if (oci == null) continue;
+                if (oci.objectInfo != null && _studio.dicObjectCtrl.TryGetValue(oci.objectInfo.dicKey, out live) && live == oci) continue;
+                if (gone == null) gone = new List<int>();
+                gone.Add(kv.Key);
+            }
+            if (gone == null) return;
+            foreach (int k in gone) _interpolables.Remove(k);
+            UpdateInterpolablesView();
+            UpdateGrid();
+            if (_selectedOCI != null && !_studio.dicObjectCtrl.ContainsValue(_selectedOCI)) _selectedOCI = null;
         }
 
         /// <summary>Follows the Studio selection: a newly selected tree node becomes _selectedOCI (and its guide object

@@ -50,6 +50,7 @@ namespace UnityEngine
         internal Coroutine m_WaitChild;
         internal double m_ResumeAt;
         internal bool m_EndOfFrame;
+        internal int m_Pass;
         internal Coroutine() { }
         internal void Stop() { m_Done = true; }
     }
@@ -60,6 +61,7 @@ namespace UnityEngine
         sealed class Timer { public double At; public Action Action; public object Owner; }
         static readonly List<Timer> s_Timers = new List<Timer>();
         static double s_LastTick = -1;
+        static int s_Pass;
 
         internal static double Now { get { return Time.s_Clock.Elapsed.TotalSeconds; } }
 
@@ -87,16 +89,25 @@ namespace UnityEngine
         static void Step(Coroutine co)
         {
             if (co.m_Done) return;
+            co.m_Pass = s_Pass;
             co.m_WaitChild = null; co.m_EndOfFrame = false; co.m_ResumeAt = 0;
             bool moved;
             try { moved = co.m_Routine.MoveNext(); }
-            catch (Exception e) { co.m_Done = true; Debug.LogException(e); return; }
-            if (!moved) { co.m_Done = true; return; }
+            catch (Exception e) { co.m_Done = true; Debug.LogException(e); ResumeWaiters(co); return; }
+            if (!moved) { co.m_Done = true; ResumeWaiters(co); return; }
             object y = co.m_Routine.Current;
             if (y is WaitForSeconds) co.m_ResumeAt = Now + ((WaitForSeconds)y).m_Seconds;
             else if (y is WaitForEndOfFrame) co.m_EndOfFrame = true;
             else if (y is Coroutine) co.m_WaitChild = (Coroutine)y;
             else if (y is IEnumerator) co.m_WaitChild = StartCoroutine(co.m_Owner, (IEnumerator)y);
+        }
+
+        // A coroutine waiting on a finished one resumes at once, in the same frame.
+        static void ResumeWaiters(Coroutine done)
+        {
+            Coroutine[] list;
+            lock (s_Coroutines) list = s_Coroutines.ToArray();
+            foreach (var c in list) if (!c.m_Done && c.m_WaitChild == done && OwnerAlive(c)) Step(c);
         }
 
         static bool OwnerAlive(Coroutine co)
@@ -110,9 +121,10 @@ namespace UnityEngine
             Coroutine[] list;
             lock (s_Coroutines) list = s_Coroutines.ToArray();
             double now = Now;
+            int pass = ++s_Pass;
             foreach (var co in list)
             {
-                if (co.m_Done) continue;
+                if (co.m_Done || co.m_Pass == pass) continue;
                 if (!OwnerAlive(co)) { co.m_Done = true; continue; }
                 if (co.m_EndOfFrame != endOfFrame) continue;
                 if (co.m_WaitChild != null && !co.m_WaitChild.m_Done) continue;

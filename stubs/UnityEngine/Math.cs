@@ -272,22 +272,16 @@ namespace UnityEngine
         static float Norm360(float a) { a %= 360f; if (a < 0f) a += 360f; if (a >= 360f) a -= 360f; return a; }
         static Vector3 ToEuler(Quaternion q)
         {
-            q = Normalize(q);
-            float m02 = 2f * (q.x * q.z + q.w * q.y), m22 = 1f - 2f * (q.x * q.x + q.y * q.y);
-            float m10 = 2f * (q.x * q.y + q.w * q.z), m11 = 1f - 2f * (q.x * q.x + q.z * q.z);
-            float m12 = 2f * (q.y * q.z - q.w * q.x);
-            float m00 = 1f - 2f * (q.y * q.y + q.z * q.z), m01 = 2f * (q.x * q.y - q.w * q.z);
-            float sx = Mathf.Clamp(-m12, -1f, 1f);
-            float ex, ey, ez;
-            if (Mathf.Abs(sx) < 0.99999f)
-            {
-                ex = (float)Math.Asin(sx); ey = Mathf.Atan2(m02, m22); ez = Mathf.Atan2(m10, m11);
-            }
-            else
-            {
-                ex = sx > 0f ? Mathf.PI * 0.5f : -Mathf.PI * 0.5f; ez = 0f; ey = Mathf.Atan2(m01 * sx, m00);
-            }
-            return new Vector3(Norm360(ex * Mathf.Rad2Deg), Norm360(ey * Mathf.Rad2Deg), Norm360(ez * Mathf.Rad2Deg));
+            double n = Math.Sqrt((double)q.x * q.x + (double)q.y * q.y + (double)q.z * q.z + (double)q.w * q.w);
+            if (n < 1e-20) return Vector3.zero;
+            double x = q.x / n, y = q.y / n, z = q.z / n, w = q.w / n;
+            double m02 = 2 * (x * z + w * y), m22 = 1 - 2 * (x * x + y * y), m10 = 2 * (x * y + w * z), m11 = 1 - 2 * (x * x + z * z);
+            double m12 = 2 * (y * z - w * x), m00 = 1 - 2 * (y * y + z * z), m01 = 2 * (x * y - w * z);
+            double cx = Math.Sqrt(m10 * m10 + m11 * m11), ex, ey, ez;
+            ex = Math.Atan2(-m12, cx);
+            if (cx > 1e-7) { ey = Math.Atan2(m02, m22); ez = Math.Atan2(m10, m11); }
+            else { ez = 0; ey = Math.Atan2(-m12 > 0 ? m01 : -m01, m00); }
+            return new Vector3(Norm360((float)(ex * 180.0 / Math.PI)), Norm360((float)(ey * 180.0 / Math.PI)), Norm360((float)(ez * 180.0 / Math.PI)));
         }
         static Quaternion FromBasis(Vector3 xa, Vector3 ya, Vector3 za)
         {

@@ -31,7 +31,7 @@ namespace UnityEngine
         public int GetInstanceID() { return m_InstanceID; }
         public override string ToString() { return name + " (" + GetType().FullName + ")"; }
         public override int GetHashCode() { return m_InstanceID; }
-        public override bool Equals(object other) { var o = other as Object; if (other != null && (object)o == null) return false; return this == o; }
+        public override bool Equals(object other) { if (other == null) return !IsAlive(this); return ReferenceEquals(this, other); }
         public static bool operator ==(Object a, Object b)
         {
             bool an = !IsAlive(a), bn = !IsAlive(b);
@@ -263,7 +263,7 @@ namespace UnityEngine
                 };
                 for (Type t = type; t != null; t = t.BaseType)
                 {
-                    var a = (DefaultExecutionOrder[])t.GetCustomAttributes(typeof(DefaultExecutionOrder), false);
+                    var a = (DefaultExecutionOrderAttribute[])t.GetCustomAttributes(typeof(DefaultExecutionOrderAttribute), false);
                     if (a.Length > 0) { cb.Order = a[0].order; break; }
                 }
                 s_Callbacks[type] = cb;
@@ -555,9 +555,9 @@ namespace UnityEngine
     }
 
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class DefaultExecutionOrder : Attribute
+    public sealed class DefaultExecutionOrderAttribute : Attribute
     {
-        public DefaultExecutionOrder(int order) { this.order = order; }
+        public DefaultExecutionOrderAttribute(int order) { this.order = order; }
         public int order { get; private set; }
     }
 

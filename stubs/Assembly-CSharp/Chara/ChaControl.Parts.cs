@@ -309,9 +309,15 @@ public partial class ChaControl
     public bool ChangeAccessoryParent(int slotNo, string parentStr)
     {
         if (slotNo < 0 || slotNo >= objAccessory.Length) throw new ArgumentOutOfRangeException("slotNo");
-        Transform anchor = GetBone(parentStr);
-        if (anchor == null) throw new ArgumentException("accessory parent '" + parentStr + "' is not a bone of this character.");
         var p = nowCoordinate.accessory.parts[slotNo];
+        Transform anchor = GetBone(parentStr);
+        if (anchor == null)
+        {
+            // keep the file on the parent the object really hangs from
+            string built = _builtAcc[slotNo];
+            if (built != null && objAccessory[slotNo] != null) p.parentKey = built.Substring(built.IndexOf('/', built.IndexOf('/') + 1) + 1);
+            throw new ArgumentException("accessory parent '" + parentStr + "' is not a bone of this character.");
+        }
         p.parentKey = parentStr;
         _builtAcc[slotNo] = p.type + "/" + p.id + "/" + p.parentKey;
         if (objAccessory[slotNo] != null) objAccessory[slotNo].transform.SetParent(anchor, false);

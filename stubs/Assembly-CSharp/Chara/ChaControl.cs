@@ -109,6 +109,7 @@ public partial class ChaControl : ChaInfo
         {
             ChangeClothes(true);
             ChangeAccessory(true);
+            _appliedCoordinate = nowCoordinate;
         }
         LateUpdateForce();
     }
@@ -452,8 +453,20 @@ public partial class ChaControl : ChaInfo
         Array.Clear(_bodyTexFlags, 0, _bodyTexFlags.Length);
     }
 
+    private ChaFileCoordinate _appliedCoordinate;
+
+    /// <summary>Re-applies clothes colours and accessory colours/moves when nowCoordinate was swapped for another object.</summary>
+    private void ReapplyCoordinateLooks()
+    {
+        _appliedCoordinate = nowCoordinate;
+        if (nowCoordinate == null) return;
+        for (int k = 0; k < objClothes.Length; k++) ChangeCustomClothes(true, k, true, false, false, false, false);
+        for (int s = 0; s < objAccessory.Length; s++) { ChangeAccessoryColor(s); UpdateAccessoryMoveFromInfo(s); }
+    }
+
     private void LateUpdate()
     {
+        if (!ReferenceEquals(_appliedCoordinate, nowCoordinate)) ReapplyCoordinateLooks();
         bool any = false;
         foreach (bool b in _faceColorFlags) any |= b;
         foreach (bool b in _faceTexFlags) any |= b;
@@ -565,6 +578,7 @@ public partial class ChaControl : ChaInfo
         ChangeCoordinateType(type, changeBackCoordinateType);
         ChangeClothes(true);
         ChangeAccessory(true);
+        _appliedCoordinate = nowCoordinate;
         return true;
     }
 }

@@ -117,5 +117,41 @@ namespace KKMCP.Mcp.Tools.Maker.Extensions.MaterialEditor
             result["renderers"] = arr;
             return result;
         }
+
+        private static string ResolveOrigin(ChaControl cc, Renderer r)
+        {
+            if (r == null || r.transform == null) return "unknown";
+            var hairs = cc.objHair;
+            var accs = cc.objAccessory;
+            for (var t = r.transform; t != null; t = t.parent)
+            {
+                var go = t.gameObject;
+                if (accs != null)
+                    for (var i = 0; i < accs.Length; i++)
+                        if (go == accs[i]) return "accessory:" + i;
+                if (hairs != null)
+                    for (var i = 0; i < hairs.Length; i++)
+                        if (go == hairs[i]) return "hair:" + HairSlotName(i);
+            }
+            // Body / head subtree typically named "o_*" in the chara prefab. Falling back to name match only when no transform
+            // root matched, so we don't accidentally tag e.g. an accessory child also called "o_body" by another mod.
+            var rname = r.name ?? "";
+            if (rname.StartsWith("o_body") || rname.StartsWith("o_head") || rname.StartsWith("o_eye") ||
+                rname.StartsWith("o_tang") || rname.StartsWith("o_eyelash") || rname.StartsWith("o_eyebrow"))
+                return "body";
+            return "unknown";
+        }
+
+        private static string HairSlotName(int idx)
+        {
+            switch (idx)
+            {
+                case 0: return "back";
+                case 1: return "front";
+                case 2: return "side";
+                case 3: return "extension";
+                default: return idx.ToString();
+            }
+        }
     }
 }

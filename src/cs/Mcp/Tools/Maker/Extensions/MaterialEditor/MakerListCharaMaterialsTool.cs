@@ -154,5 +154,50 @@ namespace KKMCP.Mcp.Tools.Maker.Extensions.MaterialEditor
             result["renderers"] = renderers;
             return result;
         }
+
+        /// <summary>
+        /// Walk up the renderer's ancestor chain until we hit ChaInfo.objAccessory[i] or
+        /// objHair[j]; otherwise report "body" for the known body mesh names and
+        /// "unknown" for everything else. This disambiguates same-named materials
+        /// across mods.
+        /// </summary>
+        private static string ResolveOrigin(ChaControl cc, Renderer r)
+        {
+            if (r == null || r.transform == null) return "unknown";
+            GameObject[] hairs = ((ChaInfo)cc).objHair;
+            GameObject[] accs = ((ChaInfo)cc).objAccessory;
+
+            Transform t = r.transform;
+            while (t != null)
+            {
+                GameObject go = t.gameObject;
+                if (accs != null)
+                    for (int i = 0; i < accs.Length; i++)
+                        if (go == accs[i]) return "accessory:" + i;
+                if (hairs != null)
+                    for (int i = 0; i < hairs.Length; i++)
+                        if (go == hairs[i]) return "hair:" + HairSlotName(i);
+                t = t.parent;
+            }
+
+            string rn = r.name ?? "";
+            if (rn.StartsWith("o_body") || rn.StartsWith("o_head") || rn.StartsWith("o_eye") ||
+                rn.StartsWith("o_tang") || rn.StartsWith("o_eyelash") || rn.StartsWith("o_eyebrow"))
+                return "body";
+
+            return "unknown";
+        }
+
+        private static string HairSlotName(int idx)
+        {
+            switch (idx)
+            {
+                case 0: return "back";
+                case 1: return "front";
+                case 2: return "side";
+                case 3: return "extension";
+                default: return idx.ToString();
+            }
+        }
     }
 }
