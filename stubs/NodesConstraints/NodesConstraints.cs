@@ -63,7 +63,10 @@ namespace NodesConstraints
                     continue;
                 }
                 c.transformLock.Apply(c.enabled && c.position, c.enabled && (c.rotation || c.lookAt), c.enabled && c.scale);
-                if (c.enabled) c.Apply();
+                if (!c.enabled) continue;
+                c.Apply();
+                // The child's guide object shows where the constraint put it (no undo record).
+                if (c.child != null && c.child.changeAmount != null) c.child.changeAmount.FromTransform();
             }
         }
 

@@ -343,6 +343,12 @@ namespace KKMCP.Mcp.Tools.Studio
 
             if (changed.Count == 0) return "No bone fields changed for " + matchedLabel + ".";
             amt.OnChange();
+            if (kind == "fk")
+            {
+                var fkApply = ociChar.charInfo.gameObject.GetComponent<KKMCP.Components.FKApplyComponent>();
+                if (fkApply == null) { fkApply = ociChar.charInfo.gameObject.AddComponent<KKMCP.Components.FKApplyComponent>(); fkApply.ociChar = ociChar; }
+                fkApply.Register(target);
+            }
             return "Bone " + matchedLabel + " updated on objectId=" + objectId + ": " + string.Join(", ", changed.ToArray()) + ".";
         }
 
