@@ -44,7 +44,6 @@ namespace BepInEx
         public static string GameRootPath { get { return Directory.GetCurrentDirectory(); } }
         public static string BepInExRootPath { get { return Path.Combine(GameRootPath, "BepInEx"); } }
         public static string ConfigPath { get { return Path.Combine(BepInExRootPath, "config"); } }
-        public static string PluginPath { get { return Path.Combine(BepInExRootPath, "plugins"); } }
     }
 
     /// <summary>Base of every plug-in: the chainloader creates it with AddComponent; it carries its logger and config file.</summary>
@@ -53,12 +52,10 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
-            Info = meta;
             Logger = new ManualLogSource(meta != null ? meta.Name : GetType().Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, (meta != null ? meta.GUID : GetType().Name) + ".cfg"), true);
         }
 
-        public BepInPlugin Info { get; private set; }
         protected ManualLogSource Logger { get; private set; }
         public ConfigFile Config { get; private set; }
     }

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -64,19 +65,19 @@ namespace KKMCP.Tests
         }
 
         [Fact]
-        public void Health_and_http_status_codes()
+        public async Task Health_and_http_status_codes()
         {
             using var http = new HttpClient();
-            var health = JObject.Parse(http.GetStringAsync(_g.BaseUrl + "health").Result);
+            var health = JObject.Parse(await http.GetStringAsync(_g.BaseUrl + "health"));
             Assert.Equal("ok", (string)health["server"]);
             Assert.Equal("KK", (string)health["hostGame"]);
             Assert.Equal(_g.Host.Mode == "studio", (bool)health["studio"]);
-            Assert.Equal(HttpStatusCode.NotFound, http.GetAsync(_g.BaseUrl + "other").Result.StatusCode);
-            Assert.Equal(HttpStatusCode.MethodNotAllowed, http.GetAsync(_g.BaseUrl + "mcp").Result.StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync(_g.BaseUrl + "other")).StatusCode);
+            Assert.Equal(HttpStatusCode.MethodNotAllowed, (await http.GetAsync(_g.BaseUrl + "mcp")).StatusCode);
             var big = new ByteArrayContent(new byte[1024 * 1024 + 16]);
             HttpStatusCode code;
-            try { code = http.PostAsync(_g.BaseUrl + "mcp", big).Result.StatusCode; }
-            catch (AggregateException) { code = HttpStatusCode.RequestEntityTooLarge; } // server may close before the body is sent
+            try { code = (await http.PostAsync(_g.BaseUrl + "mcp", big)).StatusCode; }
+            catch (HttpRequestException) { code = HttpStatusCode.RequestEntityTooLarge; } // server may close before the body is sent
             Assert.Equal(HttpStatusCode.RequestEntityTooLarge, code);
         }
     }
@@ -103,11 +104,11 @@ namespace KKMCP.Tests
         private static string Get(string url)
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
-            try { return http.GetStringAsync(url).Result; } catch (AggregateException) { return null; }
+            try { return http.GetStringAsync(url).GetAwaiter().GetResult(); } catch (Exception) { return null; }
         }
 
         [Fact]
-        public void Port_and_bind_address_move_the_server_and_screenshot_off_hides_tools()
+        public async Task Port_and_bind_address_move_the_server_and_screenshot_off_hides_tools()
         {
             int port = GameFixture.FreePort();
             var p = StartGame("studio", "[Server]\nBindAddress = 127.0.0.2\nPort = " + port + "\nEnableScreenshot = false\n", out _);
@@ -116,7 +117,8 @@ namespace KKMCP.Tests
                 Assert.NotNull(Get("http://127.0.0.2:" + port + "/health"));
                 Assert.Null(Get("http://127.0.0.1:" + port + "/health"));
                 using var http = new HttpClient();
-                var body = http.PostAsync("http://127.0.0.2:" + port + "/mcp", new StringContent("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"tools/list\"}")).Result.Content.ReadAsStringAsync().Result;
+                var resp = await http.PostAsync("http://127.0.0.2:" + port + "/mcp", new StringContent("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"tools/list\"}"));
+                var body = await resp.Content.ReadAsStringAsync();
                 var names = JObject.Parse(body)["result"]["tools"].Select(t => (string)t["name"]).ToList();
                 Assert.DoesNotContain("studio_screenshot", names);
                 Assert.DoesNotContain("maker_screenshot", names);
