@@ -20,16 +20,8 @@ namespace KKABMX.Core
             return null;
         }
 
-        /// <summary>Adds a modifier, replacing the one of the same bone (whose bone goes back to its baseline).</summary>
         public void AddModifier(BoneModifier modifier)
         {
-            if (modifier == null) throw new ArgumentNullException("modifier");
-            var old = GetModifier(modifier.BoneName);
-            if (old != null)
-            {
-                if (old._hasBaseline && old._bone != null && old.BoneStillAsApplied()) old.RestoreBaseline();
-                _modifiers.Remove(old);
-            }
             _modifiers.Add(modifier);
         }
 

@@ -38,8 +38,6 @@ namespace HSPE.AMModules
                 _editor._skinnedMeshTarget = this;
                 _editor._lastEditedBlendShape = index;
             }
-
-            public override string ToString() { return path; }
         }
 
         public readonly PoseController _parent;

@@ -35,11 +35,8 @@ namespace HSPE.AMModules
             }
         }
 
-        public readonly PoseController _parent;
         public Transform _boneTarget;
         public readonly Dictionary<GameObject, TransformData> _dirtyBones = new Dictionary<GameObject, TransformData>();
-
-        public BonesEditor(PoseController parent) { _parent = parent; }
 
         public void ChangeBoneTarget(Transform bone) { _boneTarget = bone; }
 

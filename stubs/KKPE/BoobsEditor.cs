@@ -6,13 +6,10 @@ namespace HSPE.AMModules
 {
     public partial class BoobsEditor
     {
-        /// <summary>One side's physics; written through to the side's DynamicBone when the character has one.</summary>
+        /// <summary>One side's physics: the side's DynamicBone, when the character has one.</summary>
         public partial class BoobInfo
         {
             public DynamicBone dynamicBone;
-            public bool enabled = true;
-            public Vector3 gravity;
-            public Vector3 force;
         }
 
         public readonly PoseController _parent;
@@ -27,19 +24,16 @@ namespace HSPE.AMModules
 
         public void SetEnabled(BoobInfo info, bool enabled)
         {
-            info.enabled = enabled;
             if (info.dynamicBone != null) info.dynamicBone.enabled = enabled;
         }
 
         public void SetGravity(BoobInfo info, Vector3 gravity)
         {
-            info.gravity = gravity;
             if (info.dynamicBone != null) info.dynamicBone.m_Gravity = gravity;
         }
 
         public void SetForce(BoobInfo info, Vector3 force)
         {
-            info.force = force;
             if (info.dynamicBone != null) info.dynamicBone.m_Force = force;
         }
 
@@ -49,13 +43,6 @@ namespace HSPE.AMModules
             if (!force && !Destroyed(_leftBoob.dynamicBone) && !Destroyed(_rightBoob.dynamicBone)) return;
             _leftBoob.dynamicBone = Find("_L");
             _rightBoob.dynamicBone = Find("_R");
-            foreach (var info in new[] { _leftBoob, _rightBoob })
-            {
-                if (info.dynamicBone == null) continue;
-                info.enabled = info.dynamicBone.enabled;
-                info.gravity = info.dynamicBone.m_Gravity;
-                info.force = info.dynamicBone.m_Force;
-            }
         }
 
         private static bool Destroyed(DynamicBone db) { return (object)db != null && db == null; }

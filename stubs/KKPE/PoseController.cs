@@ -16,12 +16,12 @@ namespace HSPE
 
         private void Awake()
         {
-            _bonesEditor = new BonesEditor(this);
+            _bonesEditor = new BonesEditor();
             _blendShapesEditor = new BlendShapesEditor(this);
             _dynamicBonesEditor = new DynamicBonesEditor(this);
             _boobsEditor = new BoobsEditor(this);
-            _collidersEditor = new CollidersEditor(this);
-            _ikEditor = new IKEditor(this);
+            _collidersEditor = new CollidersEditor();
+            _ikEditor = new IKEditor();
         }
 
         // Re-applies the edited bones after animation, and follows a rebuilt character body.

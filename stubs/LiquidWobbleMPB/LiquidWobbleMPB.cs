@@ -10,11 +10,6 @@ namespace LiquidWobbleMPB
     public partial class LiquidWobbleMPBPlugin : BaseUnityPlugin
     {
         public const string LiquidShader = "CloXray/Liquid";
-        public static readonly string[] LiquidProperties =
-        {
-            "_MainTex", "_Tint", "_TopColor", "_FoamColor", "_RimColor", "_FillAmount", "_Rim", "_WobbleX", "_WobbleZ",
-            "_MaxWobble", "_WobbleSpeed", "_Recovery", "_ThrustSlosh", "_ThrustSloshGain", "_ScaleMultiplier", "_SetupReadPeriod",
-        };
 
         private static ConfigEntry<bool> _enabled;
 
@@ -24,8 +19,6 @@ namespace LiquidWobbleMPB
         private void Awake()
         {
             _enabled = Config.Bind("General", "Enabled", true, "Drive the wobble of CloXray/Liquid materials from object motion.");
-            // The shader ships in the mod's asset bundle: make it known to Shader.Find.
-            Shader.Register(LiquidShader, LiquidProperties).renderQueue = 3000;
         }
     }
 
@@ -50,9 +43,6 @@ namespace LiquidWobbleMPB
         public float ThrustSloshGain { get; set; }
         public float ScaleMultiplier { get; set; }
         public float SetupReadPeriod { get; set; }
-
-        public float WobbleX { get; private set; }
-        public float WobbleZ { get; private set; }
 
         private readonly List<Renderer> _renderers = new List<Renderer>();
         private MaterialPropertyBlock _block;
@@ -97,14 +87,14 @@ namespace LiquidWobbleMPB
             _lastEuler = euler;
 
             float wave = Mathf.Sin(2f * Mathf.PI * WobbleSpeed * _time);
-            WobbleX = _addX * wave * ScaleMultiplier;
-            WobbleZ = _addZ * wave * ScaleMultiplier;
+            float wobbleX = _addX * wave * ScaleMultiplier;
+            float wobbleZ = _addZ * wave * ScaleMultiplier;
             foreach (Renderer r in _renderers)
             {
                 if (r == null) continue;
                 r.GetPropertyBlock(_block);
-                _block.SetFloat("_WobbleX", WobbleX);
-                _block.SetFloat("_WobbleZ", WobbleZ);
+                _block.SetFloat("_WobbleX", wobbleX);
+                _block.SetFloat("_WobbleZ", wobbleZ);
                 r.SetPropertyBlock(_block);
             }
         }

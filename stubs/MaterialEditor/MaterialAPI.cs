@@ -2,16 +2,15 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.Rendering;
 
 namespace MaterialEditorAPI
 {
     public static partial class MaterialAPI
     {
-        public enum RendererProperties { Enabled, ShadowCastingMode, ReceiveShadows }
+        public enum RendererProperties { Enabled }
 
-        // The value a material property had before MaterialEditor first changed it (by material instance id, then key);
-        // passing null to a setter puts it back.
+        // The texture offset/scale and shader a material had before MaterialEditor first changed them (by material
+        // instance id, then key); passing null to those setters puts it back.
         private static readonly Dictionary<int, Dictionary<string, object>> Originals = new Dictionary<int, Dictionary<string, object>>();
 
         public static bool SetColor(GameObject go, string materialName, string propertyName, Color value)
@@ -52,22 +51,11 @@ namespace MaterialEditorAPI
 
         public static bool SetRendererEnabled(GameObject go, string rendererName, bool value)
         {
-            return SetRendererProperty(go, rendererName, RendererProperties.Enabled, value ? "1" : "0");
-        }
-
-        internal static bool SetRendererProperty(GameObject go, string rendererName, RendererProperties property, string value)
-        {
             bool any = false;
             foreach (Renderer r in GetRendererList(go))
             {
                 if (FormatName(r.name) != rendererName) continue;
-                bool on = value == "1" || string.Equals(value, "true", StringComparison.OrdinalIgnoreCase);
-                switch (property)
-                {
-                    case RendererProperties.Enabled: r.enabled = on; break;
-                    case RendererProperties.ReceiveShadows: r.receiveShadows = on; break;
-                    case RendererProperties.ShadowCastingMode: r.shadowCastingMode = (ShadowCastingMode)int.Parse(value); break;
-                }
+                r.enabled = value;
                 any = true;
             }
             return any;
@@ -77,7 +65,6 @@ namespace MaterialEditorAPI
         {
             string p = Prop(propertyName);
             if (!m.HasProperty(p)) return false;
-            Remember(m, p, m.GetColor(p));
             m.SetColor(p, value);
             return true;
         }
@@ -86,7 +73,6 @@ namespace MaterialEditorAPI
         {
             string p = Prop(propertyName);
             if (!m.HasProperty(p)) return false;
-            Remember(m, p, m.GetFloat(p));
             m.SetFloat(p, value);
             return true;
         }
@@ -95,8 +81,7 @@ namespace MaterialEditorAPI
         {
             string p = Prop(propertyName);
             if (!m.HasProperty(p)) return false;
-            Remember(m, p, m.GetTexture(p));
-            m.SetTexture(p, value ?? (Texture)Original(m, p));
+            m.SetTexture(p, value);
             return true;
         }
 
@@ -123,7 +108,6 @@ namespace MaterialEditorAPI
             Shader shader = shaderName == null ? (Shader)Original(m, "#shader") : Shader.Find(shaderName);
             if (shader == null) return false;
             Remember(m, "#shader", m.shader);
-            Remember(m, "#renderQueue", m.renderQueue);
             int queue = m.renderQueue;
             m.shader = shader;
             m.renderQueue = preserveRenderQueue ? queue : -1;
@@ -132,8 +116,7 @@ namespace MaterialEditorAPI
 
         internal static bool SetRenderQueueOn(Material m, int? value)
         {
-            Remember(m, "#renderQueue", m.renderQueue);
-            m.renderQueue = value ?? (int)Original(m, "#renderQueue");
+            m.renderQueue = value.Value;
             return true;
         }
 
@@ -199,7 +182,7 @@ namespace MaterialEditorAPI
 
         internal static string FormatName(string name)
         {
-            return string.IsNullOrEmpty(name) ? "" : name.Replace("(Instance)", "").Replace(" Instance", "").Trim();
+            return string.IsNullOrEmpty(name) ? "" : name.Replace("(Instance)", "").Trim();
         }
     }
 }

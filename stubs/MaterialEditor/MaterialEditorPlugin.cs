@@ -18,15 +18,14 @@ namespace MaterialEditorAPI
         {
             public string Name;
             public ShaderPropertyType Type;
-            public string DefaultValue;
             public bool Hidden;
             public float? MinValue;
             public float? MaxValue;
             public string Category;
 
-            public ShaderPropertyData(string name, ShaderPropertyType type, string defaultValue, float? min, float? max, string category, bool hidden)
+            public ShaderPropertyData(string name, ShaderPropertyType type, float? min, float? max, string category, bool hidden)
             {
-                Name = name; Type = type; DefaultValue = defaultValue; MinValue = min; MaxValue = max; Category = category; Hidden = hidden;
+                Name = name; Type = type; MinValue = min; MaxValue = max; Category = category; Hidden = hidden;
             }
         }
 
@@ -42,7 +41,7 @@ namespace MaterialEditorAPI
                 float? min = f.Length > 3 ? float.Parse(f[2], CultureInfo.InvariantCulture) : (float?)null;
                 float? max = f.Length > 3 ? float.Parse(f[3], CultureInfo.InvariantCulture) : (float?)null;
                 string category = f.Length == 3 ? f[2] : f.Length > 4 ? f[4] : null;
-                props[f[0]] = new ShaderPropertyData(f[0], type, null, min, max, category, hidden);
+                props[f[0]] = new ShaderPropertyData(f[0], type, min, max, category, hidden);
             }
             XMLShaderProperties[shaderName] = props;
         }

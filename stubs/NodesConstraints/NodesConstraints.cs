@@ -114,14 +114,13 @@ namespace NodesConstraints
             public string alias = "";
             public TransformLock transformLock;
 
-            /// <summary>Child follows the parent: position = parent point at the offset (mirrored in x), rotation = parent * offset
-            /// (or facing the parent with lookAt), world scale = parent scale + offset.</summary>
+            /// <summary>Child follows the parent: position = parent point at the offset, rotation = parent * offset
+            /// (or facing the parent with lookAt), world scale = parent scale + offset. The mirror flags are never set here.</summary>
             public void Apply()
             {
                 if (position)
                 {
-                    Vector3 offset = mirrorPosition ? new Vector3(-positionOffset.x, positionOffset.y, positionOffset.z) : positionOffset;
-                    childTransform.position = parentTransform.position + parentTransform.rotation * offset;
+                    childTransform.position = parentTransform.position + parentTransform.rotation * positionOffset;
                 }
                 if (lookAt)
                 {
@@ -130,14 +129,11 @@ namespace NodesConstraints
                 }
                 else if (rotation)
                 {
-                    Quaternion q = parentTransform.rotation;
-                    if (mirrorRotation) q = new Quaternion(q.x, -q.y, -q.z, q.w);
-                    childTransform.rotation = q * rotationOffset;
+                    childTransform.rotation = parentTransform.rotation * rotationOffset;
                 }
                 if (scale)
                 {
                     Vector3 s = parentTransform.lossyScale + scaleOffset;
-                    if (mirrorScale) s.x = -s.x;
                     Vector3 up = childTransform.parent != null ? childTransform.parent.lossyScale : Vector3.one;
                     childTransform.localScale = new Vector3(Div(s.x, up.x), Div(s.y, up.y), Div(s.z, up.z));
                 }

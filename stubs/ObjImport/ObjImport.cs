@@ -8,9 +8,6 @@ namespace ObjImport
     [BepInPlugin("org.njaecha.plugins.objimport", "ObjImport", "2.1")]
     public partial class ObjImport : BaseUnityPlugin
     {
-        /// <summary>Imported meshes per character, coordinate and accessory slot (what the plug-in saves with the card).</summary>
-        public static readonly Dictionary<ChaControl, Dictionary<string, List<Mesh>>> remeshData = new Dictionary<ChaControl, Dictionary<string, List<Mesh>>>();
-
         /// <summary>Swaps the meshes of the accessory's renderers for the given ones (one renderer per mesh; extra renderers are
         /// copied from the first). False when the accessory has no mesh renderer.</summary>
         public static bool remeshObject(ChaControl chaControl, int coordinateType, int slot, object accessoryComponent, List<Mesh> meshes)
@@ -50,10 +47,6 @@ namespace ObjImport
             // Renderers left without an imported mesh are hidden.
             for (int i = meshes.Count; i < filters.Count; i++) filters[i].GetComponent<MeshRenderer>().enabled = false;
             for (int i = meshes.Count - filters.Count; i < skinned.Count; i++) if (i >= 0) skinned[i].enabled = false;
-
-            Dictionary<string, List<Mesh>> data;
-            if (!remeshData.TryGetValue(chaControl, out data)) remeshData[chaControl] = data = new Dictionary<string, List<Mesh>>();
-            data[coordinateType + "/" + slot] = new List<Mesh>(meshes);
             return true;
         }
     }

@@ -15,8 +15,6 @@ namespace ObjImport
         private readonly List<Vector2> _vt = new List<Vector2>();
         private readonly List<Vector3> _vn = new List<Vector3>();
 
-        public ObjImporterAdvanced() { }
-
         /// <summary>One mesh per o/g object with faces (fan-triangulated polygons; x mirrored into Unity's left-handed space).
         /// Without is32bit an object with more than 65535 vertices is split into several meshes.</summary>
         public List<Mesh> ImportFile(string path, bool is32bit)

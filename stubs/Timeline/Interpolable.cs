@@ -86,7 +86,6 @@ namespace Timeline
             if (a is float) return L((float)a, (float)b, f);
             if (a is Vector3) { Vector3 x = (Vector3)a, y = (Vector3)b; return new Vector3(L(x.x, y.x, f), L(x.y, y.y, f), L(x.z, y.z, f)); }
             if (a is Vector2) { Vector2 x = (Vector2)a, y = (Vector2)b; return new Vector2(L(x.x, y.x, f), L(x.y, y.y, f)); }
-            if (a is Vector4) { Vector4 x = (Vector4)a, y = (Vector4)b; return new Vector4(L(x.x, y.x, f), L(x.y, y.y, f), L(x.z, y.z, f), L(x.w, y.w, f)); }
             if (a is Quaternion) return Quaternion.Slerp((Quaternion)a, (Quaternion)b, f);
             if (a is Color) { Color x = (Color)a, y = (Color)b; return new Color(L(x.r, y.r, f), L(x.g, y.g, f), L(x.b, y.b, f), L(x.a, y.a, f)); }
             if (a is float[])

@@ -15,7 +15,5 @@ namespace Timeline
             this.parent = parent;
             this.curve = curve ?? AnimationCurve.Linear(0f, 0f, 1f, 1f);
         }
-
-        public Keyframe(object value) : this(value, null, null) { }
     }
 }

@@ -140,9 +140,7 @@ namespace Timeline
             object td = dirty.Contains(key) ? dirty[key] : null;
             if (td == null)
             {
-                Type[] args = dirty.GetType().IsGenericType ? dirty.GetType().GetGenericArguments() : null;
-                if (args == null || args.Length < 2) return;
-                try { td = Activator.CreateInstance(args[1]); } catch { return; }
+                td = Activator.CreateInstance(dirty.GetType().GetGenericArguments()[1]);
                 SetMember(td, "originalPosition", b.bone.localPosition);
                 SetMember(td, "originalRotation", b.bone.localRotation);
                 SetMember(td, "originalScale", b.bone.localScale);
@@ -179,31 +177,18 @@ namespace Timeline
             _interpolableModelsList.Add(m);
         }
 
-        /// <summary>The BlendShapesEditor's _skinnedMeshTarget (a renderer or a wrapper holding one) and _lastEditedBlendShape
-        /// (an index, or a pair whose Value is the index).</summary>
+        /// <summary>The BlendShapesEditor's _skinnedMeshTarget (a wrapper holding the renderer in _renderer) and _lastEditedBlendShape
+        /// (an index).</summary>
         private static KkpeBlendShapeParameter BlendShapeTarget(ObjectCtrlInfo oci)
         {
             object editor = Member(PoseController(oci), "_blendShapesEditor");
-            SkinnedMeshRenderer smr = ToRenderer(Member(editor, "_skinnedMeshTarget"));
+            SkinnedMeshRenderer smr = Member(Member(editor, "_skinnedMeshTarget"), "_renderer") as SkinnedMeshRenderer;
             object last = Member(editor, "_lastEditedBlendShape");
             if (smr == null || smr.sharedMesh == null || last == null) return null;
-            int index = last is int ? (int)last : Member(last, "Value") is int ? (int)Member(last, "Value") : -1;
+            int index = last is int ? (int)last : -1;
             if (index < 0 || index >= ShapeCount(smr)) return null;
             Transform root = oci.guideObject.transformTarget;
             return new KkpeBlendShapeParameter { index = index, renderer = smr, root = root, rendererPath = RelativePath(root, smr.transform) };
-        }
-
-        private static SkinnedMeshRenderer ToRenderer(object target)
-        {
-            if (target == null) return null;
-            SkinnedMeshRenderer smr = target as SkinnedMeshRenderer;
-            if (smr != null) return smr;
-            foreach (string n in new[] { "_renderer", "renderer", "_skinnedMeshRenderer", "skinnedMeshRenderer", "_smr", "smr" })
-            {
-                smr = Member(target, n) as SkinnedMeshRenderer;
-                if (smr != null) return smr;
-            }
-            return null;
         }
 
         private static IEnumerable<SkinnedMeshRenderer> Renderers(KkpeBlendShapeParameter p)
@@ -340,7 +325,7 @@ namespace Timeline
 
         private static string CleanName(string name)
         {
-            return string.IsNullOrEmpty(name) ? "" : name.Replace("(Instance)", "").Replace(" Instance", "").Trim();
+            return string.IsNullOrEmpty(name) ? "" : name.Replace("(Instance)", "").Trim();
         }
 
         // ---- reflection helpers ----
@@ -359,30 +344,20 @@ namespace Timeline
             return t;
         }
 
-        /// <summary>Value of a field or property (any visibility, base types included); null when absent.</summary>
+        /// <summary>Value of a field (any visibility); null when absent.</summary>
         private static object Member(object target, string name)
         {
-            if (target == null) return null;
-            for (Type t = target.GetType(); t != null; t = t.BaseType)
-            {
-                FieldInfo f = t.GetField(name, AnyInstance | BindingFlags.DeclaredOnly);
-                if (f != null) return f.GetValue(target);
-                PropertyInfo p = t.GetProperty(name, AnyInstance | BindingFlags.DeclaredOnly);
-                if (p != null && p.CanRead && p.GetIndexParameters().Length == 0) return p.GetValue(target, null);
-            }
-            return null;
+            FieldInfo f = target != null ? target.GetType().GetField(name, AnyInstance) : null;
+            return f != null ? f.GetValue(target) : null;
         }
 
+        /// <summary>Sets a field or property (any visibility).</summary>
         private static void SetMember(object target, string name, object value)
         {
-            if (target == null) return;
-            for (Type t = target.GetType(); t != null; t = t.BaseType)
-            {
-                FieldInfo f = t.GetField(name, AnyInstance | BindingFlags.DeclaredOnly);
-                if (f != null) { f.SetValue(target, value); return; }
-                PropertyInfo p = t.GetProperty(name, AnyInstance | BindingFlags.DeclaredOnly);
-                if (p != null && p.CanWrite) { p.SetValue(target, value, null); return; }
-            }
+            FieldInfo f = target.GetType().GetField(name, AnyInstance);
+            if (f != null) { f.SetValue(target, value); return; }
+            PropertyInfo p = target.GetType().GetProperty(name, AnyInstance);
+            if (p != null) p.SetValue(target, value, null);
         }
     }
 }

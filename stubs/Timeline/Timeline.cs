@@ -2,9 +2,7 @@
 // their keyframes, plays them back in the frame loop (looping at the duration) and applies the blended values on each
 // frame and seek. It has no window; InterfaceVisible is a plain flag.
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Reflection;
 using BepInEx;
 using Studio;
 using UnityEngine;
@@ -34,7 +32,6 @@ namespace Timeline
         private global::Studio.Studio _studio;
         private ObjectCtrlInfo _lastTreeSelection;
         private GuideObject _lastGuideSelection;
-        private MemberInfo _treeSelectionMember;
 
         // ---- static API ----
 
@@ -296,35 +293,14 @@ namespace Timeline
             }
         }
 
-        /// <summary>The object of the selected Studio tree node (TreeNodeCtrl's selectNode, else a member named *select*), through Studio.dicInfo.</summary>
+        /// <summary>The object of the selected Studio tree node, through Studio.dicInfo.</summary>
         private ObjectCtrlInfo ReadTreeSelection()
         {
-            object ctrl = _studio.treeNodeCtrl;
+            TreeNodeCtrl ctrl = _studio.treeNodeCtrl;
             if (ctrl == null || _studio.dicInfo == null) return null;
-            if (_treeSelectionMember == null) _treeSelectionMember = FindTreeSelectionMember(ctrl.GetType());
-            if (_treeSelectionMember == null) return null;
-            object v = _treeSelectionMember is FieldInfo ? ((FieldInfo)_treeSelectionMember).GetValue(ctrl) : ((PropertyInfo)_treeSelectionMember).GetValue(ctrl, null);
-            TreeNodeObject node = v as TreeNodeObject;
-            if (node == null && v is IEnumerable)
-                foreach (object o in (IEnumerable)v) { node = o as TreeNodeObject; if (node != null) break; }
+            TreeNodeObject node = ctrl.selectNode;
             ObjectCtrlInfo oci;
             return node != null && _studio.dicInfo.TryGetValue(node, out oci) ? oci : null;
-        }
-
-        private static MemberInfo FindTreeSelectionMember(Type t)
-        {
-            const BindingFlags all = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-            MemberInfo named = (MemberInfo)t.GetProperty("selectNode", all) ?? t.GetField("selectNode", all);
-            if (named != null) return named;
-            foreach (MemberInfo m in t.GetMembers(all))
-            {
-                if (m.Name.IndexOf("select", StringComparison.OrdinalIgnoreCase) < 0) continue;
-                PropertyInfo p = m as PropertyInfo;
-                Type type = m is FieldInfo ? ((FieldInfo)m).FieldType : p != null && p.GetIndexParameters().Length == 0 ? p.PropertyType : null;
-                if (type == null) continue;
-                if (typeof(TreeNodeObject).IsAssignableFrom(type) || (typeof(IEnumerable).IsAssignableFrom(type) && type != typeof(string))) return m;
-            }
-            return null;
         }
 
         /// <summary>Every guide object of the scene's objects (object, FK bones, IK targets) by its target transform.</summary>
@@ -341,11 +317,9 @@ namespace Timeline
                 if (chara.listBones != null) foreach (OCIChar.BoneInfo b in chara.listBones) if (b != null) AddGuide(b.guideObject);
                 if (chara.listIKTarget != null) foreach (OCIChar.IKInfo ik in chara.listIKTarget) if (ik != null) AddGuide(ik.guideObject);
             }
-            // Plus any other guide the guide manager keeps (its dictionary of guides, when it has one).
+            // Plus any other guide the guide manager keeps.
             GuideObjectManager manager = GuideObjectManager.Instance;
-            FieldInfo f = manager != null ? manager.GetType().GetField("dicGuideObject", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) : null;
-            IDictionary guides = f != null ? f.GetValue(manager) as IDictionary : null;
-            if (guides != null) foreach (object g in guides.Values) AddGuide(g as GuideObject);
+            if (manager != null) foreach (GuideObject g in manager.dicGuideObject.Values) AddGuide(g);
         }
 
         private void AddGuide(GuideObject g)

@@ -4,25 +4,13 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
-
-    public partial struct BoneWeight
-    {
-        public float weight0, weight1, weight2, weight3;
-        public int boneIndex0, boneIndex1, boneIndex2, boneIndex3;
-    }
-
     public sealed partial class Mesh : Object
     {
-        internal sealed class ShapeFrame { public float Weight; public Vector3[] Dv, Dn, Dt; }
+        internal sealed class ShapeFrame { public float Weight; public Vector3[] Dv, Dn; }
         internal sealed class Shape { public string Name; public List<ShapeFrame> Frames = new List<ShapeFrame>(); }
 
         Vector3[] m_Vertices = new Vector3[0], m_Normals = new Vector3[0];
-        Vector4[] m_Tangents = new Vector4[0];
-        Vector2[] m_Uv = new Vector2[0], m_Uv2 = new Vector2[0], m_Uv3 = new Vector2[0], m_Uv4 = new Vector2[0];
-        Color[] m_Colors = new Color[0];
-        BoneWeight[] m_BoneWeights = new BoneWeight[0];
-        Matrix4x4[] m_Bindposes = new Matrix4x4[0];
+        Vector2[] m_Uv = new Vector2[0];
         List<int[]> m_SubMeshes = new List<int[]> { new int[0] };
         internal List<Shape> m_Shapes = new List<Shape>();
         public Bounds bounds { get; set; }
@@ -37,9 +25,8 @@ namespace UnityEngine
         internal void CopyFrom(Mesh s)
         {
             name = s.name;
-            m_Vertices = (Vector3[])s.m_Vertices.Clone(); m_Normals = (Vector3[])s.m_Normals.Clone(); m_Tangents = (Vector4[])s.m_Tangents.Clone();
-            m_Uv = (Vector2[])s.m_Uv.Clone(); m_Uv2 = (Vector2[])s.m_Uv2.Clone(); m_Uv3 = (Vector2[])s.m_Uv3.Clone(); m_Uv4 = (Vector2[])s.m_Uv4.Clone();
-            m_Colors = (Color[])s.m_Colors.Clone(); m_BoneWeights = (BoneWeight[])s.m_BoneWeights.Clone(); m_Bindposes = (Matrix4x4[])s.m_Bindposes.Clone();
+            m_Vertices = (Vector3[])s.m_Vertices.Clone(); m_Normals = (Vector3[])s.m_Normals.Clone();
+            m_Uv = (Vector2[])s.m_Uv.Clone();
             m_SubMeshes = new List<int[]>(); foreach (var t in s.m_SubMeshes) m_SubMeshes.Add((int[])t.Clone());
             m_Shapes = new List<Shape>(s.m_Shapes);
             bounds = s.bounds;
@@ -48,25 +35,11 @@ namespace UnityEngine
         static T[] Copy<T>(T[] a) { return a == null ? new T[0] : (T[])a.Clone(); }
         public Vector3[] vertices { get { return Copy(m_Vertices); } set { m_Vertices = Copy(value); } }
         public Vector3[] normals { get { return Copy(m_Normals); } set { m_Normals = Copy(value); } }
-        public Vector4[] tangents { get { return Copy(m_Tangents); } set { m_Tangents = Copy(value); } }
         public Vector2[] uv { get { return Copy(m_Uv); } set { m_Uv = Copy(value); } }
-        public Vector2[] uv2 { get { return Copy(m_Uv2); } set { m_Uv2 = Copy(value); } }
-        public Vector2[] uv3 { get { return Copy(m_Uv3); } set { m_Uv3 = Copy(value); } }
-        public Vector2[] uv4 { get { return Copy(m_Uv4); } set { m_Uv4 = Copy(value); } }
-        public Color[] colors { get { return Copy(m_Colors); } set { m_Colors = Copy(value); } }
-        public Color32[] colors32
-        {
-            get { var r = new Color32[m_Colors.Length]; for (int i = 0; i < r.Length; i++) r[i] = m_Colors[i]; return r; }
-            set { var v = value ?? new Color32[0]; m_Colors = new Color[v.Length]; for (int i = 0; i < v.Length; i++) m_Colors[i] = v[i]; }
-        }
-        public BoneWeight[] boneWeights { get { return Copy(m_BoneWeights); } set { m_BoneWeights = Copy(value); } }
-        public Matrix4x4[] bindposes { get { return Copy(m_Bindposes); } set { m_Bindposes = Copy(value); } }
         public int vertexCount { get { return m_Vertices.Length; } }
-        public bool isReadable { get { return true; } }
         public int subMeshCount
         {
             get { return m_SubMeshes.Count; }
-            set { while (m_SubMeshes.Count < value) m_SubMeshes.Add(new int[0]); if (value >= 0 && m_SubMeshes.Count > value) m_SubMeshes.RemoveRange(value, m_SubMeshes.Count - value); }
         }
         public int[] triangles
         {
@@ -74,30 +47,12 @@ namespace UnityEngine
             set { m_SubMeshes = new List<int[]> { Copy(value) }; }
         }
         public int[] GetTriangles(int submesh) { CheckSub(submesh); return Copy(m_SubMeshes[submesh]); }
-        public int[] GetIndices(int submesh) { return GetTriangles(submesh); }
-        public MeshTopology GetTopology(int submesh) { return MeshTopology.Triangles; }
-        public void SetTriangles(int[] tris, int submesh) { if (submesh >= m_SubMeshes.Count) subMeshCount = submesh + 1; m_SubMeshes[submesh] = Copy(tris); }
-        public void SetTriangles(int[] tris, int submesh, bool calculateBounds) { SetTriangles(tris, submesh); if (calculateBounds) RecalculateBounds(); }
-        public void SetTriangles(List<int> tris, int submesh) { SetTriangles(tris.ToArray(), submesh); }
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh) { SetTriangles(indices, submesh); }
         void CheckSub(int s) { if (s < 0 || s >= m_SubMeshes.Count) throw new IndexOutOfRangeException("Failed getting triangles. Submesh index is out of bounds."); }
-        public void SetVertices(List<Vector3> v) { m_Vertices = v.ToArray(); }
-        public void GetVertices(List<Vector3> v) { v.Clear(); v.AddRange(m_Vertices); }
-        public void SetNormals(List<Vector3> v) { m_Normals = v.ToArray(); }
-        public void GetNormals(List<Vector3> v) { v.Clear(); v.AddRange(m_Normals); }
-        public void SetUVs(int channel, List<Vector2> uvs) { var a = uvs.ToArray(); if (channel == 0) m_Uv = a; else if (channel == 1) m_Uv2 = a; else if (channel == 2) m_Uv3 = a; else m_Uv4 = a; }
-        public void GetUVs(int channel, List<Vector2> uvs) { uvs.Clear(); uvs.AddRange(channel == 0 ? m_Uv : channel == 1 ? m_Uv2 : channel == 2 ? m_Uv3 : m_Uv4); }
-        public void SetColors(List<Color> c) { m_Colors = c.ToArray(); }
-        public void Clear() { Clear(true); }
-        public void Clear(bool keepVertexLayout)
+        public void Clear()
         {
-            m_Vertices = new Vector3[0]; m_Normals = new Vector3[0]; m_Tangents = new Vector4[0]; m_Uv = new Vector2[0]; m_Uv2 = new Vector2[0]; m_Uv3 = new Vector2[0]; m_Uv4 = new Vector2[0];
-            m_Colors = new Color[0]; m_BoneWeights = new BoneWeight[0]; m_SubMeshes = new List<int[]> { new int[0] }; m_Shapes = new List<Shape>(); bounds = new Bounds();
+            m_Vertices = new Vector3[0]; m_Normals = new Vector3[0]; m_Uv = new Vector2[0];
+            m_SubMeshes = new List<int[]> { new int[0] }; m_Shapes = new List<Shape>(); bounds = new Bounds();
         }
-        public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
-        public void Optimize() { }
-        public void RecalculateTangents() { }
 
         public void RecalculateBounds()
         {
@@ -124,15 +79,6 @@ namespace UnityEngine
         public int blendShapeCount { get { return m_Shapes.Count; } }
         public string GetBlendShapeName(int shapeIndex) { CheckShape(shapeIndex); return m_Shapes[shapeIndex].Name; }
         public int GetBlendShapeIndex(string blendShapeName) { for (int i = 0; i < m_Shapes.Count; i++) if (m_Shapes[i].Name == blendShapeName) return i; return -1; }
-        public int GetBlendShapeFrameCount(int shapeIndex) { CheckShape(shapeIndex); return m_Shapes[shapeIndex].Frames.Count; }
-        public float GetBlendShapeFrameWeight(int shapeIndex, int frameIndex) { CheckShape(shapeIndex); return m_Shapes[shapeIndex].Frames[frameIndex].Weight; }
-        public void GetBlendShapeFrameVertices(int shapeIndex, int frameIndex, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
-        {
-            CheckShape(shapeIndex); var f = m_Shapes[shapeIndex].Frames[frameIndex];
-            if (deltaVertices != null && f.Dv != null) Array.Copy(f.Dv, deltaVertices, Math.Min(f.Dv.Length, deltaVertices.Length));
-            if (deltaNormals != null && f.Dn != null) Array.Copy(f.Dn, deltaNormals, Math.Min(f.Dn.Length, deltaNormals.Length));
-            if (deltaTangents != null && f.Dt != null) Array.Copy(f.Dt, deltaTangents, Math.Min(f.Dt.Length, deltaTangents.Length));
-        }
         public void AddBlendShapeFrame(string shapeName, float frameWeight, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
         {
             if (deltaVertices != null && deltaVertices.Length != m_Vertices.Length) throw new ArgumentException("Mesh.AddBlendShapeFrame: delta vertices array size must match vertex count");
@@ -144,7 +90,7 @@ namespace UnityEngine
                 var old = m_Shapes[idx]; s = new Shape { Name = shapeName, Frames = new List<ShapeFrame>(old.Frames) }; m_Shapes[idx] = s;
                 if (s.Frames.Count > 0 && frameWeight <= s.Frames[s.Frames.Count - 1].Weight) throw new ArgumentException("Mesh.AddBlendShapeFrame: frame weight must be greater than the previous frame");
             }
-            s.Frames.Add(new ShapeFrame { Weight = frameWeight, Dv = Copy(deltaVertices), Dn = deltaNormals == null ? null : Copy(deltaNormals), Dt = deltaTangents == null ? null : Copy(deltaTangents) });
+            s.Frames.Add(new ShapeFrame { Weight = frameWeight, Dv = Copy(deltaVertices), Dn = deltaNormals == null ? null : Copy(deltaNormals) });
         }
         public void ClearBlendShapes() { m_Shapes = new List<Shape>(); }
         void CheckShape(int i) { if (i < 0 || i >= m_Shapes.Count) throw new ArgumentException("Index out of bounds: blend shape index " + i); }
@@ -173,8 +119,6 @@ namespace UnityEngine
         }
     }
 
-    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
-
     public partial class SkinnedMeshRenderer : Renderer
     {
         Mesh m_Mesh;
@@ -182,11 +126,6 @@ namespace UnityEngine
         public Mesh sharedMesh { get { return IsAlive(m_Mesh) ? m_Mesh : null; } set { m_Mesh = value; } }
         public Transform[] bones { get; set; }
         public Transform rootBone { get; set; }
-        public SkinQuality quality { get; set; }
-        public bool updateWhenOffscreen { get; set; }
-        public bool skinnedMotionVectors { get; set; }
-        Bounds? m_LocalBounds;
-        public Bounds localBounds { get { return m_LocalBounds ?? ((object)sharedMesh != null ? sharedMesh.bounds : new Bounds()); } set { m_LocalBounds = value; } }
         protected SkinnedMeshRenderer() { bones = new Transform[0]; }
         internal override Mesh BoundsMesh() { return sharedMesh; }
 

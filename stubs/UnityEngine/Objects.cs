@@ -7,9 +7,6 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-
     public partial class Object
     {
         internal static readonly object s_Lock = new object();
@@ -27,7 +24,6 @@ namespace UnityEngine
         public string name { get { return GetName(); } set { SetName(value); } }
         internal virtual string GetName() { return m_Name ?? string.Empty; }
         internal virtual void SetName(string value) { m_Name = value; }
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() { return m_InstanceID; }
         public override string ToString() { return name + " (" + GetType().FullName + ")"; }
         public override int GetHashCode() { return m_InstanceID; }
@@ -39,11 +35,8 @@ namespace UnityEngine
             return ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) { return !(a == b); }
-        public static implicit operator bool(Object o) { return IsAlive(o); }
 
         public static void Destroy(Object obj) { DestroyImmediate(obj); }
-        public static void Destroy(Object obj, float t) { if (t <= 0f) DestroyImmediate(obj); else EngineLoop.Schedule(t, () => DestroyImmediate(obj)); }
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) { DestroyImmediate(obj); }
         public static void DestroyImmediate(Object obj)
         {
             if (!IsAlive(obj)) return;
@@ -85,99 +78,7 @@ namespace UnityEngine
             }
             return res.ToArray();
         }
-
-        public static Object Instantiate(Object original) { return CloneAny(original, null, false); }
-        public static Object Instantiate(Object original, Transform parent) { return CloneAny(original, parent, false); }
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) { return CloneAny(original, parent, instantiateInWorldSpace); }
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
-        {
-            var o = CloneAny(original, null, false); var t = TransformOf(o);
-            if ((object)t != null) { t.position = position; t.rotation = rotation; }
-            return o;
-        }
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent)
-        {
-            var o = CloneAny(original, parent, false); var t = TransformOf(o);
-            if ((object)t != null) { t.position = position; t.rotation = rotation; }
-            return o;
-        }
-        public static T Instantiate<T>(T original) where T : Object { return (T)CloneAny(original, null, false); }
-        public static T Instantiate<T>(T original, Transform parent) where T : Object { return (T)CloneAny(original, parent, false); }
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object { return (T)CloneAny(original, parent, worldPositionStays); }
-        static Transform TransformOf(Object o) { var go = o as GameObject; if ((object)go != null) return go.transform; var c = o as Component; return (object)c != null ? c.transform : null; }
-
-        static Object CloneAny(Object original, Transform parent, bool worldStays)
-        {
-            if (!IsAlive(original)) throw new ArgumentException("The Object you want to instantiate is null.");
-            var go = original as GameObject; var comp = original as Component;
-            if ((object)comp != null) go = comp.gameObject;
-            if ((object)go == null)
-            {
-                var copy = original.CloneObject();
-                copy.name = original.name + "(Clone)";
-                return copy;
-            }
-            var map = new Dictionary<Object, Object>();
-            var pairs = new List<KeyValuePair<Component, Component>>();
-            var clone = CloneHierarchy(go, map, pairs);
-            clone.name = go.name + "(Clone)";
-            foreach (var p in pairs) CopyFields(p.Key, p.Value, map);
-            if ((object)parent != null) clone.transform.SetParent(parent, worldStays);
-            foreach (var p in pairs) p.Value.OnCreatedInternal();
-            if ((object)comp != null) { Object mapped; return map.TryGetValue(comp, out mapped) ? mapped : clone; }
-            return clone;
-        }
         internal virtual Object CloneObject() { var c = (Object)MemberwiseClone(); c.m_Destroyed = false; c.Register(); return c; }
-
-        static GameObject CloneHierarchy(GameObject src, Dictionary<Object, Object> map, List<KeyValuePair<Component, Component>> pairs)
-        {
-            var dst = new GameObject(src.name);
-            dst.m_ActiveSelf = src.m_ActiveSelf; dst.layer = src.layer; dst.tag = src.tag;
-            map[src] = dst; map[src.transform] = dst.transform;
-            var st = src.transform; var dt = dst.transform;
-            dt.m_LocalPosition = st.m_LocalPosition; dt.m_LocalRotation = st.m_LocalRotation; dt.m_LocalScale = st.m_LocalScale;
-            foreach (var c in src.m_Components.ToArray())
-            {
-                if (c is Transform || c.m_Destroyed) continue;
-                var nc = dst.CreateComponentRaw(c.GetType());
-                map[c] = nc; pairs.Add(new KeyValuePair<Component, Component>(c, nc));
-            }
-            foreach (var child in st.m_Children.ToArray())
-            {
-                var cc = CloneHierarchy(child.gameObject, map, pairs);
-                cc.transform.SetParent(dt, false);
-            }
-            return dst;
-        }
-
-        static void CopyFields(Component src, Component dst, Dictionary<Object, Object> map)
-        {
-            for (Type t = src.GetType(); t != null && t != typeof(Component) && t != typeof(MonoBehaviour) && t != typeof(Object); t = t.BaseType)
-            {
-                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                {
-                    object v = f.GetValue(src);
-                    if (v == null) { f.SetValue(dst, null); continue; }
-                    var ft = v.GetType();
-                    if (v is Object) { Object m; f.SetValue(dst, map.TryGetValue((Object)v, out m) ? m : v); }
-                    else if (ft.IsArray)
-                    {
-                        var arr = (Array)v; var na = Array.CreateInstance(ft.GetElementType(), arr.Length);
-                        for (int i = 0; i < arr.Length; i++) na.SetValue(Remap(arr.GetValue(i), map), i);
-                        f.SetValue(dst, na);
-                    }
-                    else if (ft.IsGenericType && ft.GetGenericTypeDefinition() == typeof(List<>))
-                    {
-                        var nl = (IList)Activator.CreateInstance(ft);
-                        foreach (var e in (IList)v) nl.Add(Remap(e, map));
-                        f.SetValue(dst, nl);
-                    }
-                    else if (ft.IsValueType || v is string || !(v is IDictionary || v is Delegate || ft.IsGenericType)) f.SetValue(dst, v);
-                }
-            }
-            var sb = src as Behaviour; if ((object)sb != null) ((Behaviour)dst).m_Enabled = sb.m_Enabled;
-        }
-        static object Remap(object v, Dictionary<Object, Object> map) { var o = v as Object; Object m; return (object)o != null && map.TryGetValue(o, out m) ? m : v; }
     }
 
     public partial class Component : Object
@@ -189,29 +90,12 @@ namespace UnityEngine
         public Transform transform { get { return (object)m_GameObject != null ? m_GameObject.transform : null; } }
         internal override string GetName() { return (object)m_GameObject != null ? m_GameObject.name : base.GetName(); }
         internal override void SetName(string value) { if ((object)m_GameObject != null) m_GameObject.name = value; else base.SetName(value); }
-        public string tag { get { return m_GameObject.tag; } set { m_GameObject.tag = value; } }
-        public bool CompareTag(string t) { return m_GameObject.CompareTag(t); }
         public Component GetComponent(Type type) { return m_GameObject.GetComponent(type); }
         public T GetComponent<T>() { return m_GameObject.GetComponent<T>(); }
-        public Component GetComponent(string type) { return m_GameObject.GetComponent(type); }
-        public Component[] GetComponents(Type type) { return m_GameObject.GetComponents(type); }
         public T[] GetComponents<T>() { return m_GameObject.GetComponents<T>(); }
-        public void GetComponents<T>(List<T> results) { m_GameObject.GetComponents<T>(results); }
-        public Component GetComponentInChildren(Type t) { return m_GameObject.GetComponentInChildren(t); }
         public Component GetComponentInChildren(Type t, bool includeInactive) { return m_GameObject.GetComponentInChildren(t, includeInactive); }
-        public T GetComponentInChildren<T>() { return m_GameObject.GetComponentInChildren<T>(); }
-        public T GetComponentInChildren<T>(bool includeInactive) { return m_GameObject.GetComponentInChildren<T>(includeInactive); }
-        public Component[] GetComponentsInChildren(Type t) { return m_GameObject.GetComponentsInChildren(t); }
         public Component[] GetComponentsInChildren(Type t, bool includeInactive) { return m_GameObject.GetComponentsInChildren(t, includeInactive); }
-        public T[] GetComponentsInChildren<T>() { return m_GameObject.GetComponentsInChildren<T>(); }
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return m_GameObject.GetComponentsInChildren<T>(includeInactive); }
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) { m_GameObject.GetComponentsInChildren<T>(includeInactive, result); }
-        public Component GetComponentInParent(Type t) { return m_GameObject.GetComponentInParent(t); }
-        public T GetComponentInParent<T>() { return m_GameObject.GetComponentInParent<T>(); }
-        public T[] GetComponentsInParent<T>() { return m_GameObject.GetComponentsInParent<T>(false); }
-        public T[] GetComponentsInParent<T>(bool includeInactive) { return m_GameObject.GetComponentsInParent<T>(includeInactive); }
-        public void SendMessage(string methodName) { m_GameObject.SendMessage(methodName); }
-        public void SendMessage(string methodName, object value) { m_GameObject.SendMessage(methodName, value); }
 
         internal virtual void OnCreatedInternal() { }
         internal virtual void OnActiveChanged(bool nowActive) { }
@@ -246,7 +130,7 @@ namespace UnityEngine
     {
         internal sealed class Callbacks
         {
-            public MethodInfo Awake, Start, Update, LateUpdate, FixedUpdate, OnEnable, OnDisable, OnDestroy;
+            public MethodInfo Awake, Start, Update, LateUpdate, OnEnable, OnDisable, OnDestroy;
             public int Order;
         }
         static readonly Dictionary<Type, Callbacks> s_Callbacks = new Dictionary<Type, Callbacks>();
@@ -259,7 +143,7 @@ namespace UnityEngine
                 cb = new Callbacks
                 {
                     Awake = Find(type, "Awake"), Start = Find(type, "Start"), Update = Find(type, "Update"), LateUpdate = Find(type, "LateUpdate"),
-                    FixedUpdate = Find(type, "FixedUpdate"), OnEnable = Find(type, "OnEnable"), OnDisable = Find(type, "OnDisable"), OnDestroy = Find(type, "OnDestroy"),
+                    OnEnable = Find(type, "OnEnable"), OnDisable = Find(type, "OnDisable"), OnDestroy = Find(type, "OnDestroy"),
                 };
                 for (Type t = type; t != null; t = t.BaseType)
                 {
@@ -283,7 +167,7 @@ namespace UnityEngine
         internal static readonly List<MonoBehaviour> s_All = new List<MonoBehaviour>();
         static long s_Serial;
         internal long m_Serial;
-        internal bool m_Awoken, m_Started, m_Enabling;
+        internal bool m_Awoken, m_Started;
         internal Callbacks m_Cb;
 
         public MonoBehaviour()
@@ -343,28 +227,7 @@ namespace UnityEngine
             if (routine == null) throw new NullReferenceException("routine is null");
             return EngineLoop.StartCoroutine(this, routine);
         }
-        public Coroutine StartCoroutine(string methodName) { return StartCoroutine(methodName, null); }
-        public Coroutine StartCoroutine(string methodName, object value)
-        {
-            for (Type t = GetType(); t != null; t = t.BaseType)
-            {
-                var m = t.GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-                if (m != null) return StartCoroutine((IEnumerator)m.Invoke(this, m.GetParameters().Length == 0 ? null : new[] { value }));
-            }
-            Debug.LogError("Coroutine '" + methodName + "' couldn't be started!");
-            return null;
-        }
-        public void StopCoroutine(IEnumerator routine) { EngineLoop.StopCoroutine(this, routine); }
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Stop(); }
         public void StopAllCoroutines() { EngineLoop.StopAll(this); }
-        public void Invoke(string methodName, float time)
-        {
-            var m = Find(GetType(), methodName);
-            if (m != null) EngineLoop.Schedule(time, () => { if (IsAlive(this)) Call(m); }, this);
-        }
-        public void CancelInvoke() { EngineLoop.CancelScheduled(this); }
-        public bool useGUILayout { get; set; }
-        public static void print(object message) { Debug.Log(message); }
     }
 
     public sealed partial class GameObject : Object
@@ -374,20 +237,15 @@ namespace UnityEngine
         internal bool m_ActiveSelf = true;
         internal Scene m_Scene;
         string m_Tag = "Untagged";
-
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
             m_Scene = SceneManager.GetActiveScene();
             m_Transform = (Transform)CreateComponentRaw(typeof(Transform));
         }
-        public GameObject(string name, params Type[] components) : this(name) { foreach (var t in components) AddComponent(t); }
 
         public Transform transform { get { return m_Transform; } }
-        public GameObject gameObject { get { return this; } }
-        public int layer { get; set; }
-        public bool isStatic { get; set; }
+        public int layer { get; }
         public string tag { get { return m_Tag; } set { m_Tag = value ?? "Untagged"; } }
         public bool CompareTag(string t) { return m_Tag == t; }
         public Scene scene { get { return m_Transform.root.gameObject.m_Scene; } }
@@ -448,8 +306,6 @@ namespace UnityEngine
             return null;
         }
         public T GetComponent<T>() { foreach (var c in m_Components) if (!c.m_Destroyed && c is T) return (T)(object)c; return default(T); }
-        public Component GetComponent(string type) { foreach (var c in m_Components) if (!c.m_Destroyed && (c.GetType().Name == type || c.GetType().FullName == type)) return c; return null; }
-        public Component[] GetComponents(Type type) { var r = new List<Component>(); foreach (var c in m_Components) if (!c.m_Destroyed && type.IsInstanceOfType(c)) r.Add(c); return r.ToArray(); }
         public T[] GetComponents<T>() { var r = new List<T>(); GetComponents(r); return r.ToArray(); }
         public void GetComponents<T>(List<T> results) { results.Clear(); foreach (var c in m_Components) if (!c.m_Destroyed && c is T) results.Add((T)(object)c); }
 
@@ -459,71 +315,13 @@ namespace UnityEngine
             foreach (var c in m_Components) if (!c.m_Destroyed && type.IsInstanceOfType(c)) { res.Add(c); if (firstOnly) return; }
             foreach (var ch in m_Transform.m_Children.ToArray()) { ch.gameObject.Walk(type, includeInactive, res, firstOnly); if (firstOnly && res.Count > 0) return; }
         }
-        public Component GetComponentInChildren(Type type) { return GetComponentInChildren(type, false); }
         public Component GetComponentInChildren(Type type, bool includeInactive) { var r = new List<Component>(); Walk(type, includeInactive, r, true); return r.Count > 0 ? r[0] : null; }
-        public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
-        public T GetComponentInChildren<T>(bool includeInactive) { var c = GetComponentInChildren(typeof(T), includeInactive); return (object)c == null ? default(T) : (T)(object)c; }
-        public Component[] GetComponentsInChildren(Type type) { return GetComponentsInChildren(type, false); }
         public Component[] GetComponentsInChildren(Type type, bool includeInactive) { var r = new List<Component>(); Walk(type, includeInactive, r, false); return r.ToArray(); }
-        public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
         public T[] GetComponentsInChildren<T>(bool includeInactive) { var r = new List<T>(); GetComponentsInChildren(includeInactive, r); return r.ToArray(); }
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
         {
             results.Clear(); var r = new List<Component>(); Walk(typeof(T), includeInactive, r, false);
             foreach (var c in r) results.Add((T)(object)c);
-        }
-        public Component GetComponentInParent(Type type)
-        {
-            for (var t = m_Transform; (object)t != null; t = t.m_Parent) { var c = t.gameObject.GetComponent(type); if ((object)c != null) return c; }
-            return null;
-        }
-        public T GetComponentInParent<T>() { var c = GetComponentInParent(typeof(T)); return (object)c == null ? default(T) : (T)(object)c; }
-        public T[] GetComponentsInParent<T>(bool includeInactive)
-        {
-            var r = new List<T>();
-            for (var t = m_Transform; (object)t != null; t = t.m_Parent)
-                if (includeInactive || t.gameObject.activeInHierarchy) r.AddRange(t.gameObject.GetComponents<T>());
-            return r.ToArray();
-        }
-        public void SendMessage(string methodName) { SendMessage(methodName, null); }
-        public void SendMessage(string methodName, object value)
-        {
-            foreach (var c in m_Components.ToArray())
-            {
-                var mb = c as MonoBehaviour; if ((object)mb == null) continue;
-                for (Type t = mb.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
-                {
-                    var m = t.GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-                    if (m == null) continue;
-                    var ps = m.GetParameters();
-                    try { m.Invoke(mb, ps.Length == 0 ? null : new[] { value }); } catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
-                    break;
-                }
-            }
-        }
-
-        public static GameObject Find(string name)
-        {
-            foreach (var o in LiveSnapshot())
-            {
-                var go = o as GameObject;
-                if ((object)go == null || go.m_Destroyed || !go.activeInHierarchy) continue;
-                if (name.IndexOf('/') >= 0)
-                {
-                    string path = name.TrimStart('/'); int i = path.IndexOf('/');
-                    if ((object)go.transform.parent == null && go.name == path.Substring(0, i)) { var t = go.transform.Find(path.Substring(i + 1)); if ((object)t != null && t.gameObject.activeInHierarchy) return t.gameObject; }
-                }
-                else if (go.name == name) return go;
-            }
-            return null;
-        }
-        public static GameObject FindWithTag(string tag) { return FindGameObjectWithTag(tag); }
-        public static GameObject FindGameObjectWithTag(string tag) { var a = FindGameObjectsWithTag(tag); return a.Length > 0 ? a[0] : null; }
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            var r = new List<GameObject>();
-            foreach (var o in LiveSnapshot()) { var go = o as GameObject; if ((object)go != null && !go.m_Destroyed && go.activeInHierarchy && go.m_Tag == tag) r.Add(go); }
-            return r.ToArray();
         }
 
         internal override void OnDestroyInternal()
@@ -558,43 +356,12 @@ namespace UnityEngine
     public sealed class DefaultExecutionOrderAttribute : Attribute
     {
         public DefaultExecutionOrderAttribute(int order) { this.order = order; }
-        public int order { get; private set; }
+        public int order { get; }
     }
-
-    [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class ExecuteInEditMode : Attribute { }
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class RequireComponent : Attribute
-    {
-        public Type m_Type0, m_Type1, m_Type2;
-        public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; }
-    }
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed class AddComponentMenu : Attribute { public AddComponentMenu(string menuName) { componentMenu = menuName; } public string componentMenu { get; private set; } }
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class TooltipAttribute : Attribute { public readonly string tooltip; public TooltipAttribute(string tooltip) { this.tooltip = tooltip; } }
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class RangeAttribute : Attribute { public readonly float min, max; public RangeAttribute(float min, float max) { this.min = min; this.max = max; } }
 
     public static partial class Resources
     {
         public static Object[] FindObjectsOfTypeAll(Type type) { return Object.FindAll(type, true); }
         public static T[] FindObjectsOfTypeAll<T>() where T : Object { return Object.Convert<T>(FindObjectsOfTypeAll(typeof(T))); }
-        public static Object Load(string path) { return null; }
-        public static Object Load(string path, Type systemTypeInstance) { return null; }
-        public static T Load<T>(string path) where T : Object { return null; }
-        public static void UnloadAsset(Object assetToUnload) { }
-        public static AsyncOperation UnloadUnusedAssets() { return new AsyncOperation(); }
-    }
-
-    public partial class AsyncOperation : YieldInstruction
-    {
-        public bool isDone { get { return true; } }
-        public float progress { get { return 1f; } }
-        public bool allowSceneActivation { get; set; }
-        public int priority { get; set; }
     }
 }

@@ -1,28 +1,20 @@
 // Stand-in for UnityEngine textures: Texture, Texture2D and RenderTexture keep real pixel buffers; PNG encode/decode.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, RGBA4444 = 13, BGRA32 = 14, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Shadowmap = 3, RGB565 = 4, ARGB4444 = 5, ARGB1555 = 6, Default = 7, ARGB2101010 = 8, DefaultHDR = 9, ARGBFloat = 11, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16, ARGBInt = 17, RGInt = 18, RInt = 19, BGRA32 = 20 }
-    public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
+    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
+    public enum RenderTextureReadWrite { Default = 0, Linear = 1 }
 
     public partial class Texture : Object
     {
         internal int m_Width, m_Height;
         internal Color[] m_Pixels;
-        public virtual int width { get { return m_Width; } set { throw new NotImplementedException(); } }
-        public virtual int height { get { return m_Height; } set { throw new NotImplementedException(); } }
-        public TextureWrapMode wrapMode { get; set; }
-        public FilterMode filterMode { get; set; }
-        public int anisoLevel { get; set; }
-        public float mipMapBias { get; set; }
-        public IntPtr GetNativeTexturePtr() { return IntPtr.Zero; }
+        public int width { get { return m_Width; } }
+        public int height { get { return m_Height; } }
         internal Color[] Buffer()
         {
             int n = Math.Max(0, m_Width) * Math.Max(0, m_Height);
@@ -32,8 +24,7 @@ namespace UnityEngine
         internal Color Sample(int x, int y)
         {
             var b = Buffer(); if (b.Length == 0) return Color.clear;
-            if (wrapMode == TextureWrapMode.Repeat) { x = ((x % m_Width) + m_Width) % m_Width; y = ((y % m_Height) + m_Height) % m_Height; }
-            else { x = Mathf.Clamp(x, 0, m_Width - 1); y = Mathf.Clamp(y, 0, m_Height - 1); }
+            x = ((x % m_Width) + m_Width) % m_Width; y = ((y % m_Height) + m_Height) % m_Height;
             return b[y * m_Width + x];
         }
         internal void Fill(Color c) { var b = Buffer(); for (int i = 0; i < b.Length; i++) b[i] = c; }
@@ -62,58 +53,24 @@ namespace UnityEngine
     public sealed partial class Texture2D : Texture
     {
         TextureFormat m_Format;
-        bool m_MipChain;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-        public Texture2D(int width, int height, TextureFormat format, bool mipmap) : this(width, height, format, mipmap, false) { }
-        public Texture2D(int width, int height, TextureFormat format, bool mipmap, bool linear)
+        public Texture2D(int width, int height, TextureFormat format, bool mipmap)
         {
             if (width < 0 || height < 0) throw new UnityException("Failed to create texture because of invalid parameters.");
-            m_Width = width; m_Height = height; m_Format = format; m_MipChain = mipmap;
+            m_Width = width; m_Height = height; m_Format = format;
             Fill(HasAlpha ? new Color(1f, 1f, 1f, 1f) : Color.white);
         }
-        public override int width { get { return m_Width; } set { throw new UnityException("Texture2D.width is read-only"); } }
-        public override int height { get { return m_Height; } set { throw new UnityException("Texture2D.height is read-only"); } }
-        public TextureFormat format { get { return m_Format; } }
-        public int mipmapCount { get { if (!m_MipChain) return 1; int n = 1, s = Math.Max(m_Width, m_Height); while (s > 1) { s >>= 1; n++; } return n; } }
-        public bool alphaIsTransparency { get; set; }
-        bool HasAlpha { get { return m_Format != TextureFormat.RGB24 && m_Format != TextureFormat.RGB565 && m_Format != TextureFormat.DXT1 && m_Format != TextureFormat.R16 && m_Format != TextureFormat.RHalf && m_Format != TextureFormat.RFloat && m_Format != TextureFormat.RGHalf && m_Format != TextureFormat.RGFloat; } }
-        bool Is8Bit { get { return m_Format == TextureFormat.RGB24 || m_Format == TextureFormat.RGBA32 || m_Format == TextureFormat.ARGB32 || m_Format == TextureFormat.BGRA32 || m_Format == TextureFormat.Alpha8; } }
+        bool HasAlpha { get { return m_Format != TextureFormat.RGB24; } }
         Color Store(Color c)
         {
             if (!HasAlpha) c.a = 1f;
-            if (m_Format == TextureFormat.Alpha8) c = new Color(1f, 1f, 1f, c.a);
-            if (Is8Bit) c = (Color32)c;
+            c = (Color32)c;
             return c;
         }
 
-        public static Texture2D whiteTexture { get { var t = new Texture2D(4, 4); t.Fill(Color.white); return t; } }
-        public static Texture2D blackTexture { get { var t = new Texture2D(4, 4); t.Fill(new Color(0f, 0f, 0f, 0f)); return t; } }
-
         public Color GetPixel(int x, int y) { return Sample(x, y); }
-        public Color GetPixelBilinear(float u, float v)
-        {
-            float fx = u * m_Width - 0.5f, fy = v * m_Height - 0.5f;
-            int x0 = Mathf.FloorToInt(fx), y0 = Mathf.FloorToInt(fy); float tx = fx - x0, ty = fy - y0;
-            return Color.Lerp(Color.Lerp(Sample(x0, y0), Sample(x0 + 1, y0), tx), Color.Lerp(Sample(x0, y0 + 1), Sample(x0 + 1, y0 + 1), tx), ty);
-        }
         public Color[] GetPixels() { return (Color[])Buffer().Clone(); }
-        public Color[] GetPixels(int miplevel) { return GetPixels(); }
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            CheckBlock(x, y, blockWidth, blockHeight);
-            var r = new Color[blockWidth * blockHeight]; var b = Buffer();
-            for (int j = 0; j < blockHeight; j++) Array.Copy(b, (y + j) * m_Width + x, r, j * blockWidth, blockWidth);
-            return r;
-        }
-        public Color32[] GetPixels32() { var b = Buffer(); var r = new Color32[b.Length]; for (int i = 0; i < b.Length; i++) r[i] = b[i]; return r; }
-        public Color32[] GetPixels32(int miplevel) { return GetPixels32(); }
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x < 0 || y < 0 || x >= m_Width || y >= m_Height) return;
-            Buffer()[y * m_Width + x] = Store(color);
-        }
         public void SetPixels(Color[] colors) { SetPixels(0, 0, m_Width, m_Height, colors); }
-        public void SetPixels(Color[] colors, int miplevel) { SetPixels(colors); }
         public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
         {
             CheckBlock(x, y, blockWidth, blockHeight);
@@ -121,18 +78,11 @@ namespace UnityEngine
             var b = Buffer();
             for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) b[(y + j) * m_Width + x + i] = Store(colors[j * blockWidth + i]);
         }
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors, int miplevel) { SetPixels(x, y, blockWidth, blockHeight, colors); }
         public void SetPixels32(Color32[] colors)
         {
             var b = Buffer();
             if (colors == null || colors.Length < b.Length) throw new ArgumentException("Array size must be at least width*height");
             for (int i = 0; i < b.Length; i++) b[i] = Store(colors[i]);
-        }
-        public void SetPixels32(Color32[] colors, int miplevel) { SetPixels32(colors); }
-        public void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors)
-        {
-            var c = new Color[colors.Length]; for (int i = 0; i < c.Length; i++) c[i] = colors[i];
-            SetPixels(x, y, blockWidth, blockHeight, c);
         }
         void CheckBlock(int x, int y, int w, int h)
         {
@@ -140,14 +90,8 @@ namespace UnityEngine
                 throw new ArgumentException(string.Format("Texture rectangle is out of bounds ({0},{1},{2},{3}) for {4}x{5}", x, y, w, h, m_Width, m_Height));
         }
         public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
-        public bool Resize(int width, int height) { m_Width = width; m_Height = height; m_Pixels = null; Buffer(); return true; }
-        public bool Resize(int width, int height, TextureFormat format, bool hasMipMap) { m_Format = format; m_MipChain = hasMipMap; return Resize(width, height); }
-        public void Compress(bool highQuality) { }
 
-        public void ReadPixels(Rect source, int destX, int destY) { ReadPixels(source, destX, destY, true); }
-        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
+        public void ReadPixels(Rect source, int destX, int destY)
         {
             var rt = RenderTexture.active;
             int sx0 = Mathf.RoundToInt(source.x), sy0 = Mathf.RoundToInt(source.y), w = Mathf.RoundToInt(source.width), h = Mathf.RoundToInt(source.height);
@@ -171,8 +115,7 @@ namespace UnityEngine
             for (int i = 0; i < b.Length; i++) px[i] = b[i];
             return PngCodec.Encode(px, m_Width, m_Height, HasAlpha);
         }
-        public bool LoadImage(byte[] data) { return LoadImage(data, false); }
-        public bool LoadImage(byte[] data, bool markNonReadable)
+        public bool LoadImage(byte[] data)
         {
             int w, h; Color32[] px; bool alpha;
             if (!PngCodec.Decode(data, out w, out h, out px, out alpha)) return false;
@@ -181,49 +124,23 @@ namespace UnityEngine
             for (int i = 0; i < px.Length; i++) m_Pixels[i] = px[i];
             return true;
         }
-        public byte[] GetRawTextureData()
-        {
-            var b = Buffer(); var r = new byte[b.Length * 4];
-            for (int i = 0; i < b.Length; i++) { Color32 c = b[i]; r[i * 4] = c.r; r[i * 4 + 1] = c.g; r[i * 4 + 2] = c.b; r[i * 4 + 3] = c.a; }
-            return r;
-        }
     }
 
     public partial class RenderTexture : Texture
     {
         static RenderTexture s_Active;
-        bool m_Created;
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default, RenderTextureReadWrite.Default) { }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth, format, RenderTextureReadWrite.Default) { }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
+        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
-            m_Width = width; m_Height = height; this.depth = depth; this.format = format; sRGB = readWrite != RenderTextureReadWrite.Linear; antiAliasing = 1;
+            m_Width = width; m_Height = height;
         }
-        public override int width { get { return m_Width; } set { if (value != m_Width) { m_Width = value; m_Pixels = null; } } }
-        public override int height { get { return m_Height; } set { if (value != m_Height) { m_Height = value; m_Pixels = null; } } }
-        public int depth { get; set; }
-        public RenderTextureFormat format { get; set; }
-        public bool sRGB { get; private set; }
-        public int antiAliasing { get; set; }
-        public bool useMipMap { get; set; }
-        public bool autoGenerateMips { get; set; }
-        public bool enableRandomWrite { get; set; }
         public static RenderTexture active { get { return IsAlive(s_Active) ? s_Active : null; } set { s_Active = value; } }
-        public bool Create() { m_Created = true; Buffer(); return true; }
-        public void Release() { m_Created = false; m_Pixels = null; }
-        public bool IsCreated() { return m_Created; }
-        public void DiscardContents() { }
-        public void MarkRestoreExpected() { }
         internal override void OnDestroyInternal() { m_Pixels = null; if ((object)s_Active == this) s_Active = null; base.OnDestroyInternal(); }
-
-        public static RenderTexture GetTemporary(int width, int height) { return GetTemporary(width, height, 0, RenderTextureFormat.Default, RenderTextureReadWrite.Default, 1); }
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) { return GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default, RenderTextureReadWrite.Default, 1); }
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) { return GetTemporary(width, height, depthBuffer, format, RenderTextureReadWrite.Default, 1); }
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite) { return GetTemporary(width, height, depthBuffer, format, readWrite, 1); }
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite, int antiAliasing)
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) { return GetTemporary(width, height, depthBuffer, format, RenderTextureReadWrite.Default); }
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite)
         {
-            var rt = new RenderTexture(width, height, depthBuffer, format, readWrite) { antiAliasing = antiAliasing };
-            rt.name = "TempBuffer"; rt.Create();
+            var rt = new RenderTexture(width, height, depthBuffer, format);
+            rt.name = "TempBuffer";
             return rt;
         }
         public static void ReleaseTemporary(RenderTexture temp) { if (IsAlive(temp)) DestroyImmediate(temp); }

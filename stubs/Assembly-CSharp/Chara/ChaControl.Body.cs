@@ -129,10 +129,9 @@ public partial class ChaControl
 
     private void BuildBody()
     {
-        objBodyBone = new GameObject("BodyTop");
+        var objBodyBone = new GameObject("BodyTop");
         objBodyBone.transform.SetParent(transform, false);
         animBody = objBodyBone.AddComponent<Animator>();
-        objAnim = objBodyBone;
         for (int i = 0; i < Skeleton.Length; i += 5)
         {
             string name = (string)Skeleton[i], parent = (string)Skeleton[i + 1];
@@ -200,7 +199,7 @@ public partial class ChaControl
         rendHiUp = MakeFacePart("o_eyehi_up", new Vector3(0f, 0.1f, 0.1f), new Vector3(0.08f, 0.004f, 0.002f), "c_m_eye_hi_up", StandInAssets.EyeShader);
         rendHiDown = MakeFacePart("o_eyehi_down", new Vector3(0f, 0.09f, 0.1f), new Vector3(0.08f, 0.004f, 0.002f), "c_m_eye_hi_down", StandInAssets.EyeShader);
         rendTears = MakeFacePart("o_namida", new Vector3(0f, 0.085f, 0.101f), new Vector3(0.1f, 0.01f, 0.002f), "c_m_namida", StandInAssets.EyeShader);
-        rendTongue = MakeFacePart("o_tang", new Vector3(0f, 0.03f, 0.08f), new Vector3(0.03f, 0.005f, 0.03f), "c_m_tang", StandInAssets.SkinShader);
+        MakeFacePart("o_tang", new Vector3(0f, 0.03f, 0.08f), new Vector3(0.03f, 0.005f, 0.03f), "c_m_tang", StandInAssets.SkinShader);
 
         // a little bust physics
         for (int lr = 0; lr < 2; lr++)

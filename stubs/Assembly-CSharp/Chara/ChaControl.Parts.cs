@@ -357,10 +357,4 @@ public partial class ChaControl
         for (int s = 0; s < objAccessory.Length; s++)
             if (objAccessory[s] != null) objAccessory[s].SetActive(s >= show.Length || show[s]);
     }
-
-    public void SetAccessoryStateAll(bool show)
-    {
-        for (int s = 0; s < fileStatus.showAccessory.Length; s++) fileStatus.showAccessory[s] = show;
-        UpdateAccessoryVisibility();
-    }
 }

@@ -6,7 +6,7 @@ using UnityEngine;
 public partial class ChaControl : ChaInfo
 {
     public SkinnedMeshRenderer rendFace;
-    public Renderer rendEyebrow, rendEyelineUp, rendEyelineDown, rendHiUp, rendHiDown, rendTears, rendTongue;
+    public Renderer rendEyebrow, rendEyelineUp, rendEyelineDown, rendHiUp, rendHiDown, rendTears;
     public Renderer[] rendWhite, rendPupil;
 
     private bool _notBot;
@@ -62,7 +62,6 @@ public partial class ChaControl : ChaInfo
         fileHair = chaFile.custom.hair;
         fileStatus = chaFile.status;
         fileParam = chaFile.parameter;
-        if (chaFile.beforeSave == null) chaFile.beforeSave = PersistNowCoordinate;
         if (nowCoordinate == null || _syncedLoadVersion != chaFile.loadVersion)
         {
             _syncedLoadVersion = chaFile.loadVersion;
@@ -496,7 +495,7 @@ public partial class ChaControl : ChaInfo
 
     private void ApplySiru(int i)
     {
-        Material m = i == (int)ChaFileDefine.SiruParts.SiruKao ? customMatFace : customMatBody;
+        Material m = i == (int)ChaFileDefine.SiruParts.Face ? customMatFace : customMatBody;
         if (m != null) m.SetFloat("_Siru" + i, fileStatus.siruLv[i]);
     }
 

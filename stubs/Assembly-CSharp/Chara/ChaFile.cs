@@ -33,24 +33,19 @@ public partial class ChaFileControl : ChaFile
     public const string CardMarker = "KKMCP-STANDIN-CHARA";
 
     [JsonIgnore] public string charaFileName { get; set; }
-    [JsonIgnore] public int lastLoadErrorCode;
-
-    public ChaFileControl() { }
-
-    public bool LoadCharaFile(string path) { return LoadCharaFile(path, 255, false, true); }
 
     public bool LoadCharaFile(string path, byte sex, bool noLoadPng = false, bool noLoadStatus = true)
     {
         byte[] data;
         try
         {
-            if (string.IsNullOrEmpty(path) || !File.Exists(path)) { lastLoadErrorCode = -1; return false; }
+            if (string.IsNullOrEmpty(path) || !File.Exists(path)) return false;
             data = File.ReadAllBytes(path);
         }
-        catch { lastLoadErrorCode = -1; return false; }
-        var loaded = CardIO.ReadChara(data, out lastLoadErrorCode);
+        catch { return false; }
+        var loaded = CardIO.ReadChara(data);
         if (loaded == null) return false;
-        if (sex != 255 && loaded.parameter != null && loaded.parameter.sex != sex) { lastLoadErrorCode = -4; return false; }
+        if (sex != 255 && loaded.parameter != null && loaded.parameter.sex != sex) return false;
         CopyFrom(loaded, noLoadPng, noLoadStatus);
         charaFileName = Path.GetFileName(path);
         return true;
@@ -81,7 +76,7 @@ public partial class ChaFileControl : ChaFile
     /// <summary>Stand-in helper: replace this file's contents with a card produced by SaveToBytes.</summary>
     public bool LoadFromBytes(byte[] data)
     {
-        var loaded = CardIO.ReadChara(data, out lastLoadErrorCode);
+        var loaded = CardIO.ReadChara(data);
         if (loaded == null) return false;
         CopyFrom(loaded, false, false);
         return true;
@@ -111,9 +106,7 @@ public partial class ChaFileCoordinate
 
     public ChaFileClothes clothes = new ChaFileClothes();
     public ChaFileAccessory accessory = new ChaFileAccessory();
-    public string coordinateName = "";
     [JsonIgnore] public byte[] pngData;
-    [JsonIgnore] public string coordinateFileName;
     private int lastErrorCode;
 
     public int GetLastErrorCode() { return lastErrorCode; }
@@ -129,7 +122,6 @@ public partial class ChaFileCoordinate
         if (json == null) { lastErrorCode = -2; return false; }
         if (!LoadJson(json)) return false;
         pngData = png;
-        coordinateFileName = Path.GetFileName(path);
         return true;
     }
 
@@ -137,7 +129,6 @@ public partial class ChaFileCoordinate
     {
         if (pngData == null || pngData.Length == 0) pngData = CardIO.BlankPng(252, 352, new Color(0.8f, 0.85f, 0.9f, 1f));
         File.WriteAllBytes(path, CardIO.Compose(pngData, CardMarker, JsonConvert.SerializeObject(this, CardIO.Settings)));
-        coordinateFileName = Path.GetFileName(path);
     }
 
     /// <summary>The coordinate data alone (no thumbnail).</summary>
@@ -146,9 +137,7 @@ public partial class ChaFileCoordinate
     public bool LoadBytes(byte[] data, Version ver)
     {
         if (data == null || data.Length == 0) { lastErrorCode = -2; return false; }
-        byte[] png;
-        string json = CardIO.Split(data, CardMarker, out png) ?? Encoding.UTF8.GetString(data);
-        return LoadJson(json);
+        return LoadJson(Encoding.UTF8.GetString(data));
     }
 
     public void CopyFrom(ChaFileCoordinate src)
@@ -165,7 +154,6 @@ public partial class ChaFileCoordinate
         if (c == null || c.clothes == null || c.accessory == null) { lastErrorCode = -3; return false; }
         CardIO.CopyFields(c.clothes, clothes);
         CardIO.CopyFields(c.accessory, accessory);
-        coordinateName = c.coordinateName;
         lastErrorCode = 0;
         return true;
     }
@@ -205,17 +193,16 @@ public static partial class CardIO
         return Encoding.UTF8.GetString(data, start, data.Length - start);
     }
 
-    public static ChaFileControl ReadChara(byte[] data, out int errorCode)
+    public static ChaFileControl ReadChara(byte[] data)
     {
         byte[] png;
         string json = Split(data, ChaFileControl.CardMarker, out png);
-        if (json == null) { errorCode = -2; return null; }
+        if (json == null) return null;
         ChaFileControl f;
         try { f = JsonConvert.DeserializeObject<ChaFileControl>(json, Settings); }
-        catch { errorCode = -3; return null; }
-        if (f == null || f.custom == null || f.coordinate == null || f.status == null || f.parameter == null) { errorCode = -3; return null; }
+        catch { return null; }
+        if (f == null || f.custom == null || f.coordinate == null || f.status == null || f.parameter == null) return null;
         f.pngData = png;
-        errorCode = 0;
         return f;
     }
 

@@ -16,7 +16,6 @@ public partial class ChaFileFace
 
     public float[] shapeValueFace = Filled(ChaFileDefine.cf_headshapename.Length, 0.5f);
     public int headId;
-    public int detailId;
     public int eyebrowId;
     public Color eyebrowColor = new Color(0.3f, 0.2f, 0.15f, 1f);
     public int noseId;
@@ -55,11 +54,9 @@ public partial class ChaFileBody
     public float skinGlossPower = 0.5f;
     public int sunburnId;
     public Color sunburnColor = new Color(0.75f, 0.55f, 0.4f, 1f);
-    public int nipId;
     public Color nipColor = new Color(0.85f, 0.55f, 0.55f, 1f);
     public int underhairId;
     public Color underhairColor = new Color(0.2f, 0.15f, 0.1f, 1f);
-    public Color nailColor = new Color(1f, 0.9f, 0.9f, 1f);
     public float bustSoftness = 0.5f;
     public float bustWeight = 0.5f;
 }
@@ -86,7 +83,6 @@ public partial class ChaFileClothes
         {
             public Color baseColor = Color.white;
             public int pattern;
-            public Color patternColor = Color.white;
         }
 
         public int id;
@@ -114,8 +110,6 @@ public partial class ChaFileAccessory
         /// <summary>[row 0..1, column pos/rot/scale]</summary>
         public Vector3[,] addMove = NewMove();
         public Color[] color = { Color.white, Color.white, Color.white, Color.white };
-        public int hideCategory;
-        public bool noShake;
 
         internal static Vector3[,] NewMove()
         {
@@ -167,8 +161,6 @@ public partial class ChaFileParameter
 {
     public byte sex;
     public string fullname = "";
-    public string nickname = "";
-    public int personality;
 }
 
 public partial class ChaFileCustom

@@ -3,15 +3,12 @@ using System;
 
 public static partial class ChaFileDefine
 {
-    public static readonly Version ChaFileVersion = new Version("0.0.1");
     public static readonly Version ChaFileCoordinateVersion = new Version("0.0.1");
 
-    public enum CoordinateType { School01, School02, Gym, Swim, Club, Plain, Pajamas }
+    public enum CoordinateType { School, Casual, Gym, Swim, Jersey, Pajama, Bath }
 
     /// <summary>Index 0..3 are what the juice tools call front-top, front-bottom, back-top, back-bottom.</summary>
-    public enum SiruParts { SiruFrontUp, SiruFrontDown, SiruBackUp, SiruBackDown, SiruKao }
-
-    public enum ClothesKind { top, bot, bra, shorts, gloves, panst, socks, shoes_inner, shoes_outer }
+    public enum SiruParts { FrontTop, FrontBot, BackTop, BackBot, Face }
 
     public const int ClothesKindCount = 9;
     public const int AccessorySlotCount = 20;
@@ -63,7 +60,7 @@ public static partial class ChaListDefine
     }
 
     /// <summary>Keys of a list entry's info table. Ordinal 8 (Coordinate) is 2 for a one-piece top.</summary>
-    public enum KeyType { ID, Kind, Name, MainAB, MainData, MainManifest, ThumbAB, ThumbTex, Coordinate, Parent, MainTex, ColorNum }
+    public enum KeyType { ID, Name, MainData, ThumbAB, ThumbTex, Coordinate = 8, Parent }
 }
 
 public static partial class ChaAccessoryDefine
@@ -71,7 +68,6 @@ public static partial class ChaAccessoryDefine
     /// <summary>Accessory anchor bones: value = anchor slot index, name = the anchor transform's name.</summary>
     public enum AccessoryParentKey
     {
-        none = -1,
         a_n_hair_pony, a_n_hair_twin_L, a_n_hair_twin_R, a_n_hair_pin, a_n_hair_pin_R,
         a_n_headtop, a_n_headfront, a_n_head, a_n_headside, a_n_megane,
         a_n_earL, a_n_earR, a_n_mouth, a_n_neck, a_n_bust_f,

@@ -16,10 +16,8 @@ public partial class ChaInfo : MonoBehaviour
     public GameObject[] objClothes = new GameObject[ChaFileDefine.ClothesKindCount];
     public GameObject[] objAccessory = new GameObject[ChaFileDefine.AccessorySlotCount];
     public GameObject[] objHair = new GameObject[ChaFileDefine.HairKindCount];
-    public GameObject objBodyBone;
     public GameObject objBody;
     public GameObject objHead;
-    public GameObject objAnim;
     public Animator animBody;
     public Material customMatBody;
     public Material customMatFace;

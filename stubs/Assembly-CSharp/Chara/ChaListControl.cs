@@ -5,18 +5,13 @@ using UnityEngine;
 
 public partial class ListInfoBase
 {
-    public int Category;
     public Dictionary<int, string> dictInfo = new Dictionary<int, string>();
 
     public int Id { get { return GetInfoInt(ChaListDefine.KeyType.ID); } }
     public string Name { get { return GetInfo(ChaListDefine.KeyType.Name); } }
-    public int Kind { get { return GetInfoInt(ChaListDefine.KeyType.Kind); } }
 
-    public ListInfoBase() { }
-
-    public ListInfoBase(int category, int id, string name)
+    public ListInfoBase(int id, string name)
     {
-        Category = category;
         Set(ChaListDefine.KeyType.ID, id.ToString());
         Set(ChaListDefine.KeyType.Name, name);
     }
@@ -37,12 +32,6 @@ public partial class ListInfoBase
     {
         int v;
         return int.TryParse(GetInfo(key), out v) ? v : 0;
-    }
-
-    public float GetInfoFloat(ChaListDefine.KeyType key)
-    {
-        float v;
-        return float.TryParse(GetInfo(key), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out v) ? v : 0f;
     }
 }
 
@@ -85,9 +74,7 @@ public partial class ChaListControl
     {
         Dictionary<int, ListInfoBase> d;
         if (!dictListInfo.TryGetValue((int)cat, out d)) dictListInfo[(int)cat] = d = new Dictionary<int, ListInfoBase>();
-        var info = new ListInfoBase((int)cat, id, name);
-        info.Set(ChaListDefine.KeyType.Kind, "0");
-        info.Set(ChaListDefine.KeyType.MainAB, "chara/standin/" + cat + ".unity3d");
+        var info = new ListInfoBase(id, name);
         info.Set(ChaListDefine.KeyType.MainData, "p_" + cat + "_" + id.ToString("000"));
         info.Set(ChaListDefine.KeyType.ThumbAB, ThumbBundle);
         info.Set(ChaListDefine.KeyType.ThumbTex, "thumb_" + cat + "_" + id.ToString("000"));
@@ -103,7 +90,7 @@ public partial class ChaListControl
     private void Acc(ChaListDefine.CategoryNo cat, string parent, params string[] names)
     {
         for (int i = 0; i < names.Length; i++)
-            Add(cat, i, names[i]).Set(ChaListDefine.KeyType.Parent, parent).Set(ChaListDefine.KeyType.ColorNum, "2");
+            Add(cat, i, names[i]).Set(ChaListDefine.KeyType.Parent, parent);
     }
 
     private void LoadBuiltIn()
@@ -159,8 +146,8 @@ public partial class ChaListControl
         string[] brows = { "Normal", "Angry", "Sad", "Surprised", "Troubled", "Smug" };
         string[] eyes = { "Normal", "Smile", "Closed Smile", "Angry", "Sad", "Surprised", "Wink L", "Wink R", "Sleepy", "Closed" };
         string[] mouths = { "Normal", "Smile", "Open Smile", "Frown", "Pout", "Surprised O", "Grin", "Cat Mouth", "Tongue Out", "Gritted", "Small Open", "Wide Open" };
-        for (int i = 0; i < brows.Length; i++) lstEyebrowPtn.Add(new ListInfoBase(-1, i, brows[i]));
-        for (int i = 0; i < eyes.Length; i++) lstEyesPtn.Add(new ListInfoBase(-1, i, eyes[i]));
-        for (int i = 0; i < mouths.Length; i++) lstMouthPtn.Add(new ListInfoBase(-1, i, mouths[i]));
+        for (int i = 0; i < brows.Length; i++) lstEyebrowPtn.Add(new ListInfoBase(i, brows[i]));
+        for (int i = 0; i < eyes.Length; i++) lstEyesPtn.Add(new ListInfoBase(i, eyes[i]));
+        for (int i = 0; i < mouths.Length; i++) lstMouthPtn.Add(new ListInfoBase(i, mouths[i]));
     }
 }

@@ -19,7 +19,6 @@ namespace Manager
         /// <summary>Builds a whole stand-in character under parent; chaFile null means a new default file of that sex.</summary>
         public ChaControl CreateChara(byte sex, GameObject parent, int id, ChaFileControl chaFile)
         {
-            if (chaListCtrl == null) chaListCtrl = new ChaListControl();
             if (id < 0 || dictEntryChara.ContainsKey(id)) id = _nextId;
             _nextId = Mathf.Max(_nextId, id) + 1;
             var go = new GameObject((sex == 0 ? "chaM_" : "chaF_") + id.ToString("000"));

@@ -6,7 +6,6 @@ public static partial class CommonLib
     /// <summary>Loads a catalog asset; only Texture2D thumbnails named in the part list exist. Null when unknown.</summary>
     public static T LoadAsset<T>(string assetBundleName, string assetName, bool clone = false, string manifestName = "") where T : Object
     {
-        if (typeof(T) != typeof(Texture2D) && typeof(T) != typeof(Texture) && typeof(T) != typeof(Object)) return null;
         var mgr = Manager.Character.Instance;
         ChaListControl list = mgr != null ? mgr.chaListCtrl : null;
         if (list == null || !list.HasThumbnail(assetBundleName, assetName)) return null;

@@ -41,7 +41,6 @@ public static partial class GameScenes
         var custom = baseGo.AddComponent<ChaCustom.CustomBase>();
         var charaRoot = new GameObject("CustomChara");
         charaRoot.transform.SetParent(root.transform, false);
-        custom.modeSex = sex;
         custom.chaCtrl = Manager.Character.Instance.CreateChara(sex, charaRoot, 0, null);
 
         var exprGo = new GameObject("CvsExpression");

@@ -27,7 +27,6 @@ public static partial class SampleCards
 
         ChaFileCoordinate c = new ChaFileCoordinate();
         c.CopyFrom(f.coordinate[1]);
-        c.coordinateName = "Sample Casual";
         c.pngData = CardIO.BlankPng(252, 352, new Color(0.8f, 0.95f, 0.8f, 1f));
         c.SaveFile(Path.Combine(coord, "sample_coordinate.png"));
     }

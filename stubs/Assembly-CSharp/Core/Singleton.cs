@@ -10,8 +10,6 @@ public partial class Singleton<T> : MonoBehaviour where T : Singleton<T>
         get { return _instance != null ? _instance : null; }
     }
 
-    public static bool IsInstance() { return _instance != null; }
-
     protected virtual void Awake()
     {
         if (_instance != null && !ReferenceEquals(_instance, this)) return;

@@ -4,33 +4,10 @@ using UnityEngine;
 
 namespace UniRx
 {
-    /// <summary>Stand-in for UniRx's BoolReactiveProperty: a bool value that notifies subscribers on set.</summary>
+    /// <summary>Stand-in for UniRx's BoolReactiveProperty: the Maker panels' refresh flag (no panel in the stand-in subscribes to it).</summary>
     public partial class BoolReactiveProperty
     {
-        private bool _value;
-        public event Action<bool> OnChanged;
-        public int notifyCount;
-
-        public BoolReactiveProperty() { }
-        public BoolReactiveProperty(bool initialValue) { _value = initialValue; }
-
-        public bool Value
-        {
-            get { return _value; }
-            set { if (_value == value) return; _value = value; Notify(); }
-        }
-
-        public void SetValueAndForceNotify(bool value)
-        {
-            _value = value;
-            Notify();
-        }
-
-        private void Notify()
-        {
-            notifyCount++;
-            if (OnChanged != null) OnChanged(_value);
-        }
+        public void SetValueAndForceNotify(bool value) { }
     }
 }
 
@@ -39,7 +16,6 @@ namespace ChaCustom
     public partial class CustomBase : Singleton<CustomBase>
     {
         public ChaControl chaCtrl;
-        public byte modeSex = 1;
         public bool playSampleVoice;
         public int backEyebrowPtn, backEyesPtn, backMouthPtn;
         public bool backBlink = true, backMouthFix;

@@ -14,15 +14,15 @@ namespace ChaCustom
 
         public byte[] CapCharaCard(bool enableBG, SaveFrameAssist saveFrameAssist)
         {
-            return Capture(camMain != null ? camMain : Camera.main, enableBG);
+            return Capture(camMain != null ? camMain : Camera.main);
         }
 
         public byte[] CapCoordinateCard(bool enableBG, SaveFrameAssist saveFrameAssist, Camera main)
         {
-            return Capture(main != null ? main : Camera.main, enableBG);
+            return Capture(main != null ? main : Camera.main);
         }
 
-        private static byte[] Capture(Camera cam, bool enableBG)
+        private static byte[] Capture(Camera cam)
         {
             if (cam == null) return CardIO.BlankPng(CardWidth, CardHeight, Color.gray);
             var rt = new RenderTexture(CardWidth, CardHeight, 24, RenderTextureFormat.ARGB32);

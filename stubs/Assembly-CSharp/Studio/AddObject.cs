@@ -122,24 +122,6 @@ namespace Studio
         }
     }
 
-    public static partial class AddObjectRoute
-    {
-        public static OCIRoute Add()
-        {
-            OCIRoute oci = Load(-1);
-            AddObjectCommon.Record(oci);
-            return oci;
-        }
-
-        public static OCIRoute Load(int key)
-        {
-            var oci = new OCIRoute();
-            var info = new OIRouteInfo(key);
-            AddObjectCommon.Setup(oci, info, new GameObject("Route"), info.name);
-            return oci;
-        }
-    }
-
     public static partial class AddObjectFemale
     {
         /// <summary>Loads the card at path as a female character; null when it is not a readable card.</summary>

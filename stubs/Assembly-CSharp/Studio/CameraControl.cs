@@ -57,11 +57,6 @@ namespace Studio
             set { cameraData.parse = value; Apply(); }
         }
 
-        public Vector3 targetPos { get { return cameraData.pos; } set { cameraData.pos = value; Apply(); } }
-        public Vector3 cameraAngle { get { return cameraData.rotate; } set { cameraData.rotate = value; Apply(); } }
-
-        private void Awake() { mainCamera = GetComponent<Camera>(); }
-
         public CameraData Export() { return new CameraData(cameraData); }
 
         public void Import(CameraData _data)

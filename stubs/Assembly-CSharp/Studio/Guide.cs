@@ -8,10 +8,6 @@ namespace Studio
     {
         public Transform transformTarget;
         public ChangeAmount m_ChangeAmount;
-        public int dicKey = -1;
-        public bool m_EnablePos = true;
-        public bool m_EnableRot = true;
-        public bool m_EnableScale = true;
         public bool isActive = true;
 
         public ChangeAmount changeAmount
@@ -19,9 +15,9 @@ namespace Studio
             get { return m_ChangeAmount; }
             set { m_ChangeAmount = value; if (value != null) value.transformTarget = transformTarget; }
         }
-        public bool enablePos { get { return m_EnablePos; } set { m_EnablePos = value; } }
-        public bool enableRot { get { return m_EnableRot; } set { m_EnableRot = value; } }
-        public bool enableScale { get { return m_EnableScale; } set { m_EnableScale = value; } }
+        public bool enablePos { get; set; } = true;
+        public bool enableRot { get; set; } = true;
+        public bool enableScale { get; set; } = true;
 
         public void SetActive(bool active) { isActive = active; }
     }
@@ -45,7 +41,6 @@ namespace Studio
             go.transform.SetParent(transform, false);
             GuideObject guide = go.AddComponent<GuideObject>();
             guide.transformTarget = target;
-            guide.dicKey = dicKey;
             guide.changeAmount = amount;
             if (target != null) dicGuideObject[target] = guide;
             return guide;
@@ -64,11 +59,5 @@ namespace Studio
     /// <summary>Guide edit commands. The stand-in's undo history lives on Studio (Studio.Undo / Studio.Redo).</summary>
     public partial class GuideCommand
     {
-        public partial class EqualsInfo
-        {
-            public int dicKey;
-            public Vector3 oldValue;
-            public Vector3 newValue;
-        }
     }
 }

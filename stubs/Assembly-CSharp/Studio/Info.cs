@@ -14,8 +14,6 @@ namespace Studio
 
         public partial class ItemLoadInfo : LoadCommonInfo
         {
-            /// <summary>Number of colour slots the item takes (0 = not colourable).</summary>
-            public int colorSlots;
             /// <summary>Animator state played when the item is animated (null = no animator).</summary>
             public string animeState;
             /// <summary>Stand-in mesh shape: "cube", "quad" or "cylinder".</summary>
@@ -39,12 +37,9 @@ namespace Studio
 
         public Dictionary<int, Dictionary<int, Dictionary<int, ItemLoadInfo>>> dicItemLoadInfo =
             new Dictionary<int, Dictionary<int, Dictionary<int, ItemLoadInfo>>>();
-        public Dictionary<int, string> dicItemGroupName = new Dictionary<int, string>();
-        public Dictionary<int, Dictionary<int, string>> dicItemCategoryName = new Dictionary<int, Dictionary<int, string>>();
         public Dictionary<int, Dictionary<int, Dictionary<int, AnimeLoadInfo>>> dicAnimeLoadInfo =
             new Dictionary<int, Dictionary<int, Dictionary<int, AnimeLoadInfo>>>();
         public Dictionary<int, MapLoadInfo> dicMapLoadInfo = new Dictionary<int, MapLoadInfo>();
-        public Dictionary<int, string> dicHandPtnName = new Dictionary<int, string>();
         public Dictionary<int, AccessoryPointInfo> dicAccessoryPointInfo = new Dictionary<int, AccessoryPointInfo>();
 
         protected override void Awake()
@@ -71,11 +66,11 @@ namespace Studio
             return null;
         }
 
-        private void Item(int g, int c, int n, string name, string file, string shape, Vector3 size, int colorSlots, string anime)
+        private void Item(int g, int c, int n, string name, string file, string shape, Vector3 size, string anime)
         {
             if (!dicItemLoadInfo.ContainsKey(g)) dicItemLoadInfo[g] = new Dictionary<int, Dictionary<int, ItemLoadInfo>>();
             if (!dicItemLoadInfo[g].ContainsKey(c)) dicItemLoadInfo[g][c] = new Dictionary<int, ItemLoadInfo>();
-            dicItemLoadInfo[g][c][n] = new ItemLoadInfo { name = name, fileName = file, shape = shape, size = size, colorSlots = colorSlots, animeState = anime };
+            dicItemLoadInfo[g][c][n] = new ItemLoadInfo { name = name, fileName = file, shape = shape, size = size, animeState = anime };
         }
 
         private void Anime(int g, int c, int n, string name, string clip)
@@ -87,19 +82,18 @@ namespace Studio
 
         private void LoadCatalogs()
         {
-            dicItemGroupName[0] = "Basic shapes"; dicItemGroupName[1] = "Furniture"; dicItemGroupName[2] = "Effects";
-            Item(0, 0, 0, "Cube", "p_cube", "cube", Vector3.one, 3, null);
-            Item(0, 0, 1, "Sphere", "p_sphere", "cube", Vector3.one, 3, null);
-            Item(0, 0, 2, "Cylinder", "p_cylinder", "cylinder", new Vector3(1f, 2f, 1f), 3, null);
-            Item(0, 1, 0, "Plane", "p_plane", "quad", new Vector3(10f, 1f, 10f), 1, null);
-            Item(0, 1, 1, "Wall", "p_wall", "cube", new Vector3(4f, 3f, 0.2f), 1, null);
-            Item(1, 0, 0, "Chair", "p_chair", "cube", new Vector3(0.5f, 0.9f, 0.5f), 2, null);
-            Item(1, 0, 1, "Table", "p_table", "cube", new Vector3(1.2f, 0.7f, 0.8f), 2, null);
-            Item(1, 1, 0, "Bed", "p_bed", "cube", new Vector3(1.4f, 0.5f, 2.1f), 0, null);
-            Item(1, 1, 1, "Electric fan", "p_fan", "cylinder", new Vector3(0.4f, 1.2f, 0.4f), 2, "fan_rotate");
-            Item(2, 0, 0, "Windmill", "p_windmill", "cylinder", new Vector3(1f, 4f, 1f), 0, "windmill_spin");
-            Item(2, 0, 1, "Flag", "p_flag", "quad", new Vector3(1f, 1f, 0.6f), 1, "flag_wave");
-            Item(2, 1, 0, "Candle", "p_candle", "cylinder", new Vector3(0.05f, 0.2f, 0.05f), 0, null);
+            Item(0, 0, 0, "Cube", "p_cube", "cube", Vector3.one, null);
+            Item(0, 0, 1, "Sphere", "p_sphere", "cube", Vector3.one, null);
+            Item(0, 0, 2, "Cylinder", "p_cylinder", "cylinder", new Vector3(1f, 2f, 1f), null);
+            Item(0, 1, 0, "Plane", "p_plane", "quad", new Vector3(10f, 1f, 10f), null);
+            Item(0, 1, 1, "Wall", "p_wall", "cube", new Vector3(4f, 3f, 0.2f), null);
+            Item(1, 0, 0, "Chair", "p_chair", "cube", new Vector3(0.5f, 0.9f, 0.5f), null);
+            Item(1, 0, 1, "Table", "p_table", "cube", new Vector3(1.2f, 0.7f, 0.8f), null);
+            Item(1, 1, 0, "Bed", "p_bed", "cube", new Vector3(1.4f, 0.5f, 2.1f), null);
+            Item(1, 1, 1, "Electric fan", "p_fan", "cylinder", new Vector3(0.4f, 1.2f, 0.4f), "fan_rotate");
+            Item(2, 0, 0, "Windmill", "p_windmill", "cylinder", new Vector3(1f, 4f, 1f), "windmill_spin");
+            Item(2, 0, 1, "Flag", "p_flag", "quad", new Vector3(1f, 1f, 0.6f), "flag_wave");
+            Item(2, 1, 0, "Candle", "p_candle", "cylinder", new Vector3(0.05f, 0.2f, 0.05f), null);
 
             Anime(0, 0, 0, "Stand", "stand_00");
             Anime(0, 0, 1, "Stand (hands on hips)", "stand_01");
@@ -111,9 +105,6 @@ namespace Studio
 
             string[] maps = { "Classroom", "Rooftop", "Park", "Beach" };
             for (int i = 0; i < maps.Length; i++) dicMapLoadInfo[i] = new MapLoadInfo { name = maps[i], fileName = "map_" + maps[i].ToLowerInvariant() };
-
-            string[] hands = { "Default", "Open", "Fist", "Point", "Peace", "Relaxed", "Grip" };
-            for (int i = 0; i < hands.Length; i++) dicHandPtnName[i] = hands[i];
 
             string[] points = { "a_n_hair_pony", "a_n_hair_twin_L", "a_n_hair_twin_R", "a_n_hair_pin", "a_n_hair_pin_R",
                 "a_n_headtop", "a_n_headfront", "a_n_head", "a_n_headside", "a_n_megane", "a_n_earL", "a_n_earR", "a_n_mouth",

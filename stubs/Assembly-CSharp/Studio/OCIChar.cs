@@ -14,7 +14,6 @@ namespace Studio
             public OIBoneInfo boneInfo;
             public GameObject m_GameObject;
             public int boneID { get { return boneInfo != null ? boneInfo.dicKey : -1; } }
-            public GameObject gameObject { get { return m_GameObject; } }
             public bool active { get { return guideObject != null && guideObject.isActive; } set { if (guideObject != null) guideObject.SetActive(value); } }
             /// <summary>Index into OICharInfo.activeFK.</summary>
             public int fkPart;
@@ -25,8 +24,6 @@ namespace Studio
             public GuideObject guideObject;
             public OIIKTargetInfo targetInfo;
             public GameObject m_GameObject;
-            /// <summary>The bone the target started on.</summary>
-            public Transform baseObject;
             public int boneID { get { return targetInfo != null ? targetInfo.dicKey : -1; } }
             public bool active { get { return guideObject != null && guideObject.isActive; } set { if (guideObject != null) guideObject.SetActive(value); } }
             /// <summary>Index into OICharInfo.activeIK.</summary>
@@ -52,8 +49,6 @@ namespace Studio
         public Dictionary<int, AccessPointInfo> dicAccessPoint = new Dictionary<int, AccessPointInfo>();
         private readonly Dictionary<TreeNodeObject, Transform> m_SlotTransform = new Dictionary<TreeNodeObject, Transform>();
 
-        public int sex { get { return oiCharInfo != null ? oiCharInfo.sex : 1; } }
-
         public float animeSpeed
         {
             get { return oiCharInfo.animeSpeed; }
@@ -77,8 +72,7 @@ namespace Studio
             int id = 0;
             foreach (Transform t in charInfo.GetFKBones())
             {
-                OIBoneInfo bi;
-                if (!oiCharInfo.bones.TryGetValue(id, out bi)) oiCharInfo.bones[id] = bi = new OIBoneInfo(id);
+                var bi = new OIBoneInfo(id);
                 bi.group = GroupOf(t.name);
                 bi.level = Depth(t, charInfo.transform);
                 bi.changeAmount.transformTarget = t;
@@ -92,11 +86,10 @@ namespace Studio
             {
                 Transform t = charInfo.GetBone(ChaControl.IKTargets[i, 0]) ?? Find(charInfo.transform, ChaControl.IKTargets[i, 0]);
                 if (t == null) continue;
-                OIIKTargetInfo ti;
-                if (!oiCharInfo.ikTarget.TryGetValue(i, out ti)) oiCharInfo.ikTarget[i] = ti = new OIIKTargetInfo(i);
+                var ti = new OIIKTargetInfo(i);
                 ti.changeAmount.transformTarget = t;
                 ti.changeAmount.FromTransform();
-                var ik = new IKInfo { targetInfo = ti, m_GameObject = t.gameObject, baseObject = charInfo.GetBone(ChaControl.IKTargets[i, 1]), ikPart = IKPart(t.name) };
+                var ik = new IKInfo { targetInfo = ti, m_GameObject = t.gameObject, ikPart = IKPart(t.name) };
                 if (gom != null) { ik.guideObject = gom.Add(t, objectInfo.dicKey, ti.changeAmount); ik.guideObject.enableScale = false; }
                 listIKTarget.Add(ik);
             }
@@ -125,12 +118,10 @@ namespace Studio
                     api = new AccessPointInfo { root = studio.treeNodeCtrl.AddNode(groupNames[kv.Value.group % groupNames.Length], treeNodeObject) };
                     api.root.enableAddChild = false;
                     api.root.enableChangeParent = false;
-                    api.root.enableDelete = false;
                     dicAccessPoint[kv.Value.group] = api;
                 }
                 TreeNodeObject node = studio.treeNodeCtrl.AddNode(kv.Value.name, api.root);
                 node.enableChangeParent = false;
-                node.enableDelete = false;
                 api.child[kv.Key] = node;
                 dicAccessoryPoint[node] = kv.Key;
                 m_SlotTransform[node] = anchor;
@@ -256,13 +247,6 @@ namespace Studio
             RefreshGuides();
         }
 
-        public void ActiveFK(OIBoneInfo.BoneGroup group, bool active)
-        {
-            int part = FKPart(group);
-            if (part < oiCharInfo.activeFK.Length) oiCharInfo.activeFK[part] = active;
-            RefreshGuides();
-        }
-
         public void RefreshGuides()
         {
             foreach (BoneInfo b in listBones)
@@ -299,12 +283,6 @@ namespace Studio
                 charAnimeCtrl.animator.Play(Studio.StateHash(anime.clip), 0, _normalizedTime);
                 charAnimeCtrl.animator.Update(0f);
             }
-        }
-
-        public void RestartAnime()
-        {
-            OICharInfo.AnimeInfo a = oiCharInfo.animeInfo;
-            if (a.exist) LoadAnime(a.group, a.category, a.no, 0f);
         }
 
         public void ChangeHandAnime(int _lr, int _no)
@@ -481,7 +459,6 @@ namespace Studio
     public partial class LookAtInfo
     {
         private readonly OCIChar m_Owner;
-        public GameObject target;
         public LookAtInfo(OCIChar owner) { m_Owner = owner; }
         public bool active
         {

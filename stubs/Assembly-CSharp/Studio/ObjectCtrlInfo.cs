@@ -1,5 +1,4 @@
 // Stand-in for Studio's scene objects (ObjectCtrlInfo and OCIItem/OCILight/OCICamera/OCIFolder/OCIRoute): a GameObject, a tree node and a guide each.
-using System.Collections.Generic;
 using UnityEngine;
 
 namespace Studio
@@ -12,8 +11,6 @@ namespace Studio
         public ObjectCtrlInfo parentInfo;
         /// <summary>Root GameObject of the object (the guide's target).</summary>
         public GameObject objectRoot;
-
-        public int kind { get { return objectInfo != null ? objectInfo.kind : -1; } }
 
         /// <summary>Transform under which children attached to the given tree node hang.</summary>
         public virtual Transform GetAttachTransform(TreeNodeObject node)
@@ -49,7 +46,6 @@ namespace Studio
 
         public virtual void OnVisible(bool _visible)
         {
-            if (objectInfo != null) objectInfo.visible = _visible;
             if (objectRoot != null) objectRoot.SetActive(_visible);
         }
 
@@ -74,7 +70,6 @@ namespace Studio
 
         public OIItemInfo itemInfo { get { return objectInfo as OIItemInfo; } }
         public bool isAnime { get { return animator != null; } }
-        public bool isChangeColor { get { return loadInfo != null && loadInfo.colorSlots > 0; } }
 
         public float animeSpeed
         {
@@ -154,8 +149,6 @@ namespace Studio
     public partial class OCICamera : ObjectCtrlInfo
     {
         public OICameraInfo cameraInfo { get { return objectInfo as OICameraInfo; } }
-        public string name { get { return cameraInfo.name; } set { cameraInfo.name = value; if (treeNodeObject != null) treeNodeObject.textName = value; } }
-        public void SetActive(bool _active) { cameraInfo.active = _active; }
     }
 
     public partial class OCIFolder : ObjectCtrlInfo
@@ -171,12 +164,5 @@ namespace Studio
 
     public partial class OCIRoute : ObjectCtrlInfo
     {
-        public OIRouteInfo routeInfo { get { return objectInfo as OIRouteInfo; } }
-        public string name { get { return treeNodeObject != null ? treeNodeObject.textName : routeInfo.name; } }
-        public bool SetEnable(bool _value, bool _force = false)
-        {
-            if (!_force && routeInfo.active == _value) return false;
-            routeInfo.active = _value; return true;
-        }
     }
 }

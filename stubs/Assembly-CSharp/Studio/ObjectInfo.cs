@@ -1,6 +1,4 @@
 // Stand-in for Studio's saved per-object state (ObjectInfo and its OI*Info kinds, ChangeAmount): plain data holders.
-using System;
-using System.Collections.Generic;
 using UnityEngine;
 
 namespace Studio
@@ -15,9 +13,6 @@ namespace Studio
         public Transform transformTarget;
         /// <summary>dicKey of the owning object when this is an object's own amount (undo recording); -1 otherwise.</summary>
         public int ownerKey = -1;
-
-        public ChangeAmount() { }
-        public ChangeAmount(Vector3 pos, Vector3 rot, Vector3 scale) { m_Pos = pos; m_Rot = rot; m_Scale = scale; }
 
         public Vector3 pos { get { return m_Pos; } set { Set(value, m_Rot, m_Scale); } }
         public Vector3 rot { get { return m_Rot; } set { Set(m_Pos, value, m_Scale); } }
@@ -48,15 +43,12 @@ namespace Studio
             m_Scale = transformTarget.localScale;
         }
 
-        public void Copy(ChangeAmount src) { m_Pos = src.m_Pos; m_Rot = src.m_Rot; m_Scale = src.m_Scale; }
     }
 
     public partial class ObjectInfo
     {
         public int dicKey;
         public ChangeAmount changeAmount = new ChangeAmount();
-        public bool visible = true;
-        public int treeState;
         private readonly int m_Kind;
         /// <summary>0 character, 1 item, 2 light, 3 folder, 4 route, 5 camera.</summary>
         public int kind { get { return m_Kind; } }
@@ -96,13 +88,10 @@ namespace Studio
             public int no = -1;
             public bool exist { get { return group >= 0 && category >= 0 && no >= 0; } }
             public void Set(int g, int c, int n) { group = g; category = c; no = n; }
-            public void Copy(AnimeInfo src) { Set(src.group, src.category, src.no); }
         }
 
         public int sex;
         public ChaFileControl charFile;
-        public Dictionary<int, OIBoneInfo> bones = new Dictionary<int, OIBoneInfo>();
-        public Dictionary<int, OIIKTargetInfo> ikTarget = new Dictionary<int, OIIKTargetInfo>();
         public KinematicMode kinematicMode = KinematicMode.None;
         public bool enableFK;
         public bool enableIK;
@@ -158,7 +147,6 @@ namespace Studio
         public float spotAngle = 30f;
         public bool shadow = true;
         public bool enable = true;
-        public bool drawTarget = true;
         public OILightInfo(int no, int key) : base(2, key) { this.no = no; }
     }
 
@@ -166,13 +154,6 @@ namespace Studio
     {
         public string name = "Folder";
         public OIFolderInfo(int key) : base(3, key) { }
-    }
-
-    public partial class OIRouteInfo : ObjectInfo
-    {
-        public string name = "Route";
-        public bool active = true;
-        public OIRouteInfo(int key) : base(4, key) { }
     }
 
     public partial class OICameraInfo : ObjectInfo

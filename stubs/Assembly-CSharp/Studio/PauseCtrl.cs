@@ -43,11 +43,5 @@ namespace Studio
             _ociChar.LoadState(pose, false);
             return true;
         }
-
-        public static bool CheckIdentifyingCode(string _path)
-        {
-            try { return File.Exists(_path) && StudioAssets.ReadPayload(File.ReadAllBytes(_path), FileMarker) != null; }
-            catch (Exception) { return false; }
-        }
     }
 }

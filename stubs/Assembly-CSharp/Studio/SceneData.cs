@@ -15,7 +15,6 @@ namespace Studio
             if (oci is OCILight) return "light";
             if (oci is OCICamera) return "camera";
             if (oci is OCIFolder) return "folder";
-            if (oci is OCIRoute) return "route";
             return "unknown";
         }
 
@@ -59,7 +58,7 @@ namespace Studio
                 ["type"] = TypeName(oci),
                 ["dicKey"] = oci.objectInfo.dicKey,
                 ["name"] = oci.treeNodeObject != null ? oci.treeNodeObject.textName : "",
-                ["visible"] = oci.treeNodeObject != null ? oci.treeNodeObject.visible : oci.objectInfo.visible,
+                ["visible"] = oci.treeNodeObject == null || oci.treeNodeObject.visible,
                 ["pos"] = J.V3(ca.m_Pos), ["rot"] = J.V3(ca.m_Rot), ["scale"] = J.V3(ca.m_Scale),
             };
             OCIChar parentChar = oci.parentInfo as OCIChar;
@@ -85,8 +84,6 @@ namespace Studio
             }
             OCICamera cam = oci as OCICamera;
             if (cam != null) { o["cameraName"] = cam.cameraInfo.name; o["active"] = cam.cameraInfo.active; }
-            OCIRoute route = oci as OCIRoute;
-            if (route != null) o["active"] = route.routeInfo.active;
             OCIChar chara = oci as OCIChar;
             if (chara != null)
             {
@@ -125,7 +122,6 @@ namespace Studio
                 case "light": oci = AddObjectLight.Load((int)o["no"], key); break;
                 case "camera": oci = AddObjectCamera.Load(key); break;
                 case "folder": oci = AddObjectFolder.Load(key); break;
-                case "route": oci = AddObjectRoute.Load(key); break;
                 case "char":
                     var file = new ChaFileControl();
                     if (!file.LoadFromBytes(Convert.FromBase64String((string)o["card"]))) return null;
@@ -167,8 +163,6 @@ namespace Studio
             }
             OCICamera cam = oci as OCICamera;
             if (cam != null) { cam.cameraInfo.name = (string)o["cameraName"]; cam.cameraInfo.active = (bool)o["active"]; }
-            OCIRoute route = oci as OCIRoute;
-            if (route != null) route.routeInfo.active = (bool)o["active"];
             OCIChar chara = oci as OCIChar;
             if (chara != null && o["state"] is JObject) chara.LoadState((JObject)o["state"], true);
 

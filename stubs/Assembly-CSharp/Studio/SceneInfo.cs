@@ -17,34 +17,32 @@ namespace Studio
         public bool charaShadow { get { return enableShadow; } set { enableShadow = value; } }
         public Color ambientLight = new Color(0.5f, 0.5f, 0.5f, 1f);
         public float ambientIntensity = 1f;
-        public Color charaLightColor = Color.white;
-        public float charaLightIntensity = 1f;
 
         public bool enableDepth;
-        public float depthFocalSize = 0.3f;
-        public float depthAperture = 0.6f;
+        public float depthFocalSize = 0.05f;
+        public float depthAperture = 11.5f;
         public bool enableBloom = true;
-        public float bloomIntensity = 0.4f;
-        public float bloomThreshold = 0.25f;
+        public float bloomIntensity = 0.6f;
+        public float bloomThreshold = 0.7f;
         public float bloomBlur = 2.5f;
         public bool enableFog;
         public Color fogColor = new Color(0.5f, 0.5f, 0.5f, 1f);
-        public float fogHeight = 1f;
+        public float fogHeight = 0f;
         public float fogStartDistance;
         public bool enableVignette = true;
         public float vignetteIntensity = 0.3f;
-        public float vignetteChromaticAberration = 0.2f;
+        public float vignetteChromaticAberration = 0f;
         public float vignetteBlur;
         public bool enableSunShafts;
-        public float sunShaftsIntensity = 1.15f;
+        public float sunShaftsIntensity = 1f;
         public float sunShaftsBlurRadius = 2.5f;
         public float sunShaftsMaxRadius = 0.75f;
         public Color sunColor = Color.white;
-        public Color sunThreshold = new Color(0.87f, 0.74f, 0.65f, 1f);
+        public Color sunThreshold = new Color(0.5f, 0.5f, 0.5f, 1f);
         public bool enableAOE = true;
         public float aoeIntensity = 1f;
         public float aoePowerExponent = 1.8f;
-        public float aoeBias = 0.05f;
+        public float aoeBias = 0f;
         public bool aoeBlurEnabled = true;
         public int aoeBlurRadius = 2;
         public int aoeBlurPasses = 1;
@@ -139,19 +137,15 @@ namespace Studio
 
         public static JToken From(object v)
         {
-            if (v is Vector3) return V3((Vector3)v);
             if (v is Color) return Col((Color)v);
             if (v is Color[]) { var a = new JArray(); foreach (Color c in (Color[])v) a.Add(Col(c)); return a; }
-            if (v is Enum) return Convert.ToInt32(v);
             return JToken.FromObject(v);
         }
 
         public static object To(JToken t, Type type)
         {
-            if (type == typeof(Vector3)) return ToV3(t, Vector3.zero);
             if (type == typeof(Color)) return ToCol(t, Color.white);
             if (type == typeof(Color[])) { var a = (JArray)t; var r = new Color[a.Count]; for (int i = 0; i < a.Count; i++) r[i] = ToCol(a[i], Color.white); return r; }
-            if (type.IsEnum) return Enum.ToObject(type, (int)t);
             return t.ToObject(type);
         }
     }

@@ -1,7 +1,5 @@
 // Stand-in for Studio.Studio: the CharaStudio scene manager (object registry, tree, camera, map, scene files, undo/redo, duplicate).
-using System;
 using System.Collections.Generic;
-using System.IO;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityStandardAssets.ImageEffects;
@@ -29,8 +27,6 @@ namespace Studio
         private int m_Lock;
         private readonly List<StudioCommand> m_History = new List<StudioCommand>();
         private readonly List<StudioCommand> m_Future = new List<StudioCommand>();
-
-        public bool isLocked { get { return m_Lock > 0; } }
 
         /// <summary>Wires the scene parts (called by GameScenes.LoadStudio once they exist).</summary>
         public void Init(TreeNodeCtrl tree, CameraControl cam, Transform root, Light light)
@@ -127,8 +123,6 @@ namespace Studio
             return true;
         }
 
-        public bool SaveScene() { return !string.IsNullOrEmpty(savePath) && sceneInfo.Save(savePath); }
-
         /// <summary>Loads map _no (from Info's map catalog); -1 removes the map. Unknown numbers change nothing.</summary>
         public void AddMap(int _no, bool _close = true, bool _wait = true, bool _coroutine = true)
         {
@@ -178,8 +172,6 @@ namespace Studio
             RenderSettings.ambientIntensity = si.ambientIntensity;
             if (charaLight != null)
             {
-                charaLight.color = si.charaLightColor;
-                charaLight.intensity = si.charaLightIntensity;
                 charaLight.shadows = si.enableShadow ? LightShadows.Soft : LightShadows.None;
             }
             AddMap(si.map, false, false, false);
@@ -221,7 +213,6 @@ namespace Studio
             si.fogColor = RenderSettings.fogColor;
             si.ambientLight = RenderSettings.ambientLight;
             si.ambientIntensity = RenderSettings.ambientIntensity;
-            if (charaLight != null) { si.charaLightColor = charaLight.color; si.charaLightIntensity = charaLight.intensity; }
             if (si.cameraSaveData == null && cameraCtrl != null) si.cameraSaveData = cameraCtrl.Export();
         }
 
@@ -265,9 +256,6 @@ namespace Studio
             try { cmd.Redo(); } finally { m_Lock--; }
             m_History.Add(cmd);
         }
-
-        public int historyCount { get { return m_History.Count; } }
-        public int futureCount { get { return m_Future.Count; } }
 
         private void Push(StudioCommand cmd)
         {

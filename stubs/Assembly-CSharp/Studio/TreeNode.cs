@@ -12,14 +12,11 @@ namespace Studio
         public string m_TextName = "";
         public bool enableAddChild = true;
         public bool enableChangeParent = true;
-        public bool enableDelete = true;
-        public bool enableCopy = true;
         /// <summary>Called with the new state when SetVisible changes visibility.</summary>
         public System.Action<bool> onVisible;
 
         public TreeNodeObject parent { get { return m_Parent; } set { m_Parent = value; } }
         public List<TreeNodeObject> child { get { return m_Child; } }
-        public int childCount { get { return m_Child.Count; } }
         public string textName { get { return m_TextName; } set { m_TextName = value ?? ""; } }
         public bool visible { get { return m_Visible; } set { m_Visible = value; } }
 
@@ -69,11 +66,6 @@ namespace Studio
             ObjectCtrlInfo oci = Studio.GetCtrlInfo(node);
             if (GuideObjectManager.Instance != null)
                 GuideObjectManager.Instance.selectObject = oci != null ? oci.guideObject : null;
-        }
-
-        public void AddSelectNode(TreeNodeObject node)
-        {
-            if (node != null && !hashSelectNode.Contains(node)) hashSelectNode.Add(node);
         }
 
         /// <summary>Moves node under parent (null = root), attaching or detaching the objects behind them.</summary>
