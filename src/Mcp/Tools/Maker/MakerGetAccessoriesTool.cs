@@ -12,7 +12,6 @@ namespace KKMCP.Mcp.Tools.Maker
     internal class MakerGetAccessoriesTool : ITool
     {
         private const int EmptySlotType = 120;
-        private const int ZipmodIdBase = 100000000;
 
         public string Name { get { return "maker_get_accessories"; } }
 
@@ -125,7 +124,7 @@ namespace KKMCP.Mcp.Tools.Maker
             target[field] = id;
             string guid;
             int modId;
-            if (id < ZipmodIdBase || !SideloaderReflection.TryGetGuidAndModId(categoryNo, id, out guid, out modId)) return;
+            if (id < SideloaderReflection.BaseSlotID || !SideloaderReflection.TryGetGuidAndModId(categoryNo, id, out guid, out modId)) return;
             JObject zipmods = target["zipmods"] as JObject;
             if (zipmods == null)
             {

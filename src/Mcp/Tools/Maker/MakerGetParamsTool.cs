@@ -12,7 +12,6 @@ namespace KKMCP.Mcp.Tools.Maker
     /// </summary>
     internal class MakerGetParamsTool : ITool
     {
-        private const int ZipmodIdBase = 100000000;
 
         public string Name { get { return "maker_get_params"; } }
 
@@ -165,7 +164,7 @@ namespace KKMCP.Mcp.Tools.Maker
             target[field] = id;
             string guid;
             int modId;
-            if (id < ZipmodIdBase || !SideloaderReflection.TryGetGuidAndModId(categoryNo, id, out guid, out modId)) return;
+            if (id < SideloaderReflection.BaseSlotID || !SideloaderReflection.TryGetGuidAndModId(categoryNo, id, out guid, out modId)) return;
             JObject zipmods = target["zipmods"] as JObject;
             if (zipmods == null)
             {
