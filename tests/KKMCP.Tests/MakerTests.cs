@@ -89,6 +89,10 @@ namespace KKMCP.Tests
             Assert.All(eyes["perEye"], e => Assert.Equal(1, (int)e["pupilId"]));
             Assert.Equal(new[] { 1f, 0f, 1f, 1f }, F(eyes["perEye"][1]["pupilColor"]));
             Assert.NotEqual(new[] { 1f, 0f, 1f, 1f }, F(eyes["perEye"][0]["pupilColor"]));
+            // the pupils' live materials, as the game shows them
+            UnityEngine.Renderer[] pupils = Singleton<ChaCustom.CustomBase>.Instance.chaCtrl.rendPupil;
+            Assert.Equal(new UnityEngine.Color(1f, 0f, 1f, 1f), pupils[1].sharedMaterial.GetColor("_Color"));
+            Assert.NotEqual(new UnityEngine.Color(1f, 0f, 1f, 1f), pupils[0].sharedMaterial.GetColor("_Color"));
             Assert.Equal(new[] { 0.5f, 0.5f, 0.5f, 1f }, F(eyes["whiteBaseColor"]));
             Assert.Equal(0.3f, (float)eyes["pupilX"], 3);
         }

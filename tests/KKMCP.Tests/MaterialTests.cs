@@ -301,6 +301,13 @@ namespace KKMCP.Tests
         {
             Assert.Contains("KKStandIn/Skin", g.Text("maker_set_chara_material_shader", new { materialName = "c_m_eyeline_down", shaderName = "KKStandIn/Skin" }));
             Assert.Equal("KKStandIn/Skin", (string)Mat("c_m_eyeline_down")["shader"]);
+            // preserveRenderQueue (the default) keeps a clothes material's queue across the swap
+            Func<JToken> top = () => g.Json("maker_get_clothes_mesh", new { kind = 0 })["nodes"].First(n => n["renderer"] != null)["renderer"]["materials"][0];
+            string clothes = (string)top()["material"];
+            g.Text("maker_set_chara_material_render_queue", new { materialName = clothes, renderQueue = 3050 });
+            g.Text("maker_set_chara_material_shader", new { materialName = clothes, shaderName = "Standard" });
+            Assert.Equal("Standard", (string)top()["shader"]);
+            Assert.Equal(3050, (int)top()["renderQueue"]);
         }
 
         [Fact]

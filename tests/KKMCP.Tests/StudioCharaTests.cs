@@ -88,9 +88,13 @@ namespace KKMCP.Tests
         {
             int id = Chara();
             g.Json("studio_set_kinematic_mode", new { objectId = id, mode = "FK" });
+            g.Json("studio_set_bone", new { objectId = id, kind = "fk", boneName = "cf_j_head", rot = new[] { 5, 0, 0 } });
+            string name = "h6-" + Guid.NewGuid().ToString("N");
+            var first = g.Json("studio_save_pose", new { objectId = id, name });
             g.Json("studio_set_bone", new { objectId = id, kind = "fk", boneName = "cf_j_head", rot = new[] { 10, 20, 30 } });
-            var saved = g.Json("studio_save_pose", new { objectId = id, name = "h6-" + Guid.NewGuid().ToString("N") });
+            var saved = g.Json("studio_save_pose", new { objectId = id, name });
             Assert.True((bool)saved["exists"]);
+            Assert.NotEqual((string)first["path"], (string)saved["path"]);
             Assert.Contains(Path.Combine("UserData", "studio", "pose"), (string)saved["path"]);
 
             g.Json("studio_set_bone", new { objectId = id, kind = "fk", boneName = "cf_j_head", rot = new[] { 0, 0, 0 } });
@@ -98,6 +102,8 @@ namespace KKMCP.Tests
             Assert.StartsWith("Pose loaded", Msg("studio_load_pose", new { objectId = id, path = (string)saved["path"] }));
             Assert.Equal(new[] { 10.0, 20.0, 30.0 }, V(Bone(id, "cf_j_head")["rot"]));
             Assert.Equal("FK", (string)g.Json("studio_get_kinematic_state", new { objectId = id })["mode"]);
+            Msg("studio_load_pose", new { objectId = id, path = (string)first["path"] });
+            Assert.Equal(new[] { 5.0, 0.0, 0.0 }, V(Bone(id, "cf_j_head")["rot"]));
             // a character card is not a pose
             Assert.Contains("PauseCtrl.Load returned false", g.Error("studio_load_pose", new { objectId = id, path = Card("female") }));
         }

@@ -250,6 +250,12 @@ namespace KKMCP.Tests
             int folder = Id("studio_add_folder");
             g.Json("studio_rename_node", new { objectId = folder, name = "Props" });
             Assert.Equal("Props", (string)Node(folder)["name"]);
+            int item = Item(1, 0, 0), light = Id("studio_add_light", new { lightType = 1 });
+            g.Json("studio_rename_node", new { objectId = item, name = "Back wall" });
+            g.Json("studio_rename_node", new { objectId = light, name = "Key light" });
+            Assert.Equal("Back wall", (string)Node(item)["name"]);
+            Assert.Equal("Key light", (string)Info(light)["name"]);
+            Assert.Equal("Chair", (string)Info(item)["itemDetail"]["itemName"]);
         }
 
         [Fact]

@@ -219,21 +219,25 @@ public partial class ChaControl : ChaInfo
         customMatFace.SetTexture("_NoseTex", StandInAssets.Tex("nose_" + fileFace.noseId.ToString("00")));
     }
 
-    public void ChangeSettingEye(bool _updateTex, bool _updateColor, bool _updateLayout)
+    /// <summary>Flags: the pupil texture, the gradation texture, the colours (with the gradation values and the layout).</summary>
+    public void ChangeSettingEye(bool _updateEyeTex, bool _updateGradTex, bool _updateColor)
     {
-        for (byte lr = 0; lr < 2; lr++) ChangeSettingEye(lr, _updateTex, _updateColor, _updateLayout);
+        for (byte lr = 0; lr < 2; lr++) ChangeSettingEye(lr, _updateEyeTex, _updateGradTex, _updateColor);
     }
 
-    public void ChangeSettingEye(byte lr, bool _updateTex, bool _updateColor, bool _updateLayout)
+    public void ChangeSettingEye(byte lr, bool _updateEyeTex, bool _updateGradTex, bool _updateColor)
     {
         if (lr > 1) throw new ArgumentOutOfRangeException("lr", "eye index must be 0 (left) or 1 (right).");
         ChaFileFace.PupilInfo p = fileFace.pupil[lr];
         Renderer r = rendPupil[lr];
-        if (_updateTex)
+        if (_updateEyeTex)
         {
             Part(ChaListDefine.CategoryNo.mt_eye, ref p.id, "pupil" + lr);
-            Part(ChaListDefine.CategoryNo.mt_eye_gradation, ref p.gradMaskId, "gradation" + lr);
             SetTex(r, "_MainTex", "hitomi_" + p.id.ToString("00"));
+        }
+        if (_updateGradTex)
+        {
+            Part(ChaListDefine.CategoryNo.mt_eye_gradation, ref p.gradMaskId, "gradation" + lr);
             SetTex(r, "_GradTex", "hitomi_grad_" + p.gradMaskId.ToString("00"));
         }
         if (_updateColor)
@@ -243,9 +247,6 @@ public partial class ChaControl : ChaInfo
             SetFloat(r, "_GradBlend", p.gradBlend);
             SetFloat(r, "_GradOffsetY", p.gradOffsetY);
             SetFloat(r, "_GradScale", p.gradScale);
-        }
-        if (_updateLayout)
-        {
             SetFloat(r, "_OffsetX", fileFace.pupilX);
             SetFloat(r, "_OffsetY", fileFace.pupilY);
             SetFloat(r, "_ScaleX", fileFace.pupilWidth);

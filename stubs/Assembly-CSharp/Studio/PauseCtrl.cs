@@ -16,7 +16,7 @@ namespace Studio
             get { return Path.GetFullPath(Path.Combine(Path.Combine(Path.Combine(Application.dataPath, ".."), "UserData"), Path.Combine("studio", "pose"))); }
         }
 
-        /// <summary>Writes the character's pose as &lt;pose dir&gt;/&lt;name&gt;.png.</summary>
+        /// <summary>Writes the character's pose as a new file &lt;pose dir&gt;/&lt;name&gt;_&lt;timestamp&gt;.png; the name stays inside the file.</summary>
         public static void Save(OCIChar _ociChar, string _name)
         {
             if (_ociChar == null || string.IsNullOrEmpty(_name)) return;
@@ -24,7 +24,7 @@ namespace Studio
             var o = new JObject { ["name"] = _name, ["sex"] = _ociChar.oiCharInfo.sex, ["pose"] = _ociChar.SaveState(false) };
             byte[] png = StudioAssets.Thumbnail(new Color(0.3f, 0.3f, 0.35f, 1f), 64, 64);
             byte[] body = Encoding.UTF8.GetBytes(FileMarker + o.ToString(Newtonsoft.Json.Formatting.None));
-            using (var fs = new FileStream(Path.Combine(poseDirectory, _name + ".png"), FileMode.Create, FileAccess.Write))
+            using (var fs = new FileStream(Path.Combine(poseDirectory, _name + "_" + DateTime.Now.ToString("yyyy_MMdd_HHmm_ss_fff") + ".png"), FileMode.Create, FileAccess.Write))
             {
                 fs.Write(png, 0, png.Length);
                 fs.Write(body, 0, body.Length);

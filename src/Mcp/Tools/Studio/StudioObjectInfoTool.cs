@@ -231,6 +231,8 @@ namespace KKMCP.Mcp.Tools.Studio
 
         internal static string GetObjectName(ObjectCtrlInfo oci)
         {
+            if (oci.treeNodeObject != null && !string.IsNullOrEmpty(oci.treeNodeObject.textName))
+                return oci.treeNodeObject.textName;
             try
             {
                 OCIChar chara = oci as OCIChar;

@@ -121,8 +121,13 @@ namespace KKMCP.Mcp.Tools.Maker.Extensions.MaterialEditor.Internal
         {
             EnsureProbed();
             if (_setShader == null) throw new Exception("MaterialAPI.SetShader(GameObject,string,string,bool) not found.");
+            int? renderQueue = preserveRenderQueue ? RenderQueueOf(root, materialName, origin) : null;
             if (MakerMaterialEditorPersistence.TryShader(root, materialName, origin, shaderName))
+            {
+                if (renderQueue.HasValue)
+                    MakerMaterialEditorPersistence.TryRenderQueue(root, materialName, origin, renderQueue.Value);
                 return true;
+            }
             return FanOut(root, materialName, origin,
                 host => (bool)_setShader.Invoke(null, new object[] { host, materialName, shaderName, preserveRenderQueue }));
         }
@@ -184,6 +189,14 @@ namespace KKMCP.Mcp.Tools.Maker.Extensions.MaterialEditor.Internal
                 }
             }
             return hosts;
+        }
+
+        private static int? RenderQueueOf(GameObject root, string materialName, string origin)
+        {
+            foreach (var host in ResolveMaterialHosts(root, materialName, origin))
+                foreach (var m in host.GetComponent<Renderer>().sharedMaterials)
+                    if (m != null && FormatName(m.name) == materialName) return m.renderQueue;
+            return null;
         }
 
         private static string FormatName(string name)
