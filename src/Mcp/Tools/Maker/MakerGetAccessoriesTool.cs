@@ -64,12 +64,12 @@ namespace KKMCP.Mcp.Tools.Maker
                     continue;
                 }
                 used++;
-                PutId(obj, "id", ci.id, ci.type);
+                MakerGetParamsTool.PutId(obj, "id", ci.id, ci.type);
                 obj["parentKey"] = ci.parentKey ?? "";
                 if (ci.color != null)
                 {
                     JArray colors = new JArray();
-                    for (int c = 0; c < ci.color.Length; c++) colors.Add(Col(ci.color[c]));
+                    for (int c = 0; c < ci.color.Length; c++) colors.Add(MakerGetParamsTool.Col(ci.color[c]));
                     obj["colors"] = colors;
                 }
                 if (ci.addMove != null && ci.addMove.Rank == 2)
@@ -104,34 +104,11 @@ namespace KKMCP.Mcp.Tools.Maker
             };
         }
 
-        private static JArray Col(Color c)
-        {
-            JArray arr = new JArray();
-            foreach (float f in MakerContext.ColorToArray(c)) arr.Add(f);
-            return arr;
-        }
-
         private static JArray Vec(Vector3 v)
         {
             JArray a = new JArray();
             a.Add(v.x); a.Add(v.y); a.Add(v.z);
             return a;
-        }
-
-        /// <summary>field = id; for a Sideloader id also zipmods[field] = {guid, modId}.</summary>
-        private static void PutId(JObject target, string field, int id, int categoryNo)
-        {
-            target[field] = id;
-            string guid;
-            int modId;
-            if (id < SideloaderReflection.BaseSlotID || !SideloaderReflection.TryGetGuidAndModId(categoryNo, id, out guid, out modId)) return;
-            JObject zipmods = target["zipmods"] as JObject;
-            if (zipmods == null)
-            {
-                zipmods = new JObject();
-                target["zipmods"] = zipmods;
-            }
-            zipmods[field] = new JObject { ["guid"] = guid, ["modId"] = modId };
         }
     }
 }

@@ -151,7 +151,7 @@ namespace KKMCP.Mcp.Tools.Maker
             return arr;
         }
 
-        private static JArray Col(Color c)
+        internal static JArray Col(Color c)
         {
             JArray arr = new JArray();
             foreach (float f in MakerContext.ColorToArray(c)) arr.Add(f);
@@ -159,7 +159,7 @@ namespace KKMCP.Mcp.Tools.Maker
         }
 
         /// <summary>field = id; for a Sideloader id also zipmods[field] = {guid, modId}.</summary>
-        private static void PutId(JObject target, string field, int id, int categoryNo)
+        internal static void PutId(JObject target, string field, int id, int categoryNo)
         {
             target[field] = id;
             string guid;
