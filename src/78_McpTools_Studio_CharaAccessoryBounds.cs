@@ -127,7 +127,7 @@ namespace KKMCP.Mcp.Tools.Studio
             for (int i = 0; i < renderers.Length; i++)
             {
                 Renderer r = renderers[i];
-                if (r == null) continue;
+                if (r == null || !r.enabled || !r.gameObject.activeInHierarchy) continue;
                 rendererCount++;
                 if (!first) { combined = r.bounds; first = true; }
                 else combined.Encapsulate(r.bounds);
