@@ -214,7 +214,7 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Timeline.Internal
             string matchedKey = null;
             foreach (DictionaryEntry entry in rendererDict)
             {
-                var key = entry.Key != null ? entry.Key.ToString() : "";
+                var key = entry.Key is UnityEngine.Object keyObj ? keyObj.name : (entry.Key != null ? entry.Key.ToString() : "");
                 if (string.IsNullOrEmpty(key)) continue;
                 var trailing = key.IndexOf('/') >= 0
                     ? key.Substring(key.LastIndexOf('/') + 1)
