@@ -171,9 +171,10 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Timeline.Internal
                 object interp = entry.Value;
                 if (interp == null) { trash.Add(entry.Key); continue; }
                 var ociField = TimelineReflection.InterpOci;
-                global::Studio.ObjectCtrlInfo ownerOci = ociField != null
-                    ? ociField.GetValue(interp) as global::Studio.ObjectCtrlInfo : null;
-                if (ownerOci == null || ownerOci.objectInfo == null) { trash.Add(entry.Key); continue; }
+                if (ociField == null) continue;
+                global::Studio.ObjectCtrlInfo ownerOci = ociField.GetValue(interp) as global::Studio.ObjectCtrlInfo;
+                if (ownerOci == null) continue;
+                if (ownerOci.objectInfo == null) { trash.Add(entry.Key); continue; }
                 global::Studio.ObjectCtrlInfo live;
                 if (!studio.dicObjectCtrl.TryGetValue(ownerOci.objectInfo.dicKey, out live) || live != ownerOci)
                     trash.Add(entry.Key);
