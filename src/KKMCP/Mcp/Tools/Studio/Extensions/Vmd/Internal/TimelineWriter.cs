@@ -171,10 +171,12 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Vmd.Internal
                 }
 
                 // The signed VMD position offset is added on top of the
-                // bone's current localPosition. KKPE's dirty-bone entry is
+                // bone's rest localPosition (the originalPosition of KKPE's
+                // dirty-bone entry). KKPE's dirty-bone entry is
                 // updated per sample with the values written to the bone.
                 object transformData = GetOrCreateTransformData(dirtyBones, bone);
-                Vector3 restLocalPosition = bone.localPosition;
+                object originalPosition = CharaDetailReflection.GetFieldOrProp(transformData, "originalPosition");
+                Vector3 restLocalPosition = originalPosition is Vector3 ? (Vector3)originalPosition : bone.localPosition;
 
                 // Fast-path keyframe write: append directly to the concrete
                 // interpolable's Keyframes dictionary instead of going
