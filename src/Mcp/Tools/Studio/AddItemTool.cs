@@ -205,7 +205,16 @@ namespace KKMCP.Mcp.Tools.Studio
             // Optional parenting
             if (parentId.HasValue)
             {
-                SetObjectParent(ociItem, parentId.Value, parentBone);
+                try
+                {
+                    SetObjectParent(ociItem, parentId.Value, parentBone);
+                }
+                catch
+                {
+                    // Remove the just-added item so a failed parenting leaves no orphan in the scene.
+                    Singleton<global::Studio.Studio>.Instance.m_TreeNodeCtrl.DeleteNode(ociItem.treeNodeObject);
+                    throw;
+                }
             }
 
             return new AddResult
