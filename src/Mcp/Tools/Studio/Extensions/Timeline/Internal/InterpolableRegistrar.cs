@@ -446,7 +446,7 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Timeline.Internal
                 else if (!string.IsNullOrEmpty(boneName))
                 {
                     string paramBoneName = GetInterpolableParameterBoneName(interp);
-                    match = (paramBoneName == boneName);
+                    match = (NormalizeBoneName(paramBoneName) == NormalizeBoneName(boneName));
                 }
                 else
                 {
@@ -622,7 +622,7 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Timeline.Internal
                     else if (!string.IsNullOrEmpty(boneName))
                     {
                         string paramBoneName = GetInterpolableParameterBoneName(interp);
-                        if (paramBoneName == boneName) return idx;
+                        if (NormalizeBoneName(paramBoneName) == NormalizeBoneName(boneName)) return idx;
                         matchNoParam = idx;
                     }
                     else
@@ -676,6 +676,14 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Timeline.Internal
                 i++;
             }
             return null;
+        }
+
+        public static string NormalizeBoneName(string name)
+        {
+            if (name == null) return null;
+            if (name.Contains("/")) { string[] parts = name.Split('/'); name = parts[parts.Length - 1]; }
+            if (name.EndsWith("(work)")) name = name.Substring(0, name.Length - 6);
+            return name;
         }
 
         public static int NextDictKey(IDictionary dict)
