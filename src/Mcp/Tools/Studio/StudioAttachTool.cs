@@ -199,19 +199,21 @@ namespace KKMCP.Mcp.Tools.Studio
 
             // Make the OCI's transform follow the bone if one was requested.
             bool boneAttached = false;
-            if (boneTransform != null
-                && childOci.guideObject != null
+            if (childOci.guideObject != null
                 && childOci.guideObject.transformTarget != null)
             {
                 Component target = childOci.guideObject.transformTarget;
-                // Defensive cleanup: if a previous attach left a
-                // BoneAttachComponent on the same transform, replace it.
+                // If a previous attach left a BoneAttachComponent on the same
+                // transform, remove it (and replace it when a bone is given).
                 BoneAttachComponent existing = target.GetComponent<BoneAttachComponent>();
                 if (existing != null)
                     UnityEngine.Object.Destroy(existing);
-                BoneAttachComponent attachLink = target.gameObject.AddComponent<BoneAttachComponent>();
-                attachLink.boneTransform = boneTransform;
-                boneAttached = true;
+                if (boneTransform != null)
+                {
+                    BoneAttachComponent attachLink = target.gameObject.AddComponent<BoneAttachComponent>();
+                    attachLink.boneTransform = boneTransform;
+                    boneAttached = true;
+                }
             }
 
             JObject resultValue = new JObject();
