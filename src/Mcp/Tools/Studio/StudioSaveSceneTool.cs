@@ -124,6 +124,7 @@ namespace KKMCP.Mcp.Tools.Studio
             {
                 try { s.sceneInfo.cameraSaveData = s.m_CameraCtrl.Export(); } catch { }
             }
+            bool existedBefore = File.Exists(path);
             try
             {
                 if (!s.sceneInfo.Save(path))
@@ -135,7 +136,7 @@ namespace KKMCP.Mcp.Tools.Studio
             {
                 try
                 {
-                    if (File.Exists(path))
+                    if (!existedBefore && File.Exists(path))
                     {
                         File.Delete(path);
                     }
