@@ -181,7 +181,7 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Timeline.Internal
             if (wantBone)
             {
                 string bone = ReadParameterBoneName(param);
-                if (bone != boneName) return false;
+                if (InterpolableRegistrar.NormalizeBoneName(bone) != InterpolableRegistrar.NormalizeBoneName(boneName)) return false;
             }
 
             return true;
