@@ -137,7 +137,16 @@ namespace KKMCP.Mcp.Tools.Studio
             {
                 // Reuse studio_attach's Reparent() so the parent-assignment code
                 // path is identical to the manual studio_attach tool call.
-                StudioAttachTool.Reparent(dicKey, parentId.Value, null, "studio_load_chara");
+                try
+                {
+                    StudioAttachTool.Reparent(dicKey, parentId.Value, null, "studio_load_chara");
+                }
+                catch
+                {
+                    // Remove the just-loaded chara so a failed parenting leaves no orphan in the scene.
+                    Singleton<global::Studio.Studio>.Instance.m_TreeNodeCtrl.DeleteNode(spawned.treeNodeObject);
+                    throw;
+                }
             }
             return dicKey;
         }
