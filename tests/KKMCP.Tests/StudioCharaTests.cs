@@ -269,6 +269,9 @@ namespace KKMCP.Tests
             int id = Chara();
             string missing = Path.Combine(g.Root, "no-such.png");
             Assert.Contains("file not found", g.Error("studio_load_chara", new { path = missing }));
+            int nodes = g.Json("tree")["nodes"].SelectTokens("$..id").Count();
+            Assert.Contains("parent object 99999 not found", g.Error("studio_load_chara", new { path = Card("female"), parentId = 99999 }));
+            Assert.Equal(nodes, g.Json("tree")["nodes"].SelectTokens("$..id").Count());
             Assert.Contains("file not found", g.Error("studio_load_pose", new { objectId = id, path = missing }));
             Assert.Contains("path does not exist", g.Error("studio_chara_replace", new { objectId = id, path = missing }));
             Assert.Contains("path does not exist", g.Error("studio_chara_load_coordinate", new { objectId = id, path = missing }));

@@ -22,6 +22,7 @@ namespace KKMCP.Tests
         private int Id(string tool, object args = null) => (int)g.Json(tool, args)["objectId"];
         private JObject Info(int id) => g.Json("studio_object_info", new { objectId = id });
         private JObject Node(int id) => g.Json("tree")["nodes"].SelectTokens("$..[?(@.id == " + id + ")]").Cast<JObject>().Single();
+        private int Nodes() => g.Json("tree")["nodes"].SelectTokens("$..id").Count();
         private int Chara() => Id("studio_load_chara", new { path = Path.Combine(g.Root, "UserData/chara/female/sample_female.png") });
         private static float[] V(JToken t) => t.Select(x => (float)x).ToArray();
         private static void Near(float[] want, JToken got) { var v = V(got); for (int i = 0; i < 3; i++) Assert.InRange(v[i], want[i] - 1e-3f, want[i] + 1e-3f); }
@@ -86,10 +87,12 @@ namespace KKMCP.Tests
             int chara = Chara();
             int onBone = Item(0, 0, 0, new { parentId = chara, parentBone = "cf_j_hand_R" });
             Assert.Equal(chara, (int)Info(onBone)["parentId"]);
+            int nodes = Nodes();
             Assert.Contains("requires 'parentId'", g.Error("add_item", new { group = 0, category = 0, itemId = 0, parentBone = "cf_j_hand_R" }));
             Assert.Contains("reference a character", g.Error("add_item", new { group = 0, category = 0, itemId = 0, parentId = folder, parentBone = "cf_j_hand_R" }));
             Assert.Contains("bone 'no_bone' not found", g.Error("add_item", new { group = 0, category = 0, itemId = 0, parentId = chara, parentBone = "no_bone" }));
             Assert.Contains("parent object not found", g.Error("add_item", new { group = 0, category = 0, itemId = 0, parentId = 99999 }));
+            Assert.Equal(nodes, Nodes()); // a failed parenting leaves no item behind
             Assert.Contains("'itemId' is required", g.Error("add_item", new { group = 0, category = 0 }));
         }
 
@@ -192,6 +195,10 @@ namespace KKMCP.Tests
             Frames();
             g.Json("studio_detach", new { objectId = b });
             Near(new[] { hand[0] + 2f, hand[1], hand[2] }, Info(b)["transform"]["pos"]);
+            // attached again without a bone, it stops following the old one
+            int c = Item(0, 0, 0, new { parentId = chara, parentBone = "cf_j_hand_R" });
+            Assert.False((bool)g.Json("studio_attach", new { childId = c, parentId = Id("studio_add_folder") })["boneAttached"]);
+            Assert.False((bool)g.Json("studio_detach", new { objectId = c })["boneAttachRemoved"]);
         }
 
         [Fact]

@@ -144,9 +144,12 @@ namespace KKMCP.Tests
             foreach (int shape in new[] { 3, 4 })
                 g.Json("studio_timeline_register_interpolable", new { owner = "KKPE", id = "lastBlendShape", objectId = chara, rendererName = "o_head", blendShapeIndex = shape });
             int otherIndex = (int)g.Json("studio_timeline_register_interpolable", new { owner = "KKPE", id = "boneRot", objectId = other, boneName = "cf_j_hand_R" })["index"];
+            // a "(work)" suffix or a path prefix names the same bone
+            Assert.False((bool)g.Json("studio_timeline_register_interpolable", new { owner = "KKPE", id = "boneRot", objectId = chara, boneName = "cf_j_hand_L(work)" })["newlyCreated"]);
 
             Func<object, JObject> get = sel => g.Json("studio_timeline_get_keyframes", sel);
             Assert.Equal("Bone Rotation (cf_j_hand_R)", (string)get(new { name = "boneRot", ownerObjectId = chara, boneName = "cf_j_hand_R" })["name"]);
+            Assert.Equal("Bone Rotation (cf_j_hand_R)", (string)get(new { name = "boneRot", ownerObjectId = chara, boneName = "cf_j_arm00_R/cf_j_hand_R" })["name"]);
             Assert.Equal(chara, (int)get(new { name = "Bone Rotation (cf_j_hand_L)", ownerObjectId = chara })["ownerObjectId"]);
             Assert.Equal(other, (int)get(new { name = "boneRot", ownerObjectId = other })["ownerObjectId"]);
             Assert.Equal(otherIndex, (int)get(new { interpolableIndex = otherIndex, name = "nothing-by-this-name" })["index"]);
@@ -255,6 +258,9 @@ namespace KKMCP.Tests
             Near(rot.Single()["time"], 0.5);
             Near(rot.Single()["value"], -0.5, 0.5, -0.5, 0.5);
             Near(Keys(id, "Bone Position (cf_j_hips)").Single()["value"], -0.1, 0.95 + 0.2, -0.3);
+            // a second bake starts again from the rest pose
+            g.Json("studio_vmd_to_timeline", new { objectId = id, vmdPath = path });
+            Near(Keys(id, "Bone Position (cf_j_hips)").Single()["value"], -0.1, 0.95 + 0.2, -0.3);
 
             Assert.Contains("VMD file not found", g.Error("studio_vmd_to_timeline", new { objectId = id, vmdPath = Path.Combine(g.Root, "missing.vmd") }));
             Assert.Contains("not an OCIChar", g.Error("studio_vmd_to_timeline", new { objectId = TimelineTests.Item(g), vmdPath = path }));
@@ -309,12 +315,15 @@ namespace KKMCP.Tests
                 new[] { (60, -20f, new float[] { 10, 20, 30 }, new float[] { 0, (float)(Math.PI / 2), 0 }, 40) });
             JObject r = g.Json("studio_vmd_camera_to_timeline", new { vmdPath = path, positionScale = 0.1, distanceScale = 0.1, frameOffsetSec = 7 });
             Assert.Equal(4, (int)r["writtenKeyframes"]);
-            JArray all = (JArray)g.Json("studio_timeline_list_all_keyframes", new { nameFilter = "Camera" })["interpolables"];
-            Func<string, JToken> at9 = n => all.Single(i => (string)i["name"] == n)["keyframes"].Single(k => Math.Abs((double)k["time"] - 9) < 1e-3)["value"];
+            Func<string, JToken> at9 = n => ((JArray)g.Json("studio_timeline_list_all_keyframes", new { nameFilter = "Camera" })["interpolables"]).Single(i => (string)i["name"] == n)["keyframes"].Single(k => Math.Abs((double)k["time"] - 9) < 1e-3)["value"];
             Near(at9("Camera Origin Position"), -1, 2, -3);
             Near(at9("Camera Origin Rotation"), 0, 90, 0);
             Near(at9("Camera Zoom"), -2);
             Near(at9("Camera FOV"), 40);
+            // replacing a chara keeps these interpolables, which belong to no object
+            int chara = TimelineTests.Chara(g);
+            g.Json("studio_chara_replace", new { objectId = chara, path = Path.Combine(g.Root, "UserData", "chara", "male", "sample_male.png"), sex = "male" });
+            Near(at9("Camera Zoom"), -2);
         }
 
         private static void Near(JToken actual, params double[] expected) => TimelineTests.Near(actual, expected);
