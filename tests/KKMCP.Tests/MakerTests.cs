@@ -6,7 +6,7 @@ using Xunit;
 
 namespace KKMCP.Tests
 {
-    /// <summary>Character Maker tools (issue 8) on the stand-in Maker character.</summary>
+    /// <summary>Character Maker tools on the stand-in Maker character.</summary>
     [Collection("game")]
     public class MakerTests
     {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace KKMCP.Tests
 {
-    /// <summary>Helpers shared by the mod tool tests (issues 11 and 12).</summary>
+    /// <summary>Helpers shared by the mod tool tests.</summary>
     internal static class ModHelp
     {
         public static int Chara(this GameFixture g) =>

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace KKMCP.Tests
 {
-    /// <summary>Studio characters (issue 6): cards, animation, poses, bones, face, details, clothes, accessories.</summary>
+    /// <summary>Studio characters: cards, animation, poses, bones, face, details, clothes, accessories.</summary>
     [Collection("game")]
     public class StudioCharaTests
     {
@@ -24,7 +24,7 @@ namespace KKMCP.Tests
         private JObject Bone(int id, string name) => (JObject)g.Json("studio_list_bones", new { objectId = id, nameFilter = name })
             .SelectToken("$..[?(@.name == '" + name + "')]");
         private static double[] V(JToken t) => t.Select(x => Math.Round((double)x, 3)).ToArray();
-        private string TempDir() { var d = Path.Combine(g.Root, "h6-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(d); return d; }
+        private string TempDir() { var d = Path.Combine(g.Root, "chara-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(d); return d; }
 
         [Fact]
         public void SavedCardLoadsBackWithItsChanges()
@@ -89,7 +89,7 @@ namespace KKMCP.Tests
             int id = Chara();
             g.Json("studio_set_kinematic_mode", new { objectId = id, mode = "FK" });
             g.Json("studio_set_bone", new { objectId = id, kind = "fk", boneName = "cf_j_head", rot = new[] { 5, 0, 0 } });
-            string name = "h6-" + Guid.NewGuid().ToString("N");
+            string name = "pose-" + Guid.NewGuid().ToString("N");
             var first = g.Json("studio_save_pose", new { objectId = id, name });
             g.Json("studio_set_bone", new { objectId = id, kind = "fk", boneName = "cf_j_head", rot = new[] { 10, 20, 30 } });
             var saved = g.Json("studio_save_pose", new { objectId = id, name });

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace KKMCP.Tests
 {
-    /// <summary>Studio camera, map, lights, effects, scene files and screenshot (issue 7), through MCP.</summary>
+    /// <summary>Studio camera, map, lights, effects, scene files and screenshot, through MCP.</summary>
     [Collection("game")]
     public class StudioEnvTests
     {
