@@ -87,7 +87,7 @@ namespace KKMCP.Mcp.Tools.Maker
             return MakerContext.SuccessResult(text);
         }
 
-        // ADR-022 section 4: ChaFileDefine.ClothesKind -> ChaListDefine.CategoryNo.clothes
+        // ChaFileDefine.ClothesKind -> ChaListDefine.CategoryNo.clothes
         // (top=105 bot=106 bra=107 shorts=108 gloves=109 panst=110 socks=111
         // shoesInner=112; shoesOuter shares the shoesInner category).
         private static readonly int[] KindToCategory = new int[] { 105, 106, 107, 108, 109, 110, 111, 112, 112 };
@@ -126,7 +126,7 @@ namespace KKMCP.Mcp.Tools.Maker
             int sub3 = GetIntOr(args, "subId03", curSub3);
             bool force = args["force"] != null && args["force"].Type != JTokenType.Null && args["force"].Value<bool>();
 
-            // Sideloader guid+originalId resolution (ADR-022 section 5). The wire id of a
+            // Sideloader guid+originalId resolution. The wire id of a
             // mod clothes part is unstable; the guid-keyed translation table returns
             // the session's runtime id.
             int category = kind < KindToCategory.Length ? KindToCategory[kind] : -1;

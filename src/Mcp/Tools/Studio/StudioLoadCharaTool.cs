@@ -8,7 +8,7 @@ using Studio;
 namespace KKMCP.Mcp.Tools.Studio
 {
     /// <summary>
-    /// Phase F tool: load a character card (.png) into the current Studio
+    /// Load a character card (.png) into the current Studio
     /// scene via AddObjectFemale.Add / AddObjectMale.Add. Returns the new
     /// character's dicKey; optionally parents it under an existing object via
     /// the StudioAttachTool.Reparent path (same code the studio_attach tool

@@ -8,7 +8,7 @@ using Studio;
 namespace KKMCP.Mcp.Tools.Studio
 {
     /// <summary>
-    /// Phase F tool: load a Studio scene .png into the current workspace.
+    /// Load a Studio scene .png into the current workspace.
     /// Two modes share one tool:
     ///  - additive=false (default) — Studio.LoadScene(path) replaces the scene
     ///  - additive=true            — Studio.ImportScene(path) merges

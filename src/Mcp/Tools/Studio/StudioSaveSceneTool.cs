@@ -9,7 +9,7 @@ using Studio;
 namespace KKMCP.Mcp.Tools.Studio
 {
     /// <summary>
-    /// Phase F tool: save the current Studio scene to an absolute .png path via
+    /// Save the current Studio scene to an absolute .png path via
     /// SceneInfo.Save. Optionally updates the Studio save-path field.
     /// </summary>
     internal class StudioSaveSceneTool : ITool

@@ -7,7 +7,7 @@ using Studio;
 namespace KKMCP.Mcp.Tools.Studio
 {
     /// <summary>
-    /// Phase G tool: add a light to the current Studio scene via
+    /// Add a light to the current Studio scene via
     /// AddObjectLight.Add(lightType). Returns the new OCILight's dicKey.
     /// </summary>
     internal class StudioAddLightTool : ITool
@@ -74,7 +74,7 @@ namespace KKMCP.Mcp.Tools.Studio
     }
 
     /// <summary>
-    /// Phase G tool: add an empty folder object to the current Studio scene.
+    /// Add an empty folder object to the current Studio scene.
     /// Folders group characters and sub-objects.
     /// </summary>
     internal class StudioAddFolderTool : ITool
@@ -114,7 +114,7 @@ namespace KKMCP.Mcp.Tools.Studio
     }
 
     /// <summary>
-    /// Phase G tool: add a camera object to the current Studio scene, in
+    /// Add a camera object to the current Studio scene, in
     /// addition to the built-in main camera rig.
     /// </summary>
     internal class StudioAddCameraTool : ITool

@@ -7,7 +7,7 @@ using Studio;
 namespace KKMCP.Mcp.Tools.Studio
 {
     /// <summary>
-    /// Phase G tool: apply a pose/animation clip to a Studio character via
+    /// Apply a pose/animation clip to a Studio character via
     /// OCIChar.LoadAnime(group, category, no, normalizedTime). The (group,
     /// category, no) triple comes from Studio's Anime catalog. normalizedTime
     /// defaults to 0 (start of clip).

@@ -7,7 +7,7 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Vmd
 {
     /// <summary>
     /// studio_vmd_info
-    /// Phase A of the VMD → Studio Timeline pipeline. Pure file-read: parses
+    /// First step of the VMD → Studio Timeline pipeline. Pure file-read: parses
     /// a .vmd and reports frame counts + duration without touching the game
     /// state. No Studio-mode check — vmd parsing works even at the title
     /// screen so the agent can pre-validate a file before launching Studio.

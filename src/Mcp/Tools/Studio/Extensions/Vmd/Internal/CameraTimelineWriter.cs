@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace KKMCP.Mcp.Tools.Studio.Extensions.Vmd.Internal
 {
-    // Phase G — Write 4 parallel camera interpolables + paired keyframes via
+    // Write 4 parallel camera interpolables + paired keyframes via
     // Timeline.AddKeyframeCapture (which reads current Studio camera state).
     //
     // Strategy: look up or register all 4 interpolables UPFRONT. Then loop

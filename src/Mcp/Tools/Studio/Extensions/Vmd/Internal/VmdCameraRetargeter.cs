@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace KKMCP.Mcp.Tools.Studio.Extensions.Vmd.Internal
 {
-    // Phase G — Convert VMD camera frames into Studio Camera Origin + FOV samples.
+    // Convert VMD camera frames into Studio Camera Origin + FOV samples.
     //
     // VMD camera semantics:
     //   position   = world look-at target

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace KKMCP.Mcp.Tools.Studio.Extensions.Vmd.Internal
 {
-    // Phase E — Convert VMD morph frames into per-MMD-blendshape keyframe
+    // Convert VMD morph frames into per-MMD-blendshape keyframe
     // sequences for Timeline registration.
     //
     // VMD morph semantics: a single named morph drives weight 0..1 over time.
