@@ -111,13 +111,13 @@ namespace KKMCP.Mcp.Tools.Maker
                 if (categoryNo == 105
                     && MakerContext.IsOnePieceTop(lib))
                     item["onePiece"] = true;
-                string sidecarGuid; int sidecarModId;
+                string guid; int modId;
                 if (idInt >= 100000000
                     && SideloaderReflection.TryGetGuidAndModId(categoryNo, idInt,
-                                                               out sidecarGuid, out sidecarModId))
+                                                               out guid, out modId))
                 {
-                    item["guid"] = sidecarGuid;
-                    item["modId"] = sidecarModId;
+                    item["guid"] = guid;
+                    item["modId"] = modId;
                 }
                 parts.Add(item);
             }

@@ -102,16 +102,16 @@ namespace KKMCP.Mcp.Tools.Maker
 
             var changed = new List<string>();
 
-            bool wantsTypeOrId = args["type"] != null && args["type"].Type != JTokenType.Null;
-            bool wantsIdOnly = args["id"] != null && args["id"].Type != JTokenType.Null;
+            bool wantsType = args["type"] != null && args["type"].Type != JTokenType.Null;
+            bool wantsId = args["id"] != null && args["id"].Type != JTokenType.Null;
             bool wantsParent = args["parentKey"] != null && args["parentKey"].Type != JTokenType.Null;
             bool wantsColors = args["colors"] is JArray;
             bool wantsMove = args["adjustments"] is JArray;
 
-            if (wantsTypeOrId || wantsIdOnly)
+            if (wantsType || wantsId)
             {
-                int type = wantsTypeOrId ? args["type"].Value<int>() : ci.type;
-                int id = wantsIdOnly ? args["id"].Value<int>() : ci.id;
+                int type = wantsType ? args["type"].Value<int>() : ci.type;
+                int id = wantsId ? args["id"].Value<int>() : ci.id;
                 var guid = args["guid"] != null && args["guid"].Type != JTokenType.Null ? args["guid"].Value<string>() : null;
                 if (!string.IsNullOrEmpty(guid))
                 {

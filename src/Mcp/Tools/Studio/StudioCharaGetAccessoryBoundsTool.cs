@@ -121,7 +121,7 @@ namespace KKMCP.Mcp.Tools.Studio
             if (renderers == null || renderers.Length == 0) return Empty(objectId, slot, "no renderers");
 
             // Encapsulate all renderer world-bounds.
-            bool first = false;
+            bool hasBounds = false;
             Bounds combined = new Bounds();
             int rendererCount = 0;
             for (int i = 0; i < renderers.Length; i++)
@@ -129,10 +129,10 @@ namespace KKMCP.Mcp.Tools.Studio
                 Renderer r = renderers[i];
                 if (r == null || !r.enabled || !r.gameObject.activeInHierarchy) continue;
                 rendererCount++;
-                if (!first) { combined = r.bounds; first = true; }
+                if (!hasBounds) { combined = r.bounds; hasBounds = true; }
                 else combined.Encapsulate(r.bounds);
             }
-            if (!first) return Empty(objectId, slot, "no renderers");
+            if (!hasBounds) return Empty(objectId, slot, "no renderers");
 
             Vector3 outMin, outMax;
             if (space == "local")

@@ -89,8 +89,8 @@ namespace KKMCP.Mcp.Tools.Studio
             {
                 throw new Exception("studio_save_pose: objectId " + objectId + " not found.");
             }
-            global::Studio.OCIChar male = oci as global::Studio.OCIChar;
-            if (male == null)
+            global::Studio.OCIChar chara = oci as global::Studio.OCIChar;
+            if (chara == null)
             {
                 throw new Exception(
                     "studio_save_pose: objectId " + objectId
@@ -134,7 +134,7 @@ namespace KKMCP.Mcp.Tools.Studio
                 catch { /* permission / IO — ignore */ }
             }
 
-            global::Studio.PauseCtrl.Save(male, pngStem);
+            global::Studio.PauseCtrl.Save(chara, pngStem);
 
             string foundPath = null;
             if (Directory.Exists(resolvedSaveDir))
@@ -222,10 +222,10 @@ namespace KKMCP.Mcp.Tools.Studio
 
         private static JObject Run(int objectId)
         {
-            global::Studio.OCIChar male = CharaDetailReflection.FindCharacter(
+            global::Studio.OCIChar chara = CharaDetailReflection.FindCharacter(
                 objectId, "studio_get_face_state");
 
-            ChaControl cha = male.charInfo;
+            ChaControl cha = chara.charInfo;
             if (cha == null)
             {
                 throw new Exception("studio_get_face_state: OCIChar.charInfo is null.");
@@ -234,7 +234,7 @@ namespace KKMCP.Mcp.Tools.Studio
             JObject res = new JObject();
             res["objectId"] = objectId;
 
-            global::Studio.OICharInfo oi = male.oiCharInfo;
+            global::Studio.OICharInfo oi = chara.oiCharInfo;
             if (oi != null && oi.expression != null)
             {
                 JArray exprArr = new JArray();
@@ -333,15 +333,15 @@ namespace KKMCP.Mcp.Tools.Studio
 
         private static JObject Run(int objectId)
         {
-            global::Studio.OCIChar male = CharaDetailReflection.FindCharacter(objectId, "studio_get_look");
+            global::Studio.OCIChar chara = CharaDetailReflection.FindCharacter(objectId, "studio_get_look");
 
             JObject res = new JObject();
             res["objectId"] = objectId;
-            res["active"]   = male.lookAtInfo != null
-                ? (JToken)new JValue(male.lookAtInfo.active)
+            res["active"]   = chara.lookAtInfo != null
+                ? (JToken)new JValue(chara.lookAtInfo.active)
                 : JValue.CreateNull();
 
-            ChaFileFace face = male.charInfo != null ? male.charInfo.fileFace : null;
+            ChaFileFace face = chara.charInfo != null ? chara.charInfo.fileFace : null;
             res["eyesPtn"]  = TryGetIntJson(face, "eyesLookPtn");
             res["neckPtn"]  = TryGetIntJson(face, "neckLookPtn");
             return res;
@@ -401,11 +401,11 @@ namespace KKMCP.Mcp.Tools.Studio
 
         private static JObject Run(int objectId)
         {
-            global::Studio.OCIChar male = CharaDetailReflection.FindCharacter(objectId, "studio_get_hand_pose");
+            global::Studio.OCIChar chara = CharaDetailReflection.FindCharacter(objectId, "studio_get_hand_pose");
             JObject res         = new JObject();
             res["objectId"]     = objectId;
 
-            global::Studio.OICharInfo oi = male.oiCharInfo;
+            global::Studio.OICharInfo oi = chara.oiCharInfo;
             int[] arr            = oi != null ? oi.handPtn : null;
             res["leftPattern"]   = arr != null && arr.Length >= 1
                 ? (JToken)new JValue(arr[0]) : JValue.CreateNull();
@@ -462,11 +462,11 @@ namespace KKMCP.Mcp.Tools.Studio
 
         private static JObject Run(int objectId)
         {
-            global::Studio.OCIChar male = CharaDetailReflection.FindCharacter(objectId, "studio_get_anime");
+            global::Studio.OCIChar chara = CharaDetailReflection.FindCharacter(objectId, "studio_get_anime");
             JObject res         = new JObject();
             res["objectId"]     = objectId;
 
-            global::Studio.OICharInfo oi = male.oiCharInfo;
+            global::Studio.OICharInfo oi = chara.oiCharInfo;
             if (oi == null)
             {
                 res["group"]          = null;
@@ -534,8 +534,8 @@ namespace KKMCP.Mcp.Tools.Studio
 
         private static JObject Run(int objectId)
         {
-            global::Studio.OCIChar male = CharaDetailReflection.FindCharacter(objectId, "studio_get_clothes_state");
-            ChaControl cha      = male.charInfo;
+            global::Studio.OCIChar chara = CharaDetailReflection.FindCharacter(objectId, "studio_get_clothes_state");
+            ChaControl cha      = chara.charInfo;
             if (cha == null || cha.fileStatus == null)
             {
                 throw new Exception("studio_get_clothes_state: ChaControl.fileStatus is null.");

@@ -41,13 +41,13 @@ namespace KKMCP.Mcp.Tools.Studio
             if (arguments != null && arguments["close"] != null && arguments["close"].Type != JTokenType.Null)
                 close = arguments["close"].Value<bool>();
 
-            KKMCPPlugin.RunCoroutineOnMainThreadSync(() => InitSceneAndDrainTimeline(close), 30000);
+            KKMCPPlugin.RunCoroutineOnMainThreadSync(() => InitSceneAndSettle(close), 30000);
             return MakerContextLike.SuccessResult("Studio scene initialised (close=" + close + ").");
         }
 
         // Wait a few extra frames after InitScene so the scene settles before
         // the next operation runs.
-        private static IEnumerator InitSceneAndDrainTimeline(bool close)
+        private static IEnumerator InitSceneAndSettle(bool close)
         {
             global::Studio.Studio studio = Singleton<global::Studio.Studio>.Instance;
             if (studio == null) throw new System.Exception("studio_init_scene: Studio is not active.");

@@ -172,11 +172,11 @@ namespace KKMCP.Mcp.Tools.Studio
         /// </summary>
         public JObject Execute(JObject arguments)
         {
-            string resultJson = KKMCPPlugin.RunOnMainThreadSync(
+            string message = KKMCPPlugin.RunOnMainThreadSync(
                 () => Apply(arguments ?? new JObject()),
                 10000
             );
-            return MakerContextLike.SuccessResult(resultJson);
+            return MakerContextLike.SuccessResult(message);
         }
 
         private static string Apply(JObject args)

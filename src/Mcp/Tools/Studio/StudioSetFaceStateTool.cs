@@ -118,12 +118,12 @@ namespace KKMCP.Mcp.Tools.Studio
                 throw new Exception("studio_set_face_state: objectId required.");
             int objectId = arguments["objectId"].Value<int>();
 
-            string resultJson = KKMCPPlugin.RunOnMainThreadSync(
+            string message = KKMCPPlugin.RunOnMainThreadSync(
                 () => Apply(objectId, arguments),
                 10000
             );
 
-            return MakerContextLike.SuccessResult(resultJson);
+            return MakerContextLike.SuccessResult(message);
         }
 
         private static string Apply(int objectId, JObject args)

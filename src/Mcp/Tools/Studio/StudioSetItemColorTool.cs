@@ -97,11 +97,11 @@ namespace KKMCP.Mcp.Tools.Studio
         public JObject Execute(JObject arguments)
         {
             var p = Args.Parse<Params>(arguments, Name);
-            string resultJson = KKMCPPlugin.RunOnMainThreadSync(
+            string message = KKMCPPlugin.RunOnMainThreadSync(
                 () => Apply(p),
                 10000
             );
-            return MakerContextLike.SuccessResult(resultJson);
+            return MakerContextLike.SuccessResult(message);
         }
 
         // ---------- Typed Params ----------

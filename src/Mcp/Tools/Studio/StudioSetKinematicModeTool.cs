@@ -39,11 +39,11 @@ namespace KKMCP.Mcp.Tools.Studio
 
                 JObject mode = new JObject();
                 mode["type"] = "string";
-                JArray decisionEnum = new JArray();
-                decisionEnum.Add("none");
-                decisionEnum.Add("FK");
-                decisionEnum.Add("IK");
-                mode["enum"] = decisionEnum;
+                JArray modeEnum = new JArray();
+                modeEnum.Add("none");
+                modeEnum.Add("FK");
+                modeEnum.Add("IK");
+                mode["enum"] = modeEnum;
                 mode["description"] = "Global kinematic mode (radio button). Optional.";
                 props["mode"] = mode;
 

@@ -72,10 +72,10 @@ namespace KKMCP.Mcp.Tools.Studio
 
             if (args["charaShadow"] != null && args["charaShadow"].Type != JTokenType.Null)
             {
-                bool chara = args["charaShadow"].Value<bool>();
-                EnvironmentReflection.SetCharaShadow(info, chara);
-                ApplyCharaShadow(chara);
-                changed.Add("charaShadow=" + chara);
+                bool charaShadow = args["charaShadow"].Value<bool>();
+                EnvironmentReflection.SetCharaShadow(info, charaShadow);
+                ApplyCharaShadow(charaShadow);
+                changed.Add("charaShadow=" + charaShadow);
             }
 
             if (args["shadowEnabled"] != null && args["shadowEnabled"].Type != JTokenType.Null)

@@ -99,10 +99,10 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.KKPE
                     }
                     if (string.IsNullOrEmpty(root))
                     {
-                        var transform = db.GetType().GetField("m_Root", BindingFlags.Public | BindingFlags.Instance);
-                        if (transform != null)
+                        var rootField = db.GetType().GetField("m_Root", BindingFlags.Public | BindingFlags.Instance);
+                        if (rootField != null)
                         {
-                            var t = transform.GetValue(db) as Transform;
+                            var t = rootField.GetValue(db) as Transform;
                             if (t != null) root = t.name;
                         }
                     }

@@ -108,11 +108,11 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.KKPE
             var sidesAffected = new JArray();
             const System.Reflection.BindingFlags flags =
                 System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
-            var infoType = KkpeReflection.BoobsEditorType;
+            var editorType = KkpeReflection.BoobsEditorType;
 
             foreach (var fieldName in fields)
             {
-                var fld = infoType.GetField(fieldName, flags);
+                var fld = editorType.GetField(fieldName, flags);
                 if (fld == null) continue;
                 var info = fld.GetValue(editor);
                 if (info == null) continue;

@@ -96,7 +96,7 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.MaterialEditor
         {
             var go = MaterialEditorReflection.ResolveOciCharGameObject(
                 objectId, "studio_set_chara_material_texture_transform");
-            string historyParts = "";
+            string appliedSummary = "";
 
             if (clear)
             {
@@ -109,17 +109,17 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.MaterialEditor
             {
                 if (!MaterialEditorReflection.SetTextureOffset(go, materialName, propertyName, offset))
                     throw new Exception("studio_set_chara_material_texture_transform: SetTextureOffset returned false.");
-                historyParts +=
+                appliedSummary +=
                     $"offset=[{offset.Value.x},{offset.Value.y}] ";
             }
             if (scale.HasValue)
             {
                 if (!MaterialEditorReflection.SetTextureScale(go, materialName, propertyName, scale))
                     throw new Exception("studio_set_chara_material_texture_transform: SetTextureScale returned false.");
-                historyParts +=
+                appliedSummary +=
                     $"scale=[{scale.Value.x},{scale.Value.y}]";
             }
-            return $"Texture transform on {materialName}/{propertyName}: {historyParts.Trim()} (objectId={objectId}).";
+            return $"Texture transform on {materialName}/{propertyName}: {appliedSummary.Trim()} (objectId={objectId}).";
         }
     }
 }

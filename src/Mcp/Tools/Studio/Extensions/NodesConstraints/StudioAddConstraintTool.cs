@@ -181,14 +181,14 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.NodesConstraints
             var plugin = NodesConstraintsReflection.PluginInstance;
             if (plugin == null) throw new Exception("NodesConstraints plugin instance not available yet.");
 
-            var rotation6 = Quaternion.Euler(rotationEuler);
+            var rotationOffset = Quaternion.Euler(rotationEuler);
 
             // Use the 10-arg AddConstraint overload (enabled is the 1st param).
             var args = new object[]
             {
                 enabled, parentTf, childTf,
                 position, positionOffset,
-                rotation, rotation6,
+                rotation, rotationOffset,
                 scale, scaleOffset,
                 alias
             };

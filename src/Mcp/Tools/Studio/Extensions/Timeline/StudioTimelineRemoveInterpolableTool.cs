@@ -107,7 +107,7 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Timeline
             int idx = resolved.Index;
             string interpName = (string)TimelineApi.InterpName.GetValue(target, null);
 
-            bool removed = false;
+            bool removedViaFallback = false;
             if (TimelineApi.RemoveInterpolableInstance != null)
             {
                 try
@@ -120,12 +120,12 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Timeline
                         "Timeline.RemoveInterpolable threw: "
                         + (e.InnerException != null ? e.InnerException.Message : e.Message));
                     // fall back to manual dict removal
-                    removed = RemoveFromDict(instance, target);
+                    removedViaFallback = RemoveFromDict(instance, target);
                 }
             }
             else
             {
-                removed = RemoveFromDict(instance, target);
+                removedViaFallback = RemoveFromDict(instance, target);
             }
 
             // Defensive verification: even if RemoveInterpolable didn't throw,
@@ -160,7 +160,7 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Timeline
 
             return "Removed interpolable index=" + idx + " name='"
                 + (interpName ?? "?") + "'"
-                + (removed ? " (via dict fallback)." : ".");
+                + (removedViaFallback ? " (via dict fallback)." : ".");
         }
 
         private static bool RemoveFromDict(object instance, object target)

@@ -160,7 +160,7 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Vmd
 
             // Retarget on the calling thread, then write keyframes via a main-thread coroutine.
             var series = VmdRetargeter.Build(vmd, mapping, applyRestPose, boneCorrections, out var reportRetarget);
-            WriteReport report2 = null;
+            WriteReport reportWrite = null;
 
             KKMCPPlugin.RunCoroutineOnMainThreadSync(() =>
             {
@@ -171,9 +171,9 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Vmd
                     throw new Exception($"studio_vmd_to_timeline: objectId {objectId} not found.");
                 if (!(oci is global::Studio.OCIChar))
                     throw new Exception($"studio_vmd_to_timeline: objectId {objectId} is not an OCIChar (type={oci.GetType().Name}).");
-                return TimelineWriter.WriteCoroutine(series, oci, frameOffset, extendDuration, r => report2 = r);
+                return TimelineWriter.WriteCoroutine(series, oci, frameOffset, extendDuration, r => reportWrite = r);
             }, 600000);
-            if (report2 == null)
+            if (reportWrite == null)
                 throw new Exception("studio_vmd_to_timeline: writer produced no report (coroutine aborted?).");
 
             var result = new JObject
@@ -213,28 +213,28 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Vmd
                 }
                 if (unmatched.Count > 0) result["unmatchedCorrectionKeys"] = unmatched;
             }
-            result["writtenBones"] = report2.WrittenBones;
-            result["writtenKeyframes"] = report2.WrittenKeyframes;
-            result["writtenPositionBones"] = report2.WrittenPositionBones;
-            result["writtenPositionKeyframes"] = report2.WrittenPositionKeyframes;
-            result["maxTimeSec"] = report2.MaxTimeSec;
-            if (report2.NewDurationSec.HasValue)
-                result["newDurationSec"] = report2.NewDurationSec.Value;
-            if (report2.SkippedBones.Count > 0)
+            result["writtenBones"] = reportWrite.WrittenBones;
+            result["writtenKeyframes"] = reportWrite.WrittenKeyframes;
+            result["writtenPositionBones"] = reportWrite.WrittenPositionBones;
+            result["writtenPositionKeyframes"] = reportWrite.WrittenPositionKeyframes;
+            result["maxTimeSec"] = reportWrite.MaxTimeSec;
+            if (reportWrite.NewDurationSec.HasValue)
+                result["newDurationSec"] = reportWrite.NewDurationSec.Value;
+            if (reportWrite.SkippedBones.Count > 0)
             {
                 var skipped = new JArray();
-                for (int i = 0; i < report2.SkippedBones.Count && i < 50; i++)
-                    skipped.Add(report2.SkippedBones[i]);
+                for (int i = 0; i < reportWrite.SkippedBones.Count && i < 50; i++)
+                    skipped.Add(reportWrite.SkippedBones[i]);
                 result["skippedBones"] = skipped;
             }
-            if (report2.FailedKeyframes.Count > 0)
+            if (reportWrite.FailedKeyframes.Count > 0)
             {
                 // Cap the payload at 50 sample IDs.
                 var failed = new JArray();
-                for (int i = 0; i < report2.FailedKeyframes.Count && i < 50; i++)
-                    failed.Add(report2.FailedKeyframes[i]);
+                for (int i = 0; i < reportWrite.FailedKeyframes.Count && i < 50; i++)
+                    failed.Add(reportWrite.FailedKeyframes[i]);
                 result["failedKeyframesSample"] = failed;
-                result["failedKeyframesCount"] = report2.FailedKeyframes.Count;
+                result["failedKeyframesCount"] = reportWrite.FailedKeyframes.Count;
             }
 
             return new JObject
@@ -293,11 +293,11 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Vmd
                 var paths = Type.GetType("BepInEx.Paths, BepInEx", false);
                 if (paths != null)
                 {
-                    var gameRoot = paths.GetProperty("GameRootPath",
+                    var gameRootProp = paths.GetProperty("GameRootPath",
                         System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static);
-                    if (gameRoot != null)
+                    if (gameRootProp != null)
                     {
-                        string val = gameRoot.GetValue(null, null) as string;
+                        string val = gameRootProp.GetValue(null, null) as string;
                         if (!string.IsNullOrEmpty(val)) return val;
                     }
                 }

@@ -321,7 +321,7 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Timeline.Internal
                 }
             }
             // fallback: Keyframe(object value)
-            ConstructorInfo ctor3 = kfType.GetConstructor(new Type[] { typeof(object) });
+            ConstructorInfo valueOnlyCtor = kfType.GetConstructor(new Type[] { typeof(object) });
 
             var item = dictType.GetProperty("Item");
             if (item == null) return;
@@ -334,8 +334,8 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Timeline.Internal
                 {
                     if (ctor != null)
                         kf = ctor.Invoke(new object[] { c.Value, interp, c.Curve ?? AnimationCurve.Linear(0f, 0f, 1f, 1f) });
-                    else if (ctor3 != null)
-                        kf = ctor3.Invoke(new object[] { c.Value });
+                    else if (valueOnlyCtor != null)
+                        kf = valueOnlyCtor.Invoke(new object[] { c.Value });
                 }
                 catch { }
                 if (kf == null) continue;

@@ -148,16 +148,16 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Vmd.Internal
             if (existing != null) return existing;
 
             object savedPlaybackTime = null;
-            bool wasPaused = false;
+            bool playbackSaved = false;
             if (TimelineReflection.PlaybackTimeField != null)
             {
                 try
                 {
                     savedPlaybackTime = TimelineReflection.PlaybackTimeField.GetValue(instance);
                     TimelineReflection.PlaybackTimeField.SetValue(instance, null);
-                    wasPaused = true;
+                    playbackSaved = true;
                 }
-                catch { wasPaused = false; }
+                catch { playbackSaved = false; }
             }
 
             try
@@ -172,7 +172,7 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Vmd.Internal
             }
             finally
             {
-                if (wasPaused)
+                if (playbackSaved)
                 {
                     try { TimelineReflection.PlaybackTimeField.SetValue(instance, savedPlaybackTime); }
                     catch { }

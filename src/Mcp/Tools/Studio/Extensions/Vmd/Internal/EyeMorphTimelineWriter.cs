@@ -313,16 +313,16 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Vmd.Internal
             if (interps == null) return null;
             foreach (DictionaryEntry entry in interps)
             {
-                object ocii = entry.Value;
-                if (ocii == null) continue;
+                object interp = entry.Value;
+                if (interp == null) continue;
                 ObjectCtrlInfo info = TimelineReflection.InterpOci != null
-                    ? TimelineReflection.InterpOci.GetValue(ocii) as ObjectCtrlInfo : null;
+                    ? TimelineReflection.InterpOci.GetValue(interp) as ObjectCtrlInfo : null;
                 string owner = TimelineReflection.InterpOwner != null
-                    ? TimelineReflection.InterpOwner.GetValue(ocii) as string : null;
+                    ? TimelineReflection.InterpOwner.GetValue(interp) as string : null;
                 string sid = TimelineReflection.InterpId != null
-                    ? TimelineReflection.InterpId.GetValue(ocii) as string : null;
+                    ? TimelineReflection.InterpId.GetValue(interp) as string : null;
                 if (ReferenceEquals(info, oci) && owner == "Timeline" && sid == id)
-                    return ocii;
+                    return interp;
             }
             return null;
         }

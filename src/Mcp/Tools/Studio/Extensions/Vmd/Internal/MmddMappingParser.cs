@@ -588,14 +588,14 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Vmd.Internal
                     break;
                 case "bo":
                 {
-                    int pipe = spec.IndexOf(':');
-                    entry.KkTransformName = (pipe > 0) ? spec.Substring(0, pipe).Trim() : spec;
+                    int boneEnd = spec.IndexOf(':');
+                    entry.KkTransformName = (boneEnd > 0) ? spec.Substring(0, boneEnd).Trim() : spec;
                     break;
                 }
                 case "br":
                 {
-                    int slash = spec.IndexOf(':');
-                    entry.KkTransformName = (slash > 0) ? spec.Substring(0, slash).Trim() : spec;
+                    int boneEnd = spec.IndexOf(':');
+                    entry.KkTransformName = (boneEnd > 0) ? spec.Substring(0, boneEnd).Trim() : spec;
                     break;
                 }
                 case "bbs":
@@ -606,10 +606,10 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Vmd.Internal
                     {
                         string rest = spec.Substring(c1 + 1);
                         int c2 = rest.IndexOf(':');
-                        string offsetOnly = (c2 > 0) ? rest.Substring(0, c2).Trim() : rest.Trim();
-                        if (!string.IsNullOrEmpty(offsetOnly))
+                        string secondBone = (c2 > 0) ? rest.Substring(0, c2).Trim() : rest.Trim();
+                        if (!string.IsNullOrEmpty(secondBone))
                         {
-                            entry.KkTransformName = offsetOnly;
+                            entry.KkTransformName = secondBone;
                             entry.IsBbsPosition = true;
                         }
                     }

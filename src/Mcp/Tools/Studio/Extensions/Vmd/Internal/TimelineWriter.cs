@@ -131,10 +131,10 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Vmd.Internal
                     report.SkippedBones.Add(series.KkTransformName + " (transform not found on OCI)");
                     continue;
                 }
-                string err2;
-                if (!KkpeReflection.SetBoneTarget(oci, series.KkTransformName, out err2))
+                string err;
+                if (!KkpeReflection.SetBoneTarget(oci, series.KkTransformName, out err))
                 {
-                    report.SkippedBones.Add(series.KkTransformName + " (KKPE SetBoneTarget: " + err2 + ")");
+                    report.SkippedBones.Add(series.KkTransformName + " (KKPE SetBoneTarget: " + err + ")");
                     continue;
                 }
 
