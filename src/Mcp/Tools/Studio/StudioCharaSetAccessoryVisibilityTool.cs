@@ -54,7 +54,7 @@ namespace KKMCP.Mcp.Tools.Studio
         private static string Apply(int objectId, JObject args)
         {
             var hit = CharaDetailReflection.FindCharacter(objectId, "studio_chara_set_accessory_visibility");
-            ChaControl ctrl = hit.charInfo as ChaControl;
+            ChaControl ctrl = hit.charInfo;
             if (ctrl == null || ctrl.fileStatus == null)
                 throw new Exception("studio_chara_set_accessory_visibility: chaCtrl.fileStatus is null.");
 

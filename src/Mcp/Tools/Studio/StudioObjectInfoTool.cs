@@ -164,7 +164,7 @@ namespace KKMCP.Mcp.Tools.Studio
                     OICameraInfo ci = camera.cameraInfo;
                     cd.Add("name", ci != null ? ci.name : null);
                     cd.Add("active", ci != null ? (JToken)ci.active : JValue.CreateNull());
-                    cd.Add("kind", ci != null ? (JToken)((ObjectInfo)ci).kind : JValue.CreateNull());
+                    cd.Add("kind", ci != null ? (JToken)ci.kind : JValue.CreateNull());
                 }
                 catch { }
                 detail.Add("cameraDetail", cd);

@@ -164,8 +164,8 @@ namespace KKMCP.Mcp.Tools.Maker.Extensions.MaterialEditor
         private static string ResolveOrigin(ChaControl cc, Renderer r)
         {
             if (r == null || r.transform == null) return "unknown";
-            GameObject[] hairs = ((ChaInfo)cc).objHair;
-            GameObject[] accs = ((ChaInfo)cc).objAccessory;
+            GameObject[] hairs = cc.objHair;
+            GameObject[] accs = cc.objAccessory;
 
             Transform t = r.transform;
             while (t != null)

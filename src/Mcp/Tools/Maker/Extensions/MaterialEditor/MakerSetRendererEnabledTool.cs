@@ -74,7 +74,7 @@ namespace KKMCP.Mcp.Tools.Maker.Extensions.MaterialEditor
         {
             MakerRendererEditorReflection.EnsureAvailableOrThrow("maker_set_renderer_enabled");
             var cc = MakerContext.RequireChaCtrl();
-            var go = ((Component)cc).gameObject;
+            var go = cc.gameObject;
             if (go == null)
                 throw new Exception("maker_set_renderer_enabled: ChaControl.gameObject is null.");
             var ok = MakerRendererEditorReflection.SetRendererEnabled(go, rendererName, enabled);

@@ -60,7 +60,7 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.ABMX
             var contentText = new JObject
             {
                 ["type"] = "text",
-                ["text"] = ((JToken)result).ToString(Formatting.None)
+                ["text"] = result.ToString(Formatting.None)
             };
 
             return new JObject
