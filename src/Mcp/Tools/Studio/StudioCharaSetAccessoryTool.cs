@@ -203,8 +203,7 @@ namespace KKMCP.Mcp.Tools.Studio
 
                 SideloaderReflection.ValidateAccessoryId(chaCtrl, newType, newId, "studio_chara_set_accessory");
 
-                string bonePre = hasParent ? (args["parentKey"].Value<string>() ?? "") : null;
-                string bone = bonePre;
+                string bone = hasParent ? (args["parentKey"].Value<string>() ?? "") : null;
                 if (string.IsNullOrEmpty(bone))
                 {
                     string defBone = GetAccessoryDefaultParentStr(chaCtrl, newType, newId);

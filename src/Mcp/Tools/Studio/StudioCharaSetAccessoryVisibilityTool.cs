@@ -53,8 +53,7 @@ namespace KKMCP.Mcp.Tools.Studio
 
         private static string Apply(int objectId, JObject args)
         {
-            var hit = CharaDetailReflection.FindCharacter(objectId, "studio_chara_set_accessory_visibility");
-            ChaControl ctrl = hit.charInfo;
+            ChaControl ctrl = CharaDetailReflection.FindCharacter(objectId, "studio_chara_set_accessory_visibility").charInfo;
             if (ctrl == null || ctrl.fileStatus == null)
                 throw new Exception("studio_chara_set_accessory_visibility: chaCtrl.fileStatus is null.");
 

@@ -75,8 +75,7 @@ namespace KKMCP.Mcp.Tools.Studio
 
         private static string Apply(Params a)
         {
-            var info = CharaDetailReflection.FindCharacter(a.ObjectId, "studio_chara_set_body_shape");
-            ChaControl chaCtrl = info.charInfo;
+            ChaControl chaCtrl = CharaDetailReflection.FindCharacter(a.ObjectId, "studio_chara_set_body_shape").charInfo;
             if (chaCtrl == null) throw new Exception("studio_chara_set_body_shape: OCIChar.charInfo is null.");
 
             ChaFileBody body = chaCtrl.fileBody;

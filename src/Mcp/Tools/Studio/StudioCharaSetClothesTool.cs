@@ -54,8 +54,7 @@ namespace KKMCP.Mcp.Tools.Studio
 
         private static string Apply(int objectId, JObject args)
         {
-            var hit = CharaDetailReflection.FindCharacter(objectId, "studio_chara_set_clothes");
-            ChaControl ctrl = hit.charInfo;
+            ChaControl ctrl = CharaDetailReflection.FindCharacter(objectId, "studio_chara_set_clothes").charInfo;
             if (ctrl == null) throw new Exception("studio_chara_set_clothes: OCIChar.charInfo is null.");
 
             if (args["allState"] != null && args["allState"].Type != JTokenType.Null)

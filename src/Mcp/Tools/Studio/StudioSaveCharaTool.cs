@@ -90,8 +90,7 @@ namespace KKMCP.Mcp.Tools.Studio
 
         private static string Apply(int objectId, string path)
         {
-            var resolved = CharaDetailReflection.FindCharacter(objectId, "studio_save_chara");
-            ChaControl chara = resolved.charInfo;
+            ChaControl chara = CharaDetailReflection.FindCharacter(objectId, "studio_save_chara").charInfo;
             if (chara == null || chara.chaFile == null)
                 throw new Exception("studio_save_chara: OCIChar.charInfo.chaFile is null.");
 

@@ -95,13 +95,8 @@ namespace KKMCP.Mcp.Tools.Maker.Extensions.MaterialEditor
             propName = "_" + propName;
           }
 
-          var matCopy = materialName;
-          var lookupCopy = propName;
-          var pathCopy = outputPath;
-          var originCopy = origin;
-          var rendCopy = rendererName;
           var result = KKMCPPlugin.RunOnMainThreadSync(
-            () => ExportPng(matCopy, lookupCopy, pathCopy, originCopy, rendCopy),
+            () => ExportPng(materialName, propName, outputPath, origin, rendererName),
             30000
             );
           return MakerContext.TextResult(result);

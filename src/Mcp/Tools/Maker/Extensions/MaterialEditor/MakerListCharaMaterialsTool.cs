@@ -75,10 +75,8 @@ namespace KKMCP.Mcp.Tools.Maker.Extensions.MaterialEditor
                 }
             }
 
-            string nfCopy = nameFilter;
-            string ofCopy = originFilter;
             JObject result = KKMCPPlugin.RunOnMainThreadSync(
-                () => Build(nfCopy, ofCopy),
+                () => Build(nameFilter, originFilter),
                 timeoutMs: 15000);
             return MakerContext.TextResult(result);
         }

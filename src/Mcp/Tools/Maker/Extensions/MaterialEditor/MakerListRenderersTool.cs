@@ -75,10 +75,7 @@ namespace KKMCP.Mcp.Tools.Maker.Extensions.MaterialEditor
                     includeDisabled = arguments["includeDisabled"].Value<bool>();
             }
 
-            var rfCopy = filter;
-            var ofCopy = originFilter;
-            var idCopy = includeDisabled;
-            return MakerContext.TextResult(KKMCPPlugin.RunOnMainThreadSync<JObject>(() => Build(rfCopy, ofCopy, idCopy), 15000));
+            return MakerContext.TextResult(KKMCPPlugin.RunOnMainThreadSync<JObject>(() => Build(filter, originFilter, includeDisabled), 15000));
         }
 
         private static JObject Build(string rendererFilter, string originFilter, bool includeDisabled)

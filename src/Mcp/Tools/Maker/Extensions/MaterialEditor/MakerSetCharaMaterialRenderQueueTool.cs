@@ -60,11 +60,8 @@ namespace KKMCP.Mcp.Tools.Maker.Extensions.MaterialEditor
           var materialName = arguments["materialName"].Value<string>();
           var value = arguments["renderQueue"].Value<int>();
           var origin = arguments["origin"] != null ? arguments["origin"].Value<string>() : null;
-          var matCopy = materialName;
-          var valCopy = value;
-          var originCopy = origin;
           var result = KKMCPPlugin.RunOnMainThreadSync(
-            () => Apply(matCopy, originCopy, valCopy),
+            () => Apply(materialName, origin, value),
             10000
             );
           return MakerContext.SuccessResult(result);

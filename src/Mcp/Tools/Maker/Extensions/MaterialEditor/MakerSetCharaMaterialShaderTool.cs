@@ -61,13 +61,8 @@ namespace KKMCP.Mcp.Tools.Maker.Extensions.MaterialEditor
                 preserveRenderQueue = arguments["preserveRenderQueue"].Value<bool>();
             string origin = arguments["origin"] != null ? arguments["origin"].Value<string>() : null;
 
-            string matCopy = materialName;
-            string snCopy  = shaderName;
-            bool   prqCopy = preserveRenderQueue;
-            string originCopy = origin;
-
             string summary = KKMCPPlugin.RunOnMainThreadSync(
-                () => Apply(matCopy, originCopy, snCopy, prqCopy),
+                () => Apply(materialName, origin, shaderName, preserveRenderQueue),
                 timeoutMs: 10000);
             return MakerContext.SuccessResult(summary);
         }

@@ -74,14 +74,8 @@ namespace KKMCP.Mcp.Tools.Maker.Extensions.MaterialEditor
             byte[] bytes = File.ReadAllBytes(path);
             string sourceName = Path.GetFileNameWithoutExtension(path);
 
-            string matCopy = materialName;
-            string propCopy = propertyName;
-            byte[] bytesCopy = bytes;
-            string nameCopy = sourceName;
-            string originCopy = origin;
-
             string summary = KKMCPPlugin.RunOnMainThreadSync(
-                () => Apply(matCopy, originCopy, propCopy, bytesCopy, nameCopy),
+                () => Apply(materialName, origin, propertyName, bytes, sourceName),
                 timeoutMs: 15000);
             return MakerContext.SuccessResult(summary);
         }

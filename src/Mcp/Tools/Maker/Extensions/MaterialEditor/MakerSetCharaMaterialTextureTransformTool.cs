@@ -93,14 +93,8 @@ namespace KKMCP.Mcp.Tools.Maker.Extensions.MaterialEditor
           {
             throw new System.Exception(Name + ": supply `offset`, `scale`, or `clear: true`.");
           }
-          var matCopy = materialName;
-          var propCopy = propertyName;
-          var offCopy = offset;
-          var sclCopy = scale;
-          var clrCopy = clear;
-          var originCopy = origin;
           var result = KKMCPPlugin.RunOnMainThreadSync(
-            () => Apply(matCopy, originCopy, propCopy, offCopy, sclCopy, clrCopy),
+            () => Apply(materialName, origin, propertyName, offset, scale, clear),
             10000
             );
           return MakerContext.SuccessResult(result);

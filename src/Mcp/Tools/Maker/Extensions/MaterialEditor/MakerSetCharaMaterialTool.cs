@@ -95,13 +95,8 @@ namespace KKMCP.Mcp.Tools.Maker.Extensions.MaterialEditor
 
             string origin = arguments["origin"] != null ? arguments["origin"].Value<string>() : null;
 
-            string matCopy = materialName;
-            string propCopy = propertyName;
-            Color? colorCopy = color;
-            float? floatCopy = floatValue;
-            string originCopy = origin;
             string summary = KKMCPPlugin.RunOnMainThreadSync(
-                () => Apply(matCopy, originCopy, propCopy, colorCopy, floatCopy),
+                () => Apply(materialName, origin, propertyName, color, floatValue),
                 timeoutMs: 10000);
             return MakerContext.SuccessResult(summary);
         }

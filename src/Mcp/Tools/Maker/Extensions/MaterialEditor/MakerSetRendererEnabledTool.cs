@@ -65,9 +65,7 @@ namespace KKMCP.Mcp.Tools.Maker.Extensions.MaterialEditor
             if (string.IsNullOrEmpty(name))
                 throw new Exception("maker_set_renderer_enabled: rendererName must be a non-empty string.");
 
-            var rnCopy = name;
-            var enCopy = en;
-            return MakerContext.SuccessResult(KKMCPPlugin.RunOnMainThreadSync<string>(() => Apply(rnCopy, enCopy), 15000));
+            return MakerContext.SuccessResult(KKMCPPlugin.RunOnMainThreadSync<string>(() => Apply(name, en), 15000));
         }
 
         private static string Apply(string rendererName, bool enabled)

@@ -77,12 +77,7 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.MaterialEditor
                 lookup = "_" + lookup;
             }
 
-            int idCopy = objectId;
-            string matCopy = materialName;
-            string lookupCopy = lookup;
-            string pathCopy = outputPath;
-
-            string text = KKMCPPlugin.RunOnMainThreadSync(() => ExportPng(idCopy, matCopy, lookupCopy, pathCopy), 30000);
+            string text = KKMCPPlugin.RunOnMainThreadSync(() => ExportPng(objectId, materialName, lookup, outputPath), 30000);
             return MakerContextLike.SuccessResult(text);
         }
 

@@ -77,11 +77,8 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.MaterialEditor
             if (arguments["includeDisabled"] != null && arguments["includeDisabled"].Type != JTokenType.Null)
                 includeDisabled = arguments["includeDisabled"].Value<bool>();
 
-            int idCopy = objectId;
-            string rfCopy = rendererFilter, ofCopy = originFilter;
-            bool idDisCopy = includeDisabled;
             var payload = KKMCPPlugin.RunOnMainThreadSync(
-                () => Build(idCopy, rfCopy, ofCopy, idDisCopy),
+                () => Build(objectId, rendererFilter, originFilter, includeDisabled),
                 15000);
             var content = new JObject
             {

@@ -62,11 +62,7 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.MaterialEditor
                 throw new Exception("studio_set_chara_renderer_enabled: rendererName must be a non-empty string.");
             }
 
-            int idCopy = objectId;
-            string rnCopy = rendererName;
-            bool enCopy = enabled;
-
-            string text = KKMCPPlugin.RunOnMainThreadSync(() => Apply(idCopy, rnCopy, enCopy), 10000);
+            string text = KKMCPPlugin.RunOnMainThreadSync(() => Apply(objectId, rendererName, enabled), 10000);
             return MakerContextLike.SuccessResult(text);
         }
 

@@ -141,10 +141,9 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.NodesConstraints
             Vector3 scaleOffset = Vec(arguments, "scaleOffset", Vector3.zero);
             string alias = Str(arguments, "alias") ?? "";
 
-            Func<JObject> body = () => Apply(parentId, childId, parentBone, childBone,
+            var result = KKMCPPlugin.RunOnMainThreadSync(() => Apply(parentId, childId, parentBone, childBone,
                 position, rotation, scale, lookAt, enabled,
-                positionOffset, rotationEuler, scaleOffset, alias);
-            var result = KKMCPPlugin.RunOnMainThreadSync(body, 10000);
+                positionOffset, rotationEuler, scaleOffset, alias), 10000);
 
             return new JObject
             {

@@ -62,8 +62,7 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.NodesConstraints
 
         public JObject Execute(JObject arguments)
         {
-            Func<JObject> body = () => Build();
-            var result = KKMCPPlugin.RunOnMainThreadSync(body, 10000);
+            var result = KKMCPPlugin.RunOnMainThreadSync(() => Build(), 10000);
 
             return new JObject
             {

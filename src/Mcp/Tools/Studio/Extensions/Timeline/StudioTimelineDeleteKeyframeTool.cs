@@ -99,8 +99,7 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Timeline {
                 throw new Exception("studio_timeline_delete_keyframe: " + InterpolableLookup.FormatNoMatch(byIndex, byName, ownerId, boneName, rendererName, blendShapeIndex));
 
             var interp = res.Target;
-            var keyframesObj = TimelineReflection.InterpKeyframes.GetValue(interp);
-            var dict = keyframesObj as IDictionary;
+            var dict = TimelineReflection.InterpKeyframes.GetValue(interp) as IDictionary;
             if (dict == null)
                 throw new Exception("studio_timeline_delete_keyframe: interpolable has no keyframes dict.");
 

@@ -87,8 +87,7 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Timeline
 
         private static JObject Build(int? ownerId, bool includeValues, string nameFilter)
         {
-            var getAll = TimelineApi.GetAllInterpolables.Invoke(null, new object[] { true });
-            IEnumerable list = getAll as IEnumerable;
+            IEnumerable list = TimelineApi.GetAllInterpolables.Invoke(null, new object[] { true }) as IEnumerable;
             if (list == null)
                 throw new Exception("Timeline.GetAllInterpolables returned null.");
 

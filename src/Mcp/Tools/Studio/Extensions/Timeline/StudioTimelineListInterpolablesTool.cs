@@ -126,8 +126,7 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Timeline
 
         private static JObject Build(string nameFilter, int? ownerFilter)
         {
-            object result = _getAllInterpolables.Invoke(null, new object[] { true });
-            var enumerable = result as IEnumerable;
+            var enumerable = _getAllInterpolables.Invoke(null, new object[] { true }) as IEnumerable;
             if (enumerable == null)
                 throw new Exception("Timeline.GetAllInterpolables returned null.");
 

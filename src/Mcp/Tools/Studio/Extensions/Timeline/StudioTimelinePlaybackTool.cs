@@ -138,8 +138,7 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Timeline
             {
                 try
                 {
-                    object result = _getAllInterpolables.Invoke(null, new object[] { true });
-                    var enumerable = result as System.Collections.IEnumerable;
+                    var enumerable = _getAllInterpolables.Invoke(null, new object[] { true }) as System.Collections.IEnumerable;
                     int count = 0;
                     if (enumerable != null)
                     {
