@@ -299,7 +299,7 @@ namespace KKMCP.Mcp.Tools.Maker
 
         public static bool IsOnePieceTopId(ChaControl cc, int topId)
         {
-            return IsOnePieceTop(GetClothesListInfo(cc, 105, topId));
+            return IsOnePieceTop(GetClothesListInfo(cc, (int)ChaListDefine.CategoryNo.co_top, topId));
         }
 
         // ---------------- one-piece bot handling ----------------

@@ -108,11 +108,11 @@ namespace KKMCP.Mcp.Tools.Maker
                     ["name"] = name
                 };
                 // Category 105 tops can be one-piece dresses; flag them.
-                if (categoryNo == 105
+                if (categoryNo == (int)ChaListDefine.CategoryNo.co_top
                     && MakerContext.IsOnePieceTop(lib))
                     item["onePiece"] = true;
                 string guid; int modId;
-                if (idInt >= 100000000
+                if (idInt >= SideloaderReflection.BaseSlotID
                     && SideloaderReflection.TryGetGuidAndModId(categoryNo, idInt,
                                                                out guid, out modId))
                 {

@@ -156,8 +156,8 @@ namespace KKMCP.Mcp.Tools.Maker
             // it, so a bad id is a visible error and never a silent in-game change.
             if (hasId && MakerContext.GetClothesListInfo(chaCtrl, category, id) == null)
             {
-                string suffix = id >= 100000000
-                    ? string.Format(" Ids >= {0} are Sideloader runtime ids assigned per session; pass the zipmod's guid + original id instead.", 100000000)
+                string suffix = id >= SideloaderReflection.BaseSlotID
+                    ? string.Format(" Ids >= {0} are Sideloader runtime ids assigned per session; pass the zipmod's guid + original id instead.", SideloaderReflection.BaseSlotID)
                     : "";
                 throw new Exception(string.Format("maker_set_clothes: id {0} not found in category {1} of this session's part list.{2}", id, category, suffix));
             }

@@ -85,7 +85,7 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Vmd
 
             int maxFrame = vmd.MaxFrame;
             result["maxFrame"] = maxFrame;
-            result["durationSec"] = maxFrame / 30.0f;
+            result["durationSec"] = maxFrame / VmdRetargeter.VmdFps;
 
             // Dedupe Name while preserving first-appearance order.
             var unique = new HashSet<string>(StringComparer.Ordinal);
