@@ -4,7 +4,6 @@ using KKMCP.Mcp.Tools.Studio.Extensions.Timeline.Internal;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Studio;
-using TimelineApi = KKMCP.Mcp.Tools.Studio.Extensions.Timeline.Internal.TimelineReflection;
 
 namespace KKMCP.Mcp.Tools.Studio.Extensions.Timeline
 {
@@ -14,10 +13,10 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Timeline
     {
         public StudioTimelineListAllKeyframesTool()
         {
-            if (!TimelineApi.Available)
+            if (!TimelineReflection.Available)
                 throw new Exception("Timeline not loaded — studio_timeline_list_all_keyframes unavailable.");
 
-            if (TimelineApi.InterpKeyframes == null)
+            if (TimelineReflection.InterpKeyframes == null)
                 throw new Exception("Timeline.Interpolable.keyframes not resolvable.");
         }
 
@@ -87,7 +86,7 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Timeline
 
         private static JObject Build(int? ownerId, bool includeValues, string nameFilter)
         {
-            IEnumerable list = TimelineApi.GetAllInterpolables.Invoke(null, new object[] { true }) as IEnumerable;
+            IEnumerable list = TimelineReflection.GetAllInterpolables.Invoke(null, new object[] { true }) as IEnumerable;
             if (list == null)
                 throw new Exception("Timeline.GetAllInterpolables returned null.");
 
@@ -102,13 +101,13 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Timeline
                 if (interp == null) continue;
                 totalSeen++;
 
-                string name = (string)TimelineApi.InterpName.GetValue(interp, null);
-                string alias = TimelineApi.InterpAlias != null
-                    ? (string)TimelineApi.InterpAlias.GetValue(interp)
+                string name = (string)TimelineReflection.InterpName.GetValue(interp, null);
+                string alias = TimelineReflection.InterpAlias != null
+                    ? (string)TimelineReflection.InterpAlias.GetValue(interp)
                     : null;
 
-                var oci = TimelineApi.InterpOci != null
-                    ? TimelineApi.InterpOci.GetValue(interp) as ObjectCtrlInfo
+                var oci = TimelineReflection.InterpOci != null
+                    ? TimelineReflection.InterpOci.GetValue(interp) as ObjectCtrlInfo
                     : null;
 
                 if (ownerId.HasValue
@@ -130,7 +129,7 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Timeline
                 if (oci != null && oci.objectInfo != null)
                     entry["ownerObjectId"] = oci.objectInfo.dicKey;
 
-                var keys = TimelineApi.InterpKeyframes.GetValue(interp) as IDictionary;
+                var keys = TimelineReflection.InterpKeyframes.GetValue(interp) as IDictionary;
                 var kfArr = new JArray();
                 if (keys != null)
                 {
@@ -138,14 +137,14 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Timeline
                     {
                         var kfEntry = new JObject { ["time"] = (float)kv.Key };
 
-                        if (includeValues && TimelineApi.KfValue != null)
+                        if (includeValues && TimelineReflection.KfValue != null)
                         {
-                            object val = TimelineApi.KfValue.GetValue(kv.Value);
-                            kfEntry["value"] = JToken.FromObject(TimelineApi.SerialiseValue(val) ?? "");
+                            object val = TimelineReflection.KfValue.GetValue(kv.Value);
+                            kfEntry["value"] = JToken.FromObject(TimelineReflection.SerialiseValue(val) ?? "");
                         }
-                        if (TimelineApi.KfCurve != null)
+                        if (TimelineReflection.KfCurve != null)
                         {
-                            var curve = TimelineApi.KfCurve.GetValue(kv.Value) as UnityEngine.AnimationCurve;
+                            var curve = TimelineReflection.KfCurve.GetValue(kv.Value) as UnityEngine.AnimationCurve;
                             kfEntry["curveKeyCount"] = curve != null ? curve.length : 0;
                         }
 

@@ -4,7 +4,6 @@ using KKMCP.Mcp.Tools.Studio.Extensions.Timeline.Internal;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Studio;
-using TimelineApi = KKMCP.Mcp.Tools.Studio.Extensions.Timeline.Internal.TimelineReflection;
 
 namespace KKMCP.Mcp.Tools.Studio.Extensions.Timeline
 {
@@ -14,10 +13,10 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Timeline
     {
         public StudioTimelineRemoveInterpolableTool()
         {
-            if (!TimelineApi.Available)
+            if (!TimelineReflection.Available)
                 throw new Exception("Timeline not loaded — studio_timeline_remove_interpolable unavailable.");
 
-            if (TimelineApi.InterpolablesField == null)
+            if (TimelineReflection.InterpolablesField == null)
                 throw new Exception("Timeline._interpolables not resolvable.");
         }
 
@@ -92,7 +91,7 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Timeline
                                     string boneName, string rendererName,
                                     int? blendShapeIndex)
         {
-            object instance = TimelineApi.TimelineInstance;
+            object instance = TimelineReflection.TimelineInstance;
             if (instance == null)
                 throw new Exception("Timeline singleton instance not available yet.");
 
@@ -105,14 +104,14 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Timeline
 
             object target = resolved.Target;
             int idx = resolved.Index;
-            string interpName = (string)TimelineApi.InterpName.GetValue(target, null);
+            string interpName = (string)TimelineReflection.InterpName.GetValue(target, null);
 
             bool removedViaFallback = false;
-            if (TimelineApi.RemoveInterpolableInstance != null)
+            if (TimelineReflection.RemoveInterpolableInstance != null)
             {
                 try
                 {
-                    TimelineApi.RemoveInterpolableInstance.Invoke(instance, new[] { target });
+                    TimelineReflection.RemoveInterpolableInstance.Invoke(instance, new[] { target });
                 }
                 catch (Exception e)
                 {
@@ -130,7 +129,7 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Timeline
 
             // Defensive verification: even if RemoveInterpolable didn't throw,
             // re-fetch the dictionary and confirm the interpolable is gone.
-            var dict = TimelineApi.InterpolablesField.GetValue(instance) as IDictionary;
+            var dict = TimelineReflection.InterpolablesField.GetValue(instance) as IDictionary;
             bool stillPresent = false;
             if (dict != null)
             {
@@ -147,14 +146,14 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Timeline
             }
 
             // Refresh the UI so the row disappears from the Timeline panel.
-            if (TimelineApi.UpdateInterpolablesViewInstance != null)
+            if (TimelineReflection.UpdateInterpolablesViewInstance != null)
             {
-                try { TimelineApi.UpdateInterpolablesViewInstance.Invoke(instance, null); }
+                try { TimelineReflection.UpdateInterpolablesViewInstance.Invoke(instance, null); }
                 catch { }
             }
-            if (TimelineApi.UpdateGridInstance != null)
+            if (TimelineReflection.UpdateGridInstance != null)
             {
-                try { TimelineApi.UpdateGridInstance.Invoke(instance, null); }
+                try { TimelineReflection.UpdateGridInstance.Invoke(instance, null); }
                 catch { }
             }
 
@@ -165,7 +164,7 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Timeline
 
         private static bool RemoveFromDict(object instance, object target)
         {
-            var dict = TimelineApi.InterpolablesField.GetValue(instance) as IDictionary;
+            var dict = TimelineReflection.InterpolablesField.GetValue(instance) as IDictionary;
             if (dict == null) return false;
 
             // Find the (first) key whose value is the target reference by
