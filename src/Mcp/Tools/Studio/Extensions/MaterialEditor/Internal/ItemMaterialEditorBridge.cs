@@ -154,7 +154,7 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.MaterialEditor.Internal
 
         /// <summary>
         /// Reads <c>MaterialEditorPluginBase.XMLShaderProperties</c> and returns the
-        /// <c>MaterialXMLProperty</c> rows for the given shader name followed by those for "default".
+        /// <c>MaterialEditorPluginBase.ShaderPropertyData</c> rows for the given shader name followed by those for "default".
         /// Returns an empty list if the dictionary could not be read.
         /// </summary>
         public static List<PropertyInfoLite> RegisteredProperties(string shaderName)
