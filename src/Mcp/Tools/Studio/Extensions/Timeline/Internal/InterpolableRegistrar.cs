@@ -717,9 +717,7 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Timeline.Internal
         public static object ResolveGuideObject(object instance, ObjectCtrlInfo oci, string boneName)
         {
             // Strip any path prefix and "(work)" suffix.
-            string target = boneName;
-            if (target.Contains("/")) { string[] parts = target.Split('/'); target = parts[parts.Length - 1]; }
-            if (target.EndsWith("(work)")) target = target.Substring(0, target.Length - 6);
+            string target = NormalizeBoneName(boneName);
 
             bool isHairPE = target.StartsWith("cf_t_");
             // Use the OCI's own guideObject.transformTarget as the descendant root.
