@@ -138,7 +138,7 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.KKPE
             var results = new JArray();
             foreach (DictionaryEntry entry in dict)
             {
-                string key = entry.Key is UnityEngine.Object keyObj ? keyObj.name : (entry.Key != null ? entry.Key.ToString() : "");
+                string key = KkpeReflection.RendererKeyName(entry.Key);
                 if (!string.IsNullOrEmpty(rendererName) &&
                     !KkpeReflection.MatchesRendererName(key, rendererName))
                     continue;

@@ -105,7 +105,7 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.KKPE
             {
                 foreach (DictionaryEntry entry in dict)
                 {
-                    var nm = entry.Key is UnityEngine.Object keyObj ? keyObj.name : (entry.Key != null ? entry.Key.ToString() : "");
+                    var nm = KkpeReflection.RendererKeyName(entry.Key);
                     if (KkpeReflection.MatchesRendererName(nm, rendererName))
                     {
                         targetRenderer = entry.Value;

@@ -214,7 +214,7 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Timeline.Internal
             string matchedKey = null;
             foreach (DictionaryEntry entry in rendererDict)
             {
-                var key = entry.Key is UnityEngine.Object keyObj ? keyObj.name : (entry.Key != null ? entry.Key.ToString() : "");
+                var key = RendererKeyName(entry.Key);
                 if (string.IsNullOrEmpty(key)) continue;
                 var trailing = key.IndexOf('/') >= 0
                     ? key.Substring(key.LastIndexOf('/') + 1)
@@ -425,6 +425,12 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Timeline.Internal
             }
             catch { }
             return result;
+        }
+
+        /// <summary>A `_blendRenderers` key as a renderer name: a Unity object's name, else its string form.</summary>
+        public static string RendererKeyName(object key)
+        {
+            return key is UnityEngine.Object keyObj ? keyObj.name : (key != null ? key.ToString() : "");
         }
 
         /// <summary>True when `path` equals `query` or ends with a slash-delimited segment equal to it (case-insensitive).</summary>
