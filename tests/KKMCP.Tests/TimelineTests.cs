@@ -262,6 +262,12 @@ namespace KKMCP.Tests
             g.Json("studio_vmd_to_timeline", new { objectId = id, vmdPath = path });
             Near(Keys(id, "Bone Position (cf_j_hips)").Single()["value"], -0.1, 0.95 + 0.2, -0.3);
 
+            // a mapping with two spellings for one KK bone takes the spelling the motion uses
+            string ini = Path.Combine(g.Root, "two-spellings.ini");
+            File.WriteAllText(ini, "[BoneDefine]\nBD1=:左腕:r\nBD2=:左腕２:r\n[BonePosition]\nBD1=b:cf_j_arm00_L\nBD2=b:cf_j_arm00_L\n");
+            r = g.Json("studio_vmd_to_timeline", new { objectId = TimelineTests.Chara(g), vmdPath = WriteVmd("spelling.vmd", new[] { ("左腕２", 0, Zero, Identity) }), mappingIniPath = ini });
+            Assert.Equal(1, (int)r["writtenKeyframes"]);
+
             Assert.Contains("VMD file not found", g.Error("studio_vmd_to_timeline", new { objectId = id, vmdPath = Path.Combine(g.Root, "missing.vmd") }));
             Assert.Contains("not an OCIChar", g.Error("studio_vmd_to_timeline", new { objectId = TimelineTests.Item(g), vmdPath = path }));
         }

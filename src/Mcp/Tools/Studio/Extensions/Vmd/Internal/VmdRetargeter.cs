@@ -118,6 +118,9 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Vmd.Internal
                     continue;
                 }
 
+                List<BoneFrame> frames;
+                if (!byName.TryGetValue(entry.VmdBoneName, out frames)) continue;
+
                 // Each KK transform may end up with at most one rotation
                 // series and at most one position series. If a second VMD
                 // spelling collides with an existing entry for the same
@@ -133,9 +136,6 @@ namespace KKMCP.Mcp.Tools.Studio.Extensions.Vmd.Internal
                     writePosition = false;
                 }
                 if (!writeRotation && !writePosition) continue;
-
-                List<BoneFrame> frames;
-                if (!byName.TryGetValue(entry.VmdBoneName, out frames)) continue;
 
                 // Ensure ascending-by-frame order.
                 frames.Sort(CompareByFrame);
