@@ -56,6 +56,9 @@ namespace KKMCP.Tests
             Assert.Equal(0.5, (double)g.Json("studio_chara_detail_get", new { objectId = id })["shapeValueBody"][1], 3);
 
             g.Json("studio_set_anime", new { objectId = id, group = 1, category = 0, no = 0 });
+            // a file that does not spawn leaves the old chara in place
+            Assert.Contains("AddObjectMale.Add returned null", g.Error("studio_chara_replace", new { objectId = id, path = Path.Combine(g.Root, "UserData", "coordinate", "sample_coordinate.png"), sex = "male" }));
+            Assert.Equal("female", (string)g.Json("studio_object_info", new { objectId = id })["characterDetail"]["sex"]);
             var cross = g.Json("studio_chara_replace", new { objectId = id, path = Card("male"), sex = "male" });
             int male = (int)cross["objectId"];
             Assert.True((bool)cross["sexChanged"]);

@@ -131,6 +131,15 @@ namespace KKMCP.Mcp.Tools.Studio
             var capturedTimeline = KKMCP.Mcp.Tools.Studio.Extensions.Timeline.Internal.TimelineCharaTransfer.Capture(oldOci);
             snap.timelineInterpolables = capturedTimeline;
 
+            global::Studio.OCIChar newOci;
+            if (targetSex == 0)
+                newOci = global::Studio.AddObjectMale.Add(path);
+            else
+                newOci = global::Studio.AddObjectFemale.Add(path);
+
+            if (newOci == null || newOci.objectInfo == null)
+                throw new Exception("studio_chara_replace: AddObject" + (targetSex == 0 ? "Male" : "Female") + ".Add returned null.");
+
             // Detach child OCIs from the old chara BEFORE deletion so DeleteNode doesn't
             // cascade through them.
             foreach (var child in snap.children)
@@ -141,15 +150,6 @@ namespace KKMCP.Mcp.Tools.Studio
             // Delete the existing OCI's tree-node.
             try { studio.m_TreeNodeCtrl.DeleteNode(oldOci.treeNodeObject); }
             catch (Exception ex) { KKMCPPlugin.Logger.LogWarning("studio_chara_replace: delete old chara failed: " + ex.Message); }
-
-            global::Studio.OCIChar newOci;
-            if (targetSex == 0)
-                newOci = global::Studio.AddObjectMale.Add(path);
-            else
-                newOci = global::Studio.AddObjectFemale.Add(path);
-
-            if (newOci == null || newOci.objectInfo == null)
-                throw new Exception("studio_chara_replace: AddObject" + (targetSex == 0 ? "Male" : "Female") + ".Add returned null.");
 
             int newOciId = newOci.objectInfo.dicKey;
             var warnings = new List<string>();
